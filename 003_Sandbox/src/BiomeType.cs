@@ -1,0 +1,9 @@
+using Sandbox;
+
+/// <summary>Catégories de biome.</summary>
+public enum BiomeType
+{
+	Plains,
+	Forest,
+	Gravel,
+}

@@ -1,0 +1,8 @@
+using Sandbox;
+
+public enum ChestLootItemKind
+{
+	Resource,
+	Ammo,
+	Weapon,
+}
