@@ -42,19 +42,21 @@ public abstract class AccessorNodeDefinition<T> : NodeDefinition
 	/// </summary>
 	public InputDefinition Value { get; } =
 		new(
-			name: "_value",
-			type: typeof(object),
-			display: new DisplayInfo(Title: "Value", Description: "Value to set the member to."),
-			bindsImplicitly: new HashSet<string> { "_signal" });
+			Name: "_value",
+			Type: typeof(object),
+			Flags: InputFlags.None,
+			Display: new DisplayInfo(Title: "Value", Description: "Value to set the member to."),
+			UsedBy: new HashSet<string> { "_signal" });
 
 	/// <summary>
 	/// Specifies the current value of the member, as read by the getter.
 	/// </summary>
 	public OutputDefinition GetResult { get; } =
 		new(
-			name: "_result",
-			type: typeof(object),
-			display: new DisplayInfo(Title: "Value", Description: "Current value of the member."));
+			Name: "_result",
+			Type: typeof(object),
+			Flags: OutputFlags.None,
+			Display: new DisplayInfo(Title: "Value", Description: "Current value of the member."));
 
 	/// <summary>
 	/// Specifies the kind of operation to perform.
@@ -63,10 +65,11 @@ public abstract class AccessorNodeDefinition<T> : NodeDefinition
 	/// </summary>
 	public PropertyDefinition Kind { get; } =
 		new(
-			name: "_kind",
-			type: typeof(AssignmentKind?),
-			defaultValue: null,
-			display: new DisplayInfo(Title: "Kind", Description: "The operation this node will perform on the member."));
+			Name: "_kind",
+			Type: typeof(AssignmentKind?),
+			Flags: PropertyFlags.None,
+			Default: null,
+			Display: new DisplayInfo(Title: "Kind", Description: "The operation this node will perform on the member."));
 
 	/// <inheritdoc />
 	protected AccessorNodeDefinition(NodeLibrary nodeLibrary, string identifier) : base(nodeLibrary, identifier)
@@ -75,11 +78,11 @@ public abstract class AccessorNodeDefinition<T> : NodeDefinition
 			new DisplayInfo(
 				Title: "Accessor",
 				Description: "Gets or modifies a member.",
-				Category: "storage",
+				Group: "storage",
 				IsPinned: true),
-			Kind,
-			Value,
-			GetResult);
+			properties: [Kind],
+			inputs: [Value],
+			outputs: [GetResult]);
 	}
 
 	/// <summary>
@@ -406,9 +409,9 @@ public abstract class AccessorNodeDefinition<T> : NodeDefinition
 			//
 			return DefaultBinding.With(
 				new NodeBinding.ValidationMessage(
-					Type: null,
+					Context: null,
 					Level: MessageLevel.Error,
-					Message: $"Member '{member}' is inaccessible." ) );
+					Value: $"Member '{member}' is inaccessible." ) );
 		}
 
 		if ( !canRead )

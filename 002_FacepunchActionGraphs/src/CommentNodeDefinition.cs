@@ -11,7 +11,7 @@ internal sealed class CommentNodeDefinition : NodeDefinition
 	public NodeBinding DefaultBinding { get; }
 	
 	public CommentNodeDefinition( NodeLibrary nodeLibrary )
-		: base( nodeLibrary, name: "comment" )
+		: base( nodeLibrary, identifier: "comment" )
 	{
 		// The binding has no inputs, outputs or properties.
 		DefaultBinding = NodeBinding.Create( DisplayInfo );

@@ -13,7 +13,7 @@ internal sealed class ConstantNodeDefinition : NodeDefinition
 		Name: "_value",
 		Type: typeof(object),
 		Flags: PropertyFlags.None,
-		DisplayInfo: new DisplayInfo( 
+		Display: new DisplayInfo( 
 			Title: "Value",
 			Description: "Constant value provided by this node."
 		)
@@ -22,7 +22,8 @@ internal sealed class ConstantNodeDefinition : NodeDefinition
 	public OutputDefinition ResultOutput { get; } = new OutputDefinition(
 		Name: "_result",
 		Type: typeof( object ),
-		DisplayInfo: new DisplayInfo(
+		Flags: OutputFlags.None,
+		Display: new DisplayInfo(
 			Title: "Value",
 			Description: "Constant value provided by this node."
 		)
@@ -38,7 +39,7 @@ internal sealed class ConstantNodeDefinition : NodeDefinition
 	public NodeBinding DefaultBinding { get; }
 	
 	public ConstantNodeDefinition( NodeLibrary nodeLibrary )
-		: base( nodeLibrary, name: "const" )
+		: base( nodeLibrary, identifier: "const" )
 	{
 		DefaultBinding = NodeBinding.Create( DisplayInfo,
 			properties: [ ValueProperty ],

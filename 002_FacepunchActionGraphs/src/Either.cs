@@ -31,7 +31,7 @@ public static class Either
             : new[] { type };
     }
 
-    public static bool TryUnwrap( [NotNullWhen( true )] Type? type, [NotNullWhen( true )] out IReadOnlyCollection<Type>? types )
+    public static bool TryUnwrap( [NotNullWhen( true )] this Type? type, [NotNullWhen( true )] out IReadOnlyCollection<Type>? types )
     {
         if ( IsEitherType( type ) )
         {

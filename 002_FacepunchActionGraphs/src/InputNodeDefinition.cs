@@ -6,17 +6,17 @@ namespace Facepunch.ActionGraphs;
 internal class InputNodeDefinition : NodeDefinition
 {
     public static OutputDefinition OutputSignal { get; } = OutputDefinition.PrimarySignal(
-		name: "Signal",
+		title: "Signal",
 		description: $"Fires when this event is triggered.");
 
 	/// <inheritdoc/>
 	public override DisplayInfo DisplayInfo { get; } = new DisplayInfo(
-		Name: "Input",
+		Title: "Input",
 		Description: $"The entry point of the graph.",
 		Icon: "flash_on",
 		Group: "Graph",
 		Featured: true,
-		Keywords: ["common"]);
+		Tags: ["common"]);
 
 	internal InputNodeDefinition( NodeLibrary nodeLibrary ) : base( nodeLibrary, "input" )
 	{
@@ -39,7 +39,7 @@ internal class InputNodeDefinition : NodeDefinition
 			var type = input.IsSignal ? typeof( Signal ) : input.Type;
 			var flags = OutputFlags.None;
 			var display = input.Display ?? new DisplayInfo(
-				Name: input.Name );
+				Title: input.Name );
 			var accompaniedBy = input.IsSignal ? null : new HashSet<string>() { OutputSignal.Name };
 
 			var output = new OutputDefinition(

@@ -13,7 +13,7 @@ internal class InputValueNodeDefinition : NodeDefinition
 
 	/// <inheritdoc/>
 	public override DisplayInfo DisplayInfo { get; } = new DisplayInfo(
-		Name: "Input Value",
+		Title: "Input Value",
 		Description: $"Helper for getting a graph input parameter.",
 		Icon: "arrow_circle_right",
 		Group: "Graph",

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -34,6 +35,29 @@ public static class JsonExtensions
         options.Converters.Add( new ActionGraphConverter( getNodeLibrary ) );
         options.Converters.Add( new ActionGraphDelegateConverterFactory( getNodeLibrary ) );
         options.Converters.Add( new DelegateConverterFactory( getNodeLibrary ) );
+    }
+
+    private static ConditionalWeakTable<JsonSerializerOptions, ConditionalWeakTable<ITypeLoader, JsonSerializerOptions>> ExtendedOptions { get; } = new();
+
+    /// <summary>
+    /// Gets a copy of <paramref name="options"/> with converters for types (using <paramref name="typeLoader"/>),
+    /// values stored as <see cref="object"/>, and link models. Options that already have them are returned as they are.
+    /// </summary>
+    internal static JsonSerializerOptions ExtendOptions( this JsonSerializerOptions options, ITypeLoader typeLoader )
+    {
+        if ( options.Converters.Any( x => x is TypeConverter converter && converter.TypeLoader == typeLoader ) )
+        {
+            return options;
+        }
+
+        return ExtendedOptions.GetOrCreateValue( options ).GetValue( typeLoader, _ =>
+        {
+            var extended = new JsonSerializerOptions( options );
+            extended.Converters.Insert( 0, new TypeConverter( typeLoader ) );
+            extended.Converters.Insert( 1, new ObjectConverter() );
+            extended.Converters.Insert( 2, new LinkModelConverter() );
+            return extended;
+        } );
     }
 
     internal static JsonNode SerializeExpected( this object value, Type expectedType,

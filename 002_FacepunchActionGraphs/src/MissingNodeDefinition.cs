@@ -13,7 +13,7 @@ internal class MissingNodeDefinition : NodeDefinition
 	}
 
 	/// <inheritdoc/>
-	public override DisplayInfo DisplayInfo => throw new NotImplementedException();
+	public override DisplayInfo DisplayInfo => Binding.DisplayInfo;
 
 	/// <inheritdoc/>
 	protected override NodeBinding OnBind( BindingSurface surface )

@@ -5,20 +5,20 @@ namespace Facepunch.ActionGraphs;
 internal class NoOperationNodeDefinition : NodeDefinition
 {
 	public InputDefinition Input { get; } = new InputDefinition(
-		name: "in",
-		type: typeof( object ),
-		flags: InputFlags.Required,
-		display: new DisplayInfo( "Input" ) );
+		Name: "in",
+		Type: typeof( object ),
+		Flags: InputFlags.Required,
+		Display: new DisplayInfo( "Input" ) );
 
 	public OutputDefinition Output { get; } = new OutputDefinition(
-		name: "out",
-		type: typeof(object),
-		flags: OutputFlags.Primary,
-		display: new DisplayInfo( "Output" ) );
+		Name: "out",
+		Type: typeof(object),
+		Flags: OutputFlags.Primary,
+		Display: new DisplayInfo( "Output" ) );
 
 	/// <inheritdoc/>
 	public override DisplayInfo DisplayInfo { get; } = new DisplayInfo(
-		Name: "No Operation",
+		Title: "No Operation",
 		Featured: true );
 
 	public NoOperationNodeDefinition( NodeLibrary nodeLibrary ) : base( nodeLibrary, "nop" )

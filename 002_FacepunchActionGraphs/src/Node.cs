@@ -162,7 +162,7 @@ public class Node : IActionGraphElement, IMessageContext, INodeContainer, ICompa
 
 	public string StackTraceIdentifier => $"{ActionGraph.StackTraceIdentifier}.Node{Id}";
 
-	IMessageContext IMessageContext.Parent => Parent ?? ActionGraph;
+	IMessageContext IMessageContext.Parent => (IMessageContext?)Parent ?? ActionGraph;
 
 	public bool IsValid { get; internal set; }
 

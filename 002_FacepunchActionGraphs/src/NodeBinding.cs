@@ -221,10 +221,10 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 	{
 		var method = delegateType.GetMethod( "Invoke" );
 		var output = new OutputDefinition(
-			name: param.Name,
-			type: typeof( Signal ),
-			flags: nodeIsAsync ? 0 : OutputFlags.AlwaysInvoked, // If the containing node is async, then assume delegates aren't always called
-			displayInfo: DisplayInfo.FromAttributes( param ) );
+			Name: param.Name,
+			Type: typeof( Signal ),
+			Flags: nodeIsAsync ? 0 : OutputFlags.AlwaysInvoked, // If the containing node is async, then assume delegates aren't always called
+			Display: DisplayInfo.FromAttributes( param ) );
 
 		outputs.Add( output );
 
@@ -238,11 +238,11 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 		foreach ( var arg in method.GetParameters() )
 		{
 			outputs.Add( new OutputDefinition(
-				name: GetOutputName( param.Name, arg.Name ),
-				type: arg.GetSimpleParameterType(),
-				flags: 0,
-				displayInfo: DisplayInfo.FromAttributes( arg ),
-				providedBy: new HashSet<string>() { output.Name } ) );
+				Name: GetOutputName( param.Name, arg.Name ),
+				Type: arg.GetSimpleParameterType(),
+				Flags: 0,
+				Display: DisplayInfo.FromAttributes( arg ),
+				ProvidedBy: new HashSet<string>() { output.Name } ) );
 		}
 	}
 
@@ -305,7 +305,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 		if ( method is MethodInfo && !method.IsStatic && !method.DeclaringType.IsAssignableTo( typeof( Delegate ) ) )
 		{
 			// Only instance methods get a Target input; constructors and static methods take none.
-			actionInputs.Add( InputDefinition.Target( method.DeclaringType, name: "Target", description: "Object to call the method on." ) );
+			actionInputs.Add( InputDefinition.Target( method.DeclaringType, title: "Target", description: "Object to call the method on." ) );
 		}
 
 		// If this is a closed method, map the parameters back to the definition so that we can correctly handle generic */out
@@ -338,10 +338,10 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 				typeDefType = typeDefType.GetElementType();
 
 				var output = new OutputDefinition(
-					name: param.Name,
-					type: argType,
-					flags: 0,
-					displayInfo: DisplayInfo.FromAttributes( param ) );
+					Name: param.Name,
+					Type: argType,
+					Flags: 0,
+					Display: DisplayInfo.FromAttributes( param ) );
 
 				actionOutputs.Add( output );
 			}
@@ -375,13 +375,13 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 					// ... and non out args become properties - though we disallow required, non-generic types, out args, and delegates. Delegates
 					// are treated as always-serialized properties.
 					actionProperties.Add( new PropertyDefinition(
-						name: param.Name,
-						type: argType,
-						flags: required ? PropertyFlags.Required : 0,
-						displayInfo: DisplayInfo.FromAttributes( param, param.Name ),
-						defaultValue: value,
-						constraintType: null,
-						attributes: param.GetCustomAttributes().ToImmutableArray() ) );
+						Name: param.Name,
+						Type: argType,
+						Flags: required ? PropertyFlags.Required : 0,
+						Display: DisplayInfo.FromAttributes( param, param.Name ),
+						Default: value,
+						ConstraintType: null,
+						Attributes: param.GetCustomAttributes().ToImmutableArray() ) );
 				}
 				else if ( typeof( Delegate ).IsAssignableFrom( argType ) )
 				{
@@ -406,12 +406,12 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 					}
 
 					actionInputs.Add( new InputDefinition(
-						name: param.Name,
-						type: argType,
-						flags: flags,
-						displayInfo: DisplayInfo.FromAttributes( param, param.Name ),
-						defaultValue: value,
-						attributes: param.GetCustomAttributes().ToImmutableArray() ) );
+						Name: param.Name,
+						Type: argType,
+						Flags: flags,
+						Display: DisplayInfo.FromAttributes( param, param.Name ),
+						Default: value,
+						Attributes: param.GetCustomAttributes().ToImmutableArray() ) );
 
 					// Only input types take part in type-parameter inference; properties and
 					// outputs do not.
@@ -447,12 +447,12 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 
 				// Add a type parameter `type` property
 				actionProperties.Add( new PropertyDefinition(
-					name: typeArg.Name,
-					type: typeof( Type ),
-					flags: flags,
-					displayInfo: DisplayInfo.FromAttributes( typeArg ),
-					defaultValue: value,
-					constraintType: typeArg ) );
+					Name: typeArg.Name,
+					Type: typeof( Type ),
+					Flags: flags,
+					Display: DisplayInfo.FromAttributes( typeArg ),
+					Default: value,
+					ConstraintType: typeArg ) );
 			}
 		}
 
@@ -468,11 +468,11 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 				: new DisplayInfo( "Result", $"A new {returnType.Name} instance." );
 
 			var output = new OutputDefinition(
-				name: "_result",
-				type: returnType,
-				flags: OutputFlags.None,
-				displayInfo: resultDisplayInfo,
-				attributes: result?.GetCustomAttributes().ToImmutableArray() );
+				Name: "_result",
+				Type: returnType,
+				Flags: OutputFlags.None,
+				Display: resultDisplayInfo,
+				Attributes: result?.GetCustomAttributes().ToImmutableArray() );
 
 			actionOutputs.Add( output );
 		}

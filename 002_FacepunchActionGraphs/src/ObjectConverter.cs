@@ -125,18 +125,18 @@ public sealed class ObjectConverter : JsonConverter<object>
 
             if ( array.Length == 0 )
             {
-                JsonSerializer.Serialize( writer, new ArrayValueModel( elemType, null ), options );
+                JsonSerializer.Serialize<ValueModel>( writer, new ArrayValueModel( elemType, null ), options );
                 return;
             }
 
             var items = new JsonArray( array.Cast<object>().Select( x =>
                 JsonSerializer.SerializeToNode( x, elemType, options ) ).ToArray() );
 
-            JsonSerializer.Serialize( writer, new ArrayValueModel( elemType, items ), options );
+            JsonSerializer.Serialize<ValueModel>( writer, new ArrayValueModel( elemType, items ), options );
         }
         else if ( type.IsAssignableTo( typeof( Type ) ) )
         {
-            JsonSerializer.Serialize( writer, new TypeValueModel( (Type)value ), options );
+            JsonSerializer.Serialize<ValueModel>( writer, new TypeValueModel( (Type)value ), options );
         }
         else
         {
@@ -144,7 +144,7 @@ public sealed class ObjectConverter : JsonConverter<object>
                 ? new JsonObject()
                 : JsonSerializer.SerializeToNode( value, type, options );
 
-            JsonSerializer.Serialize( writer, new SimpleValueModel( type, node ), options );
+            JsonSerializer.Serialize<ValueModel>( writer, new SimpleValueModel( type, node ), options );
         }
     }
 }

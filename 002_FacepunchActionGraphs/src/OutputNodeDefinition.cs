@@ -6,24 +6,24 @@ namespace Facepunch.ActionGraphs;
 internal class OutputNodeDefinition : NodeDefinition
 {
 	public static PropertyDefinition Name { get; } = new PropertyDefinition( "_name", typeof( string ), PropertyFlags.None,
-		new DisplayInfo( "Name", "Name of this output." ), defaultValue: "_signal" );
+		new DisplayInfo( "Name", "Name of this output." ), Default: "_signal" );
 
 	public static InputDefinition InputSignal { get; } = InputDefinition.PrimarySignal(
-		name: "Run",
+		title: "Run",
 		description: "Triggers the execution of this node." );
 
 	public static OutputDefinition OutputSignal { get; } = OutputDefinition.PrimarySignal(
-		name: "Done",
+		title: "Done",
 		description: "Fires when this node has finished executing." );
 
 	/// <inheritdoc/>
 	public override DisplayInfo DisplayInfo { get; } = new DisplayInfo(
-		Name: "Output",
+		Title: "Output",
 		Description: "An output that can emit a signal with named values to a caller.",
 		Icon: "flash_on",
 		Group: "Graph",
 		Featured: true,
-		Keywords: ["common"]);
+		Tags: ["common"]);
 
 	public OutputNodeDefinition( NodeLibrary nodeLibrary ) : base( nodeLibrary, "output" )
 	{
@@ -69,11 +69,11 @@ internal class OutputNodeDefinition : NodeDefinition
 				continue;
 
 			inputs.Add( new InputDefinition(
-				name: match.Name,
-				type: match.Type,
-				flags: InputFlags.Required,
-				display: match.Display ?? new DisplayInfo( match.Name ),
-				accompaniedBy: new HashSet<string> { primaryInput.Name } ) );
+				Name: match.Name,
+				Type: match.Type,
+				Flags: InputFlags.Required,
+				Display: match.Display ?? new DisplayInfo( match.Name ),
+				UsedBy: new HashSet<string> { primaryInput.Name } ) );
 		}
 
 		return NodeBinding.Create(

@@ -128,7 +128,7 @@ public static class ReflectionExtensions
 
 		if ( attribs.HasFlag( GenericParameterAttributes.DefaultConstructorConstraint ) )
 		{
-			if ( type.GetConstructor( BindingFlags.Public | BindingFlags.Instance, [] ) is null )
+			if ( !type.IsValueType && type.GetConstructor( BindingFlags.Public | BindingFlags.Instance, [] ) is null )
 			{
 				return false;
 			}
@@ -172,6 +172,35 @@ public static class ReflectionExtensions
 		}
 
 		return null;
+	}
+
+	/// <summary>
+	/// Gets the first attribute of <paramref name="member"/> that is a <typeparamref name="T"/>, which is usually an interface.
+	/// </summary>
+	public static T? GetAttribute<T>( this MemberInfo member, bool inherit )
+	{
+		return member.GetCustomAttributes( inherit ).OfType<T>().FirstOrDefault();
+	}
+
+	/// <inheritdoc cref="GetAttribute{T}(MemberInfo,bool)"/>
+	public static T? GetAttribute<T>( this ParameterInfo parameter, bool inherit )
+	{
+		return parameter.GetCustomAttributes( inherit ).OfType<T>().FirstOrDefault();
+	}
+
+	/// <summary>
+	/// Does <paramref name="type"/> mention the generic parameter <paramref name="typeParam"/>, for example as
+	/// an array element or generic argument?
+	/// </summary>
+	public static bool ContainsTypeParameter( this Type type, Type typeParam )
+	{
+		if ( type == typeParam )
+			return true;
+
+		if ( type.HasElementType )
+			return type.GetElementType()!.ContainsTypeParameter( typeParam );
+
+		return type.IsGenericType && type.GetGenericArguments().Any( x => x.ContainsTypeParameter( typeParam ) );
 	}
 
 	public static bool IsTaskType( this Type type )

@@ -29,7 +29,7 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 	public override DisplayInfo DisplayInfo { get; } = new DisplayInfo(
 		Title: "Switch",
 		Description: "Compares an input value against multiple possible cases, and fires a corresponding output signal.",
-		Category: "Control Flow",
+		Group: "Control Flow",
 		Icon: "read_more"
 	);
 	
@@ -37,7 +37,7 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 		Name: "cases",
 		Type: typeof( IReadOnlyList<object> ),
 		Flags: PropertyFlags.None,
-		DisplayInfo: new DisplayInfo(
+		Display: new DisplayInfo(
 			Title: "Cases",
 			Description: "Cases to match against the input value."
 		)
@@ -47,7 +47,7 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 		Name: "value",
 		Type: typeof( object ),
 		Flags: InputFlags.Required,
-		DisplayInfo: new DisplayInfo( 
+		Display: new DisplayInfo( 
 			Title: "Value",
 			Description: "Value to compare."
 		)
@@ -56,7 +56,8 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 	public OutputDefinition DefaultOutputSignal { get; } = new OutputDefinition(
 		Name: "default",
 		Type: typeof( Signal ),
-		DisplayInfo: new DisplayInfo(
+		Flags: OutputFlags.None,
+		Display: new DisplayInfo(
 			Title: "Default",
 			Description: "Triggered if no other cases are matched."
 		)
@@ -65,7 +66,7 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 	public NodeBinding DefaultBinding { get; }
 	
 	public SwitchNodeDefinition( NodeLibrary nodeLibrary )
-		: base( nodeLibrary, name: "switch" )
+		: base( nodeLibrary, identifier: "switch" )
 	{
 		DefaultBinding = NodeBinding.CreateActionNode( DisplayInfo )
 			.With( CasesProperty )
@@ -120,7 +121,7 @@ internal sealed class SwitchNodeDefinition : NodeDefinition
 			                     ?? GetDefaultCaseValues( valueType ).Cast<object>().Select( x => new Case( x, GetCaseName( x ), x?.ToString() ?? "null" ) ).ToArray();
 
 		var caseOutputs = cases.Select( x =>
-			new OutputDefinition( x.Name, typeof(Signal), DisplayInfo: new DisplayInfo( x.Title, "Triggered if this case is matched.") ) );
+			new OutputDefinition( x.Name, typeof(Signal), OutputFlags.None, new DisplayInfo( x.Title, "Triggered if this case is matched.") ) );
 		
 		return binding
 			.With( CasesProperty with

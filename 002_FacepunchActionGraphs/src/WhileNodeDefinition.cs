@@ -13,7 +13,7 @@ internal sealed class WhileNodeDefinition : NodeDefinition
 	public override DisplayInfo DisplayInfo => new DisplayInfo(
 		Title: "While",
 		Description: "Runs the <i>body</i> output while <i>condition</i> evaluates to true.",
-		Category: "Control Flow",
+		Group: "Control Flow",
 		Icon: "repeat",
 		Tags: new[] { "common", "loops" }
 	);
@@ -24,7 +24,7 @@ internal sealed class WhileNodeDefinition : NodeDefinition
 		Name: "condition",
 		Type: typeof(bool),
 		Flags: InputFlags.Required | InputFlags.NoCaching,
-		DisplayInfo: new DisplayInfo( 
+		Display: new DisplayInfo( 
 			Title: "Condition",
 			Description: "Value to compare."
 		)
@@ -33,12 +33,11 @@ internal sealed class WhileNodeDefinition : NodeDefinition
 	public OutputDefinition BodyOutputSignal { get; } = OutputDefinition.SecondarySignal(
 		name: "body",
 		title: "Body",
-		description: "Fires while <i>condition</i> is true.",
-		invokeAsync: false
+		description: "Fires while <i>condition</i> is true."
 	);
 
 	public WhileNodeDefinition( NodeLibrary nodeLibrary )
-		: base( nodeLibrary, name: "while" )
+		: base( nodeLibrary, identifier: "while" )
 	{
 		DefaultBinding = NodeBinding.CreateActionNode( DisplayInfo )
 			.With( ConditionInput )
@@ -77,7 +76,7 @@ internal sealed class WhileNodeDefinition : NodeDefinition
 				WhileAsyncMethod, 
 				builder.GetInputValueFunc( ConditionInput ), 
 				Expression.Lambda<Func<Task>>( builder.RunOutputSignal( BodyOutputSignal ).ToTaskExpression(),
-					builder.Node.GetLambdaName( "Body" ) ) );
+					builder.Node.GetLambdaName( "Body" ), [] ) );
 		}
 		
 		// In the synchronous form, a false condition jumps to this label, which sits right after

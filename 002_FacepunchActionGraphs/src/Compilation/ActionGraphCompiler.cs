@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Linq.Expressions;
 using System.Reflection;
-using Facepunch.ActionGraphs.Reflection;
 
 namespace Facepunch.ActionGraphs.Compilation;
 

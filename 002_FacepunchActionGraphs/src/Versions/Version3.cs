@@ -14,7 +14,7 @@ internal static class Version3
 	[VersionUpgrader(3)]
 	public static JsonObject Upgrade( JsonObject model, NodeLibrary nodeLibrary, JsonSerializerOptions options )
 	{
-		model = Helpers.ReplaceNodeTypes( model, options, new()
+		model = Helpers.ReplaceNodeTypes( model, options, new Dictionary<string, string>
 		{
 			["field.get"] = "property.get",
 			["field.set"] = "property.set",

@@ -1,5 +1,3 @@
-using Facepunch.ActionGraphs.Expressions;
-
 namespace Facepunch.ActionGraphs.Versions;
 
 #region Version 6 to 7

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Facepunch.ActionGraphs;
+
+/// <summary>
+/// Reads and writes <see cref="LinkModel"/>s without a type discriminator: the kind of link follows from its keys.
+/// </summary>
+internal sealed class LinkModelConverter : JsonConverter<LinkModel>
+{
+	public override LinkModel? Read( ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options )
+	{
+		throw new NotImplementedException();
+	}
+
+	public override void Write( Utf8JsonWriter writer, LinkModel value, JsonSerializerOptions options )
+	{
+		throw new NotImplementedException();
+	}
+}

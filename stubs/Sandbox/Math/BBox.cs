@@ -1,0 +1,17 @@
+// Stand-in for the game engine: an axis-aligned box.
+public struct BBox
+{
+	public Vector3 Mins;
+	public Vector3 Maxs;
+
+	public BBox( Vector3 mins, Vector3 maxs )
+	{
+		Mins = mins;
+		Maxs = maxs;
+	}
+
+	public readonly Vector3 Center => (Mins + Maxs) * 0.5f;
+	public readonly Vector3 Size => Maxs - Mins;
+
+	public static BBox FromPositionAndSize( Vector3 center, Vector3 size ) => new( center - size * 0.5f, center + size * 0.5f );
+}

@@ -1,0 +1,25 @@
+// Stand-in for the game engine: a terrain and its painted material layers. Nothing is drawn: the storage holds
+// the control map the games read and paint.
+namespace Sandbox;
+
+public class Terrain : Component
+{
+	public TerrainStorage Storage { get; set; }
+}
+
+public class TerrainStorage
+{
+	/// <summary>Resolution x Resolution entries, row by row; the low 5 bits are the index into Materials.</summary>
+	public uint[] ControlMap { get; set; }
+
+	public int Resolution { get; set; }
+
+	/// <summary>Width of the square terrain in world units.</summary>
+	public float TerrainSize { get; set; }
+
+	public List<TerrainMaterial> Materials { get; set; } = new();
+}
+
+public class TerrainMaterial : Resource
+{
+}
