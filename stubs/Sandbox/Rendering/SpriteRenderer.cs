@@ -5,7 +5,7 @@ using Sandbox.Rendering;
 
 namespace Sandbox;
 
-public class SpriteRenderer : Renderer
+public class SpriteRenderer : Component
 {
 	private Sprite sprite;
 	private Sprite.Animation playing;

@@ -1,11 +1,7 @@
-// Stand-in for the game engine: components that draw something. Nothing is drawn here: they hold their values.
+// Stand-in for the game engine: draws a model. Nothing is drawn here: it holds its values.
 namespace Sandbox;
 
-public abstract class Renderer : Component
-{
-}
-
-public class ModelRenderer : Renderer
+public class ModelRenderer : Component
 {
 	public Model Model { get; set; }
 	public Material MaterialOverride { get; set; }
