@@ -88,7 +88,6 @@ public static class Input
 		actionsCleared = false;
 		EscapePressed = false;
 		AnalogMove = ReadAnalogMove();
-		AnalogLook = default;
 		Mouse.EndFrame();
 	}
 
@@ -104,7 +103,6 @@ public static class Input
 
 		public static bool Down( string key ) => keys.Down( key );
 		public static bool Pressed( string key ) => keys.Pressed( key );
-		public static bool Released( string key ) => keys.Released( key );
 	}
 
 	internal sealed class ButtonStates

@@ -19,6 +19,5 @@ public static class Mouse
 public enum MouseVisibility
 {
 	Auto,
-	Visible,
-	Hidden
+	Visible
 }

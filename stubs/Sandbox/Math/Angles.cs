@@ -13,6 +13,4 @@ public struct Angles
 	}
 
 	public readonly Rotation ToRotation() => Rotation.From( this );
-
-	public override readonly string ToString() => $"{pitch:0.###},{yaw:0.###},{roll:0.###}";
 }

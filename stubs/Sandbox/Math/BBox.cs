@@ -10,8 +10,5 @@ public struct BBox
 		Maxs = maxs;
 	}
 
-	public readonly Vector3 Center => (Mins + Maxs) * 0.5f;
-	public readonly Vector3 Size => Maxs - Mins;
-
 	public static BBox FromPositionAndSize( Vector3 center, Vector3 size ) => new( center - size * 0.5f, center + size * 0.5f );
 }

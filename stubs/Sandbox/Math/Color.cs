@@ -30,6 +30,4 @@ public struct Color
 	/// <summary>From a 0xRRGGBBAA value.</summary>
 	public static Color FromRgba( uint rgba ) =>
 		new( ((rgba >> 24) & 0xFF) / 255f, ((rgba >> 16) & 0xFF) / 255f, ((rgba >> 8) & 0xFF) / 255f, (rgba & 0xFF) / 255f );
-
-	public override readonly string ToString() => $"{r:0.###},{g:0.###},{b:0.###},{a:0.###}";
 }

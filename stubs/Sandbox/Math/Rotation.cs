@@ -3,7 +3,7 @@
 // (positive pitch turns Forward down), roll around +X. a * b applies b first, then a.
 using System;
 
-public struct Rotation : IEquatable<Rotation>
+public struct Rotation
 {
 	public float x;
 	public float y;
@@ -25,7 +25,6 @@ public struct Rotation : IEquatable<Rotation>
 	public readonly Vector3 Left => this * Vector3.Left;
 	public readonly Vector3 Right => -Left;
 	public readonly Vector3 Up => this * Vector3.Up;
-	public readonly Vector3 Down => -Up;
 
 	internal readonly Rotation Conjugate => new( -x, -y, -z, w );
 
@@ -155,12 +154,4 @@ public struct Rotation : IEquatable<Rotation>
 		var t = Vector3.Cross( q, v ) * 2f;
 		return v + t * r.w + Vector3.Cross( q, t );
 	}
-
-	public static bool operator ==( Rotation a, Rotation b ) => a.Equals( b );
-	public static bool operator !=( Rotation a, Rotation b ) => !a.Equals( b );
-
-	public readonly bool Equals( Rotation other ) => x == other.x && y == other.y && z == other.z && w == other.w;
-	public override readonly bool Equals( object obj ) => obj is Rotation other && Equals( other );
-	public override readonly int GetHashCode() => HashCode.Combine( x, y, z, w );
-	public override readonly string ToString() => Angles().ToString();
 }

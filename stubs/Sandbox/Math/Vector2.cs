@@ -29,11 +29,7 @@ public struct Vector2 : IEquatable<Vector2>
 	public readonly bool IsNearlyZero( float tolerance = 0.0001f ) =>
 		MathF.Abs( x ) <= tolerance && MathF.Abs( y ) <= tolerance;
 
-	public static Vector2 operator +( Vector2 a, Vector2 b ) => new( a.x + b.x, a.y + b.y );
 	public static Vector2 operator -( Vector2 a, Vector2 b ) => new( a.x - b.x, a.y - b.y );
-	public static Vector2 operator -( Vector2 a ) => new( -a.x, -a.y );
-	public static Vector2 operator *( Vector2 a, float f ) => new( a.x * f, a.y * f );
-	public static Vector2 operator *( float f, Vector2 a ) => new( a.x * f, a.y * f );
 	public static Vector2 operator /( Vector2 a, float f ) => new( a.x / f, a.y / f );
 
 	public static bool operator ==( Vector2 a, Vector2 b ) => a.Equals( b );
@@ -45,5 +41,4 @@ public struct Vector2 : IEquatable<Vector2>
 	public readonly bool Equals( Vector2 other ) => x == other.x && y == other.y;
 	public override readonly bool Equals( object obj ) => obj is Vector2 other && Equals( other );
 	public override readonly int GetHashCode() => HashCode.Combine( x, y );
-	public override readonly string ToString() => $"{x:0.###},{y:0.###}";
 }

@@ -12,11 +12,7 @@ public struct Vector2Int : IEquatable<Vector2Int>
 		this.y = y;
 	}
 
-	public static bool operator ==( Vector2Int a, Vector2Int b ) => a.Equals( b );
-	public static bool operator !=( Vector2Int a, Vector2Int b ) => !a.Equals( b );
-
 	public readonly bool Equals( Vector2Int other ) => x == other.x && y == other.y;
 	public override readonly bool Equals( object obj ) => obj is Vector2Int other && Equals( other );
 	public override readonly int GetHashCode() => HashCode.Combine( x, y );
-	public override readonly string ToString() => $"{x},{y}";
 }

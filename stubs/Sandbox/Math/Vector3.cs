@@ -65,7 +65,6 @@ public struct Vector3 : IEquatable<Vector3>
 	public static Vector3 operator -( Vector3 a, Vector3 b ) => new( a.x - b.x, a.y - b.y, a.z - b.z );
 	public static Vector3 operator -( Vector3 a ) => new( -a.x, -a.y, -a.z );
 	public static Vector3 operator *( Vector3 a, float f ) => new( a.x * f, a.y * f, a.z * f );
-	public static Vector3 operator *( float f, Vector3 a ) => new( a.x * f, a.y * f, a.z * f );
 	public static Vector3 operator *( Vector3 a, Vector3 b ) => new( a.x * b.x, a.y * b.y, a.z * b.z );
 	public static Vector3 operator /( Vector3 a, float f ) => new( a.x / f, a.y / f, a.z / f );
 	public static Vector3 operator /( Vector3 a, Vector3 b ) => new( a.x / b.x, a.y / b.y, a.z / b.z );
