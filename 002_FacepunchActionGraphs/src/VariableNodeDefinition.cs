@@ -9,21 +9,26 @@ namespace Facepunch.ActionGraphs;
 /// </summary>
 internal sealed class VariableNodeDefinition : AccessorNodeDefinition<Variable>
 {
+	public static PropertyDefinition VariableProperty { get; } = new( "_var", typeof( Variable ), PropertyFlags.Required,
+		new DisplayInfo( "Variable", "The variable to get or set." ) );
+
 	public VariableNodeDefinition( NodeLibrary nodeLibrary ) : base( nodeLibrary, "var" )
 	{
-		DefaultBinding = DefaultBinding.With( new DisplayInfo( "Variable", "Gets or sets the value of a variable." ) );
+		DefaultBinding = DefaultBinding.With( new DisplayInfo( "Variable", "Gets or sets the value of a variable." ) )
+			.With( VariableProperty );
 	}
 
 	protected override bool TryResolveMember( BindingSurface surface, AssignmentKind? kind,
 		[NotNullWhen( true )] out Variable member, List<NodeBinding.ValidationMessage> outMessages )
 	{
-		throw new NotImplementedException();
+		member = surface.Properties.GetValueOrDefault( VariableProperty.Name ) as Variable;
+		return member is not null;
 	}
 
-	protected override Type GetMemberType( Variable member ) => throw new NotImplementedException();
-	protected override bool CanRead( Variable member ) => throw new NotImplementedException();
-	protected override bool CanWrite( Variable member ) => throw new NotImplementedException();
-	protected override DisplayInfo GetDisplayInfo( Variable member ) => throw new NotImplementedException();
+	protected override Type GetMemberType( Variable member ) => member.Type;
+	protected override bool CanRead( Variable member ) => true;
+	protected override bool CanWrite( Variable member ) => true;
+	protected override DisplayInfo GetDisplayInfo( Variable member ) => DefaultBinding.DisplayInfo with { Title = member.Name };
 
 	protected override Expression BuildAccessExpression( INodeExpressionBuilder builder, Variable member )
 	{
