@@ -62,6 +62,22 @@ public partial class Mob : Component, Component.ICollisionListener
 	}
 
 	/// <summary>
+	/// Hits the player's Health with AttackPower, at most once per AttackInterval.
+	/// </summary>
+	private void tryAttack( CollisionSource other )
+	{
+		if ( lastAttack < AttackInterval )
+			return;
+
+		var health = getPlayerFrom( other.GameObject )?.Components.Get<Health>( FindMode.EverythingInSelfAndDescendants );
+		if ( health is null )
+			return;
+
+		health.damage( AttackPower, GameObject );
+		lastAttack = 0f;
+	}
+
+	/// <summary>
 	/// Climbs the parent chain so a hit on a child collider still resolves to the tagged root; null
 	/// if no ancestor is tagged.
 	/// </summary>

@@ -8,27 +8,27 @@ public static class Sound
 
 public class SoundHandle
 {
-	public float Volume { get; set; } = 1f;
+	[Property] public float Volume { get; set; } = 1f;
 }
 
 /// <summary>Plays its SoundEvent at its position (silently here).</summary>
 public class SoundPointComponent : Component
 {
-	public SoundEvent SoundEvent { get; set; }
-	public bool PlayOnStart { get; set; }
-	public bool StopOnNew { get; set; }
-	public bool SoundOverride { get; set; }
-	public float Volume { get; set; } = 1f;
-	public float Pitch { get; set; } = 1f;
-	public bool Force2d { get; set; }
-	public bool DistanceAttenuationOverride { get; set; }
-	public bool DistanceAttenuation { get; set; }
-	public float Distance { get; set; }
-	public bool OcclusionOverride { get; set; }
-	public bool Occlusion { get; set; }
-	public float OcclusionRadius { get; set; }
-	public bool ReflectionOverride { get; set; }
-	public bool Reflections { get; set; }
+	[Property] public SoundEvent SoundEvent { get; set; }
+	[Property] public bool PlayOnStart { get; set; }
+	[Property] public bool StopOnNew { get; set; }
+	[Property] public bool SoundOverride { get; set; }
+	[Property] public float Volume { get; set; } = 1f;
+	[Property] public float Pitch { get; set; } = 1f;
+	[Property] public bool Force2d { get; set; }
+	[Property] public bool DistanceAttenuationOverride { get; set; }
+	[Property] public bool DistanceAttenuation { get; set; }
+	[Property] public float Distance { get; set; }
+	[Property] public bool OcclusionOverride { get; set; }
+	[Property] public bool Occlusion { get; set; }
+	[Property] public float OcclusionRadius { get; set; }
+	[Property] public bool ReflectionOverride { get; set; }
+	[Property] public bool Reflections { get; set; }
 
 	public void StartSound()
 	{

@@ -11,9 +11,9 @@ public abstract class Collider : Component
 	internal readonly HashSet<Collider> contacts = new();
 
 	/// <summary>A trigger calls ITriggerListener on its GameObject instead of blocking bodies and traces.</summary>
-	public bool IsTrigger { get; set; }
+	[Property] public bool IsTrigger { get; set; }
 
-	public bool Static { get; set; }
+	[Property] public bool Static { get; set; }
 
 	/// <summary>The colliders that overlap or touch this one now (not those of its own GameObject).</summary>
 	public IEnumerable<Collider> Touching =>
@@ -62,8 +62,8 @@ public abstract class Collider : Component
 /// <summary>A box of size Scale around Center, in the GameObject's space.</summary>
 public class BoxCollider : Collider
 {
-	public Vector3 Center { get; set; }
-	public Vector3 Scale { get; set; } = new( 50f, 50f, 50f );
+	[Property] public Vector3 Center { get; set; }
+	[Property] public Vector3 Scale { get; set; } = new( 50f, 50f, 50f );
 
 	internal override bool HasShape => true;
 
@@ -175,8 +175,8 @@ public class BoxCollider : Collider
 /// <summary>A sphere of Radius around Center, in the GameObject's space (scaled by its largest scale).</summary>
 public class SphereCollider : Collider
 {
-	public Vector3 Center { get; set; }
-	public float Radius { get; set; } = 10f;
+	[Property] public Vector3 Center { get; set; }
+	[Property] public float Radius { get; set; } = 10f;
 
 	internal override bool HasShape => true;
 
@@ -232,5 +232,5 @@ public class SphereCollider : Collider
 /// <summary>A collider shaped like a model; models hold no mesh here, so it has no shape and is never touched or hit.</summary>
 public class ModelCollider : Collider
 {
-	public Model Model { get; set; }
+	[Property] public Model Model { get; set; }
 }

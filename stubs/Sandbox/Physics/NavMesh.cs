@@ -17,12 +17,12 @@ namespace Sandbox
 		private Vector3? target;
 
 		/// <summary>Units per second along the line to the target.</summary>
-		public float MaxSpeed { get; set; } = 120f;
+		[Property] public float MaxSpeed { get; set; } = 120f;
 
 		/// <summary>When on, the agent moves its GameObject; when off it only keeps its own position.</summary>
-		public bool UpdatePosition { get; set; } = true;
+		[Property] public bool UpdatePosition { get; set; } = true;
 
-		public bool UpdateRotation { get; set; } = true;
+		[Property] public bool UpdateRotation { get; set; } = true;
 
 		public void MoveTo( Vector3 position ) => target = position;
 

@@ -5,22 +5,22 @@ namespace Sandbox;
 
 public class Rigidbody : Component
 {
-	public Vector3 Velocity { get; set; }
+	[Property] public Vector3 Velocity { get; set; }
 
 	/// <summary>Radians per second around each world axis.</summary>
-	public Vector3 AngularVelocity { get; set; }
+	[Property] public Vector3 AngularVelocity { get; set; }
 
-	public float Mass { get; set; } = 1f;
-	public bool Gravity { get; set; } = true;
-	public float GravityScale { get; set; } = 1f;
-	public float LinearDamping { get; set; }
+	[Property] public float Mass { get; set; } = 1f;
+	[Property] public bool Gravity { get; set; } = true;
+	[Property] public float GravityScale { get; set; } = 1f;
+	[Property] public float LinearDamping { get; set; }
 
 	/// <summary>When off the body stays where it is put.</summary>
-	public bool MotionEnabled { get; set; } = true;
+	[Property] public bool MotionEnabled { get; set; } = true;
 
-	public PhysicsLock Locking { get; set; }
-	public bool CollisionUpdateEventsEnabled { get; set; }
-	public bool EnhancedCcd { get; set; }
+	[Property] public PhysicsLock Locking { get; set; }
+	[Property] public bool CollisionUpdateEventsEnabled { get; set; }
+	[Property] public bool EnhancedCcd { get; set; }
 
 	public void ApplyForce( Vector3 force ) => Velocity += force / Mass * Time.Delta;
 
@@ -78,10 +78,10 @@ public class Rigidbody : Component
 /// <summary>Which axes of a Rigidbody's motion are held still.</summary>
 public struct PhysicsLock
 {
-	public bool X { get; set; }
-	public bool Y { get; set; }
-	public bool Z { get; set; }
-	public bool Pitch { get; set; }
-	public bool Yaw { get; set; }
-	public bool Roll { get; set; }
+	[Property] public bool X { get; set; }
+	[Property] public bool Y { get; set; }
+	[Property] public bool Z { get; set; }
+	[Property] public bool Pitch { get; set; }
+	[Property] public bool Yaw { get; set; }
+	[Property] public bool Roll { get; set; }
 }

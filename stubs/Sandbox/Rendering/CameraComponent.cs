@@ -7,7 +7,7 @@ public class CameraComponent : Component
 {
 	private const float FieldOfView = 60f;
 
-	public bool IsMainCamera { get; set; } = true;
+	[Property] public bool IsMainCamera { get; set; } = true;
 
 	/// <summary>Draws 2D over this camera's picture (nothing is drawn).</summary>
 	public HudPainter Hud { get; } = new();

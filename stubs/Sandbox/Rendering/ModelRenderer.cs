@@ -3,10 +3,10 @@ namespace Sandbox;
 
 public class ModelRenderer : Component
 {
-	public Model Model { get; set; }
-	public Material MaterialOverride { get; set; }
-	public Color Tint { get; set; } = Color.White;
-	public ShadowRenderType RenderType { get; set; }
+	[Property] public Model Model { get; set; }
+	[Property] public Material MaterialOverride { get; set; }
+	[Property] public Color Tint { get; set; } = Color.White;
+	[Property] public ShadowRenderType RenderType { get; set; }
 
 	public void ClearMaterialOverrides() => MaterialOverride = null;
 

@@ -13,7 +13,7 @@ public class SpriteRenderer : Component
 	private float frameTime;
 
 	/// <summary>Setting another sprite stops the animation that played.</summary>
-	public Sprite Sprite
+	[Property] public Sprite Sprite
 	{
 		get => sprite;
 		set
@@ -26,8 +26,8 @@ public class SpriteRenderer : Component
 		}
 	}
 
-	public string StartingAnimationName { get; set; }
-	public float PlaybackSpeed { get; set; } = 1f;
+	[Property] public string StartingAnimationName { get; set; }
+	[Property] public float PlaybackSpeed { get; set; } = 1f;
 
 	/// <summary>Called with the animation's name each time it ends (and starts over).</summary>
 	public Action<string> OnAnimationEnd { get; set; }
@@ -43,17 +43,17 @@ public class SpriteRenderer : Component
 		}
 	}
 
-	public Vector2 Size { get; set; }
-	public Color Color { get; set; } = Color.White;
-	public Color OverlayColor { get; set; }
-	public BillboardMode Billboard { get; set; }
-	public FilterMode TextureFilter { get; set; }
-	public bool FlipHorizontal { get; set; }
-	public bool IsSorted { get; set; }
-	public bool Lighting { get; set; }
-	public bool Opaque { get; set; }
-	public bool Shadows { get; set; }
-	public float AlphaCutoff { get; set; }
+	[Property] public Vector2 Size { get; set; }
+	[Property] public Color Color { get; set; } = Color.White;
+	[Property] public Color OverlayColor { get; set; }
+	[Property] public BillboardMode Billboard { get; set; }
+	[Property] public FilterMode TextureFilter { get; set; }
+	[Property] public bool FlipHorizontal { get; set; }
+	[Property] public bool IsSorted { get; set; }
+	[Property] public bool Lighting { get; set; }
+	[Property] public bool Opaque { get; set; }
+	[Property] public bool Shadows { get; set; }
+	[Property] public float AlphaCutoff { get; set; }
 
 	/// <summary>
 	/// Plays the sprite's animation of that name (StartingAnimationName, else the first, when none is given),

@@ -3,7 +3,7 @@ namespace Sandbox;
 
 public class TemporaryEffect : Component
 {
-	public float DestroyAfterSeconds { get; set; } = 1f;
+	[Property] public float DestroyAfterSeconds { get; set; } = 1f;
 
 	protected internal override void OnStart() => Invoke( DestroyAfterSeconds, GameObject.Destroy );
 }

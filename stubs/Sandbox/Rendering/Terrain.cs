@@ -4,7 +4,7 @@ namespace Sandbox;
 
 public class Terrain : Component
 {
-	public TerrainStorage Storage { get; set; }
+	[Property] public TerrainStorage Storage { get; set; }
 }
 
 public class TerrainStorage
@@ -12,12 +12,12 @@ public class TerrainStorage
 	/// <summary>Resolution x Resolution entries, row by row; the low 5 bits are the index into Materials.</summary>
 	public uint[] ControlMap { get; set; }
 
-	public int Resolution { get; set; }
+	[Property] public int Resolution { get; set; }
 
 	/// <summary>Width of the square terrain in world units.</summary>
-	public float TerrainSize { get; set; }
+	[Property] public float TerrainSize { get; set; }
 
-	public List<TerrainMaterial> Materials { get; set; } = new();
+	[Property] public List<TerrainMaterial> Materials { get; set; } = new();
 }
 
 public class TerrainMaterial : Resource

@@ -207,6 +207,8 @@ public class GameObject : IValid
 	/// </summary>
 	private GameObject Clone( GameObject newParent, Transform? world, bool startEnabled )
 	{
+		if ( this is Sandbox.Scene { PrefabRoot: { } prefabRoot } )
+			return prefabRoot.Clone( newParent, world, startEnabled );
 		newParent ??= Game.ActiveScene ?? Scene;
 		var map = new Dictionary<object, object>( ReferenceEqualityComparer.Instance );
 		var copy = CopyTree( this, newParent, map );

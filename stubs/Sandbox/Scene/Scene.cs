@@ -27,6 +27,15 @@ public partial class Scene : GameObject
 		CreateSystems();
 	}
 
+	/// <summary>A prefab's content (SceneUtility.GetPrefabScene): never active; cloning it clones the prefab's root.</summary>
+	internal Scene( GameObject prefabRoot ) : base( null, false, prefabRoot.Name )
+	{
+		Scene = this;
+		PrefabRoot = prefabRoot;
+	}
+
+	internal GameObject PrefabRoot { get; }
+
 	/// <summary>Registers the code that builds the scene named <paramref name="name"/> (a SceneFile's ResourcePath).</summary>
 	public static void Register( string name, Action<Scene> build ) => builders[name] = build;
 

@@ -13,7 +13,7 @@ public static class BonusCatalog
 		if ( types.Count == 0 ) return null;
 
 		// Every type has equal odds.
-		var picked = types[Game.Random.Int( 0, types.Count - 1 )];
+		var picked = types[Sandbox.Game.Random.Int( 0, types.Count - 1 )];
 		return host.Components.Create( picked, true ) as IBonus;
 	}
 

@@ -237,7 +237,7 @@ public sealed class DebugConsoleState : Component, IDebugConsoleData, IDebugCons
     {
         // An empty message adds nothing beyond the echoed "> " line. A multi-line message becomes
         // one output line per '\n', all of the same kind.
-        var kind = result.Status == ConsoleCommandStatus.Success ? DebugConsoleLineKind.Success : DebugConsoleLineKind.Error;
+        var kind = result.Status == ConsoleCommandStatus.Success ? DebugConsoleLineKind.Output : DebugConsoleLineKind.Error;
         if (string.IsNullOrEmpty(result.Message))
         {
             return;

@@ -124,7 +124,7 @@ public sealed class CrateSpawner : Component, ICrateSpawnCommands
 	{
 		float jitter = SpawnIntervalJitter <= 0f
 			? 0f
-			: Game.Random.Float( -SpawnIntervalJitter, SpawnIntervalJitter );
+			: Sandbox.Game.Random.Float( -SpawnIntervalJitter, SpawnIntervalJitter );
 
 		// Clamped at zero. With 10 ± 2 the delay falls in [8, 12].
 		return MathF.Max( 0f, SpawnInterval + jitter );
@@ -164,12 +164,12 @@ public sealed class CrateSpawner : Component, ICrateSpawnCommands
 
 	private Vector3 getFieldPlanarPosition( GameObject hero )
 	{
-		float angle = Game.Random.Float( 0f, MathF.PI * 2f );
+		float angle = Sandbox.Game.Random.Float( 0f, MathF.PI * 2f );
 		float minDistance = MathF.Max( 0f, MinSpawnDistance );
 		// A negative minimum becomes 0. A maximum below the minimum collapses the ring to a fixed
 		// distance.
 		float maxDistance = MathF.Max( minDistance, MaxSpawnDistance );
-		float distance = Game.Random.Float( minDistance, maxDistance );
+		float distance = Sandbox.Game.Random.Float( minDistance, maxDistance );
 
 		Vector3 heroPosition = hero.WorldPosition;
 		return new Vector3(

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
-using Vector3 = global::Vector3;
 
 namespace Sandbox.Main.Prefabs.Game.Hero.BusinessLogic;
 

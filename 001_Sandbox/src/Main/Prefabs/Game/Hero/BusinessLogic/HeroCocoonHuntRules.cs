@@ -55,7 +55,7 @@ public static class HeroCocoonHuntRules
 		if ( visibleCandidates.Count == 0 ) return false;
 
 		// Game.Random.Int includes both bounds, so every index from 0 to Count-1 can be drawn.
-		cocoon = visibleCandidates[Game.Random.Int( 0, visibleCandidates.Count - 1 )];
+		cocoon = visibleCandidates[Sandbox.Game.Random.Int( 0, visibleCandidates.Count - 1 )];
 		return true;
 	}
 

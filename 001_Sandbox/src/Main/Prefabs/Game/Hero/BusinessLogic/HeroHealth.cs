@@ -21,6 +21,8 @@ public class HeroHealth : Health,
 		// The isDead guard makes a repeated death call do nothing, so death is notified only once.
 		EventSystem.onEventCall( new WrappedMethod
 		{
+			Object = this,
+			Attributes = [new EventAttributes.DeathAttribute()],
 			Resume = () =>
 			{
 				if ( isDead || !GameObject.IsValid() )

@@ -278,16 +278,41 @@ public partial class HeroMovement : RigidbodyMovement, IHeroMovementCommands
 		return count;
 	}
 
+	/// <summary>
+	/// Once DashCooldown has passed since the last dash, each step dashes with the crowd-scaled
+	/// chance.
+	/// </summary>
+	private void tryStartDash()
+	{
+		if ( lastDash < DashCooldown )
+		{
+			return;
+		}
+
+		if ( Sandbox.Game.Random.Float( 0f, 1f ) < getEffectiveDashChance() )
+		{
+			startDash();
+		}
+	}
+
 	[Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes.Dash]
 	private void startDash()
 	{
-		isDashing = true;
-		dashTimeRemaining = DashDuration;
-		lastDash = 0f;
-		dashDirection = getDashDirection();
-		wishVelocity = dashDirection * DashSpeed;
+		EventSystem.onEventCall( new WrappedMethod
+		{
+			Object = this,
+			Attributes = [new Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes.DashAttribute()],
+			Resume = () =>
+			{
+				isDashing = true;
+				dashTimeRemaining = DashDuration;
+				lastDash = 0f;
+				dashDirection = getDashDirection();
+				wishVelocity = dashDirection * DashSpeed;
 
-		HeroVisualState.tryRegisterDash( GameObject );
+				HeroVisualState.tryRegisterDash( GameObject );
+			}
+		} );
 	}
 
 	private void updateDash()
@@ -411,6 +436,20 @@ public partial class HeroMovement : RigidbodyMovement, IHeroMovementCommands
 		bossOrbitSwitch = Sandbox.Game.Random.Float( BossOrbitSwitchMinTime, BossOrbitSwitchMaxTime );
 	}
 
+	/// <summary>
+	/// When the switch time comes, the hero orbits the boss the other way round.
+	/// </summary>
+	private void updateOrbitSwitch()
+	{
+		if ( !bossOrbitSwitch )
+		{
+			return;
+		}
+
+		bossOrbitSign = -bossOrbitSign;
+		resetOrbitSwitch();
+	}
+
 	private bool isInSurvivalMode()
 	{
 		// While hurt below the engage threshold or desperate for a crate, boss handling is skipped
@@ -472,6 +511,36 @@ public partial class HeroMovement : RigidbodyMovement, IHeroMovementCommands
 		}
 
 		setPlanarVelocity( wishVelocity );
+	}
+
+	/// <summary>
+	/// When the current action's time is up, a move may stop or turn by its own chances; otherwise
+	/// the next action is picked as usual.
+	/// </summary>
+	private void updateMovementState()
+	{
+		if ( !nextStateChange )
+		{
+			return;
+		}
+
+		if ( currentState == HeroMoveState.Moving )
+		{
+			var roll = Sandbox.Game.Random.Float( 0f, 1f );
+			if ( roll < StopWhileMovingChance )
+			{
+				startIdle();
+				return;
+			}
+
+			if ( roll < StopWhileMovingChance + DirectionChangeChance )
+			{
+				startMoving();
+				return;
+			}
+		}
+
+		pickNextAction();
 	}
 
 	private void pickNextAction()

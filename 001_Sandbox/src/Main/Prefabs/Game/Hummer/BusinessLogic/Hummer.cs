@@ -79,6 +79,20 @@ public sealed class Hummer : Component, IHummerCommands, IHummerStrikeData, IHum
 			   !CutscenePause.IsActive( Scene );
 	}
 
+	/// <summary>
+	/// Strikes the terrain point under the mouse, once the cooldown since the last strike has
+	/// passed.
+	/// </summary>
+	public void strike()
+	{
+		if ( !canStrike() || timeSinceLastStrike < StrikeCooldown || Scene.Camera is null )
+			return;
+
+		var ray = Scene.Camera.ScreenPixelToRay( Mouse.Position );
+		if ( tryGetTerrainStrikePoint( Scene, ray, out var strikePoint ) )
+			executeStrike( strikePoint );
+	}
+
 	public int StrikeSequence => strikeSequence;
 
 	public Vector3 LastStrikePosition => lastStrikePosition;

@@ -47,6 +47,19 @@ public partial class FlyerMovement : MobMovement
 		}
 	}
 
+	private void hover()
+	{
+		var hoverPosition = getHoverPosition();
+		// The dash starts only from the hover slot and after the cooldown since the last dash.
+		if ((hoverPosition - LocalPosition).Length <= HoverArriveRadius && lastDash >= DashCooldown)
+		{
+			startDash();
+			return;
+		}
+
+		moveToward(hoverPosition, Speed);
+	}
+
 	private void dash()
 	{
 		var deltaTime = Time.Delta;

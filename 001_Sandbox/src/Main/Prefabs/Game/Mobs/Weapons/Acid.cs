@@ -6,7 +6,7 @@ namespace Sandbox.Main.Prefabs.Game.Mobs.Weapons
     /// Projectile that flies a parabola from its spawn point to where the player stood at start,
     /// then hurts the first player-tagged object it touches.
     /// </summary>
-    public class Acid : Shared.BusinessLogic.Attack, ITriggerListener
+    public class Acid : Shared.BusinessLogic.Attack, Component.ITriggerListener
     {
         [RequireComponent]
         public Rigidbody Rigidbody { get; set; }

@@ -1,3 +1,5 @@
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
+
 namespace Sandbox.Main.Prefabs.Game.Mobs.Weapons
 {
     /// <summary>
@@ -25,34 +27,42 @@ namespace Sandbox.Main.Prefabs.Game.Mobs.Weapons
         [Shared.BusinessLogic.Events.WeaponHit]
         void spawnAcid(Vector3 directionToAttack)
         {
-            var direction = directionToAttack;
-
-            if (direction.IsNearlyZero())
+            EventSystem.onEventCall(new WrappedMethod
             {
-                return;
-            }
+                Object = this,
+                Attributes = [new Shared.BusinessLogic.Events.WeaponHitAttribute()],
+                Resume = () =>
+                {
+                    var direction = directionToAttack;
 
-            var acidObject = createAcidObject();
+                    if (direction.IsNearlyZero())
+                    {
+                        return;
+                    }
 
-            if (acidObject == null)
-            {
-                return;
-            }
+                    var acidObject = createAcidObject();
 
-            // Parent is set first so the offset and rotation are relative to the mob. Acid later
-            // detaches the root itself.
-            acidObject.Parent = GameObject;
-            acidObject.LocalPosition = direction * PawOffset;
-            acidObject.LocalRotation = Rotation.LookAt(direction);
+                    if (acidObject == null)
+                    {
+                        return;
+                    }
 
-            // Without an Acid component the clone stays disabled.
-            if (acidObject.Components.Get<Acid>(FindMode.EverythingInSelfAndDescendants) == null)
-            {
-                return;
-            }
+                    // Parent is set first so the offset and rotation are relative to the mob. Acid later
+                    // detaches the root itself.
+                    acidObject.Parent = GameObject;
+                    acidObject.LocalPosition = direction * PawOffset;
+                    acidObject.LocalRotation = Rotation.LookAt(direction);
 
-            // Enabled last, so Acid.OnStart sees the final parent and position.
-            acidObject.Enabled = true;
+                    // Without an Acid component the clone stays disabled.
+                    if (acidObject.Components.Get<Acid>(FindMode.EverythingInSelfAndDescendants) == null)
+                    {
+                        return;
+                    }
+
+                    // Enabled last, so Acid.OnStart sees the final parent and position.
+                    acidObject.Enabled = true;
+                }
+            }, directionToAttack);
         }
 
         GameObject createAcidObject()

@@ -1,3 +1,4 @@
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
 using Sandbox.Main.Prefabs.Game.Mobs.Hodun.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
 
@@ -52,37 +53,45 @@ namespace Sandbox.Main.Prefabs.Game.Mobs.Weapons
         [Shared.BusinessLogic.Events.WeaponHit]
         void spawnSlash(Vector3 directionToAttack)
         {
-            var direction = directionToAttack;
-
-            if (direction.IsNearlyZero())
+            EventSystem.onEventCall(new WrappedMethod
             {
-                return;
-            }
+                Object = this,
+                Attributes = [new Shared.BusinessLogic.Events.WeaponHitAttribute()],
+                Resume = () =>
+                {
+                    var direction = directionToAttack;
 
-            var pawObject = createPawObject();
+                    if (direction.IsNearlyZero())
+                    {
+                        return;
+                    }
 
-            if (pawObject == null)
-            {
-                return;
-            }
+                    var pawObject = createPawObject();
 
-            pawObject.Parent = GameObject;
-            // The offset grows with the scale: PawOffset 80 at scale 2 puts the slash 160 out.
-            pawObject.LocalPosition = direction * PawOffset * slashScale;
-            pawObject.LocalRotation = Rotation.LookAt(direction);
-            // Multiplies the prefab's own scale rather than replacing it.
-            pawObject.LocalScale *= slashScale;
+                    if (pawObject == null)
+                    {
+                        return;
+                    }
 
-            Slash slash = pawObject.Components.Get<Slash>(FindMode.EverythingInSelfAndDescendants);
+                    pawObject.Parent = GameObject;
+                    // The offset grows with the scale: PawOffset 80 at scale 2 puts the slash 160 out.
+                    pawObject.LocalPosition = direction * PawOffset * slashScale;
+                    pawObject.LocalRotation = Rotation.LookAt(direction);
+                    // Multiplies the prefab's own scale rather than replacing it.
+                    pawObject.LocalScale *= slashScale;
 
-            if (slash == null)
-            {
-                return;
-            }
+                    Slash slash = pawObject.Components.Get<Slash>(FindMode.EverythingInSelfAndDescendants);
 
-            // Setup runs before enabling, so the slash knows its owner when it starts.
-            slash.setup(this);
-            pawObject.Enabled = true;
+                    if (slash == null)
+                    {
+                        return;
+                    }
+
+                    // Setup runs before enabling, so the slash knows its owner when it starts.
+                    slash.setup(this);
+                    pawObject.Enabled = true;
+                }
+            }, directionToAttack);
         }
 
         GameObject createPawObject()

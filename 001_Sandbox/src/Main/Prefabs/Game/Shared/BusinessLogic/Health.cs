@@ -1,3 +1,4 @@
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes;
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Interfaces.InterfacesData;
 
@@ -45,14 +46,22 @@ public class Health : Component, IHealthData, Component.IUpdateSubscriber
     [Damage]
     public virtual void damage(float damageValue)
     {
-        if (isDead)
-            return;
+        EventSystem.onEventCall(new WrappedMethod
+        {
+            Object = this,
+            Attributes = [new DamageAttribute()],
+            Resume = () =>
+            {
+                if (isDead)
+                    return;
 
-        // Health is not clamped at zero. Death fires at zero or below.
-        currentHealth -= damageValue;
+                // Health is not clamped at zero. Death fires at zero or below.
+                currentHealth -= damageValue;
 
-        if (currentHealth <= 0)
-            death();
+                if (currentHealth <= 0)
+                    death();
+            }
+        }, damageValue);
     }
 
     public void heal(float healValue)
@@ -88,14 +97,22 @@ public class Health : Component, IHealthData, Component.IUpdateSubscriber
     [Death]
     protected virtual void death()
     {
-        // Blocks a second death and a death on an object that is already destroyed.
-        if (isDead || !GameObject.IsValid())
-            return;
+        EventSystem.onEventCall(new WrappedMethod
+        {
+            Object = this,
+            Attributes = [new DeathAttribute()],
+            Resume = () =>
+            {
+                // Blocks a second death and a death on an object that is already destroyed.
+                if (isDead || !GameObject.IsValid())
+                    return;
 
-        isDead = true;
-        // Listeners run before destroyAfterDeath, while the object is still valid.
-        notifyDied();
-        destroyAfterDeath();
+                isDead = true;
+                // Listeners run before destroyAfterDeath, while the object is still valid.
+                notifyDied();
+                destroyAfterDeath();
+            }
+        });
     }
 
     protected void notifyDied()

@@ -28,21 +28,29 @@ namespace Sandbox.Main.Prefabs.Game.Bosses.Bush.BusinessLogic
 		[EventAttributes.Death]
 		protected override void death()
 		{
-			// This guard makes death run only once. Further damage, or a destroyed object, changes
-			// nothing.
-			if ( isDead || !GameObject.IsValid() )
+			EventSystem.onEventCall(new WrappedMethod
 			{
-				return;
-			}
+				Object = this,
+				Attributes = [new EventAttributes.DeathAttribute()],
+				Resume = () =>
+				{
+					// This guard makes death run only once. Further damage, or a destroyed object, changes
+					// nothing.
+					if ( isDead || !GameObject.IsValid() )
+					{
+						return;
+					}
 
-			isDead = true;
-			notifyDied();
-			// The object is destroyed here only when no BossDeathVisual, disabled ones included,
-			// exists in its hierarchy.
-			if ( !hasBossDeathVisual() )
-			{
-				destroyAfterDeath();
-			}
+					isDead = true;
+					notifyDied();
+					// The object is destroyed here only when no BossDeathVisual, disabled ones included,
+					// exists in its hierarchy.
+					if ( !hasBossDeathVisual() )
+					{
+						destroyAfterDeath();
+					}
+				}
+			});
 		}
 		
 		/// <summary>приватный метод, который проверяет, есть ли <see cref="BossDeathVisual"/> на объекте или его потомках (включая выключенные).</summary>

@@ -65,6 +65,14 @@ namespace Sandbox.Main.Prefabs.Game.Bosses.Bush.BusinessLogic
 			// goes in the last direction.
 			updateFacing();
 		}
+		/// <summary>публичный метод <see cref="IBushBossMovementInput.requestDash"/>: начинает дэш, если дэш не идет и полностью заряжен.</summary>
+		public void requestDash()
+		{
+			if ( !isDashing && DashChargeFraction >= 1f )
+			{
+				startDash();
+			}
+		}
 		/// <summary>событие OnStart: выставляет таймер перезарядки дэша так, будто с последнего дэша уже прошло DashCooldown секунд.</summary>
 		protected override void OnStart()
 		{
@@ -182,6 +190,8 @@ namespace Sandbox.Main.Prefabs.Game.Bosses.Bush.BusinessLogic
 				return Math.Clamp( (float)dashCooldownTimer / DashCooldown, 0f, 1f );
 			}
 		}
+		/// <summary>публичный <see cref="IBossDashData.IsDashRecharging"/>: true, пока заряд дэша меньше 1.</summary>
+		public bool IsDashRecharging => DashChargeFraction < 1f;
 		/// <summary>публичный <see cref="IBossDashData.IsDashing"/>, возвращает isDashing.</summary>
 		public bool IsDashing
 		{

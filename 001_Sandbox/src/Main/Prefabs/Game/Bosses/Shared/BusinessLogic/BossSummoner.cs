@@ -441,9 +441,17 @@ public sealed class BossSummoner:Component, Interfaces.InterfacesData.IBossSummo
     [EventAttributes.BossSummon]
     private void setGameMode( GameModeType mode )
     {
-        // The first IGameModeCommands in the scene is cached on first use.
-        gameModeCommands ??= Scene.GetAllComponents<IGameModeCommands>().FirstOrDefault();
-        gameModeCommands?.setMode(mode);
+        EventSystem.onEventCall( new WrappedMethod
+        {
+            Object = this,
+            Attributes = [new EventAttributes.BossSummonAttribute()],
+            Resume = () =>
+            {
+                // The first IGameModeCommands in the scene is cached on first use.
+                gameModeCommands ??= Scene.GetAllComponents<IGameModeCommands>().FirstOrDefault();
+                gameModeCommands?.setMode(mode);
+            }
+        }, mode );
     }
 
     public float ChargeFraction

@@ -1,7 +1,7 @@
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
 using Sandbox.Rendering;
-using static Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes;
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes;
 
 namespace Sandbox.Main.Prefabs.Game.Hero.Visual.Animation;
 

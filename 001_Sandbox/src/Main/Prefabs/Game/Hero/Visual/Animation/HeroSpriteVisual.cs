@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Sandbox;
-using Vector3 = global::Vector3;
 using Sandbox.Main.Prefabs.Game.Hero.BusinessLogic;
 
 namespace Sandbox.Main.Prefabs.Game.Hero.Visual.Animation;

@@ -49,24 +49,24 @@ public sealed class HeroDeathParticleBurstEffect : Component
 	/// <summary> Creates one temporary billboard sprite particle. </summary>
 	private void spawnParticle( Vector3 origin, IReadOnlyList<Sprite> sprites, float sizeMin, float sizeMax, float speedMin, float speedMax, float lifetimeMin, float lifetimeMax, float spawnRadius )
 	{
-		Sprite sprite = sprites[Game.Random.Int( 0, sprites.Count - 1 )];
+		Sprite sprite = sprites[Sandbox.Game.Random.Int( 0, sprites.Count - 1 )];
 		// A null sprite entry spawns nothing, so fewer than count particles can appear.
 		if ( sprite == null )
 		{
 			return;
 		}
 
-		float spawnAngle = Game.Random.Float( 0f, MathF.PI * 2f );
+		float spawnAngle = Sandbox.Game.Random.Float( 0f, MathF.PI * 2f );
 		Vector3 localOffset = new Vector3(
-			MathF.Cos( spawnAngle ) * Game.Random.Float( 0f, spawnRadius ),
-			MathF.Sin( spawnAngle ) * Game.Random.Float( 0f, spawnRadius ),
-			Game.Random.Float( -6f, 18f ) );
+			MathF.Cos( spawnAngle ) * Sandbox.Game.Random.Float( 0f, spawnRadius ),
+			MathF.Sin( spawnAngle ) * Sandbox.Game.Random.Float( 0f, spawnRadius ),
+			Sandbox.Game.Random.Float( -6f, 18f ) );
 
-		float angle = Game.Random.Float( 0f, MathF.PI * 2f );
+		float angle = Sandbox.Game.Random.Float( 0f, MathF.PI * 2f );
 		// The vertical part is biased upward; normalising makes the speed roll alone set the
 		// magnitude.
-		Vector3 direction = new Vector3( MathF.Cos( angle ), MathF.Sin( angle ), Game.Random.Float( -0.35f, 1.1f ) ).Normal;
-		float size = Game.Random.Float( sizeMin, sizeMax );
+		Vector3 direction = new Vector3( MathF.Cos( angle ), MathF.Sin( angle ), Sandbox.Game.Random.Float( -0.35f, 1.1f ) ).Normal;
+		float size = Sandbox.Game.Random.Float( sizeMin, sizeMax );
 		GameObject particleObject = new GameObject( true, "HeroDeathParticle" );
 		particleObject.WorldPosition = origin + localOffset;
 
@@ -84,10 +84,10 @@ public sealed class HeroDeathParticleBurstEffect : Component
 		{
 			GameObject = particleObject,
 			Renderer = renderer,
-			Velocity = direction * Game.Random.Float( speedMin, speedMax ),
+			Velocity = direction * Sandbox.Game.Random.Float( speedMin, speedMax ),
 			BaseSize = size,
 			Elapsed = 0f,
-			Lifetime = MathF.Max( 0.05f, Game.Random.Float( lifetimeMin, lifetimeMax ) )
+			Lifetime = MathF.Max( 0.05f, Sandbox.Game.Random.Float( lifetimeMin, lifetimeMax ) )
 		} );
 	}
 

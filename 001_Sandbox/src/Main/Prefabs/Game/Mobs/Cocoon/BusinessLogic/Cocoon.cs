@@ -78,36 +78,52 @@ public class Cocoon : Component, ICocoonHitData
 	[CocoonPlayerHit]
 	private void applyHitReally( int damage )
 	{
-		clickCount += damage;
-		Log.Info( $"[Cocoon] Hit +{damage} ({clickCount}/{ClicksRequired}), stored points: {storedPoints}" );
+		EventSystem.onEventCall( new WrappedMethod
+		{
+			Object = this,
+			Attributes = [new CocoonPlayerHitAttribute()],
+			Resume = () =>
+			{
+				clickCount += damage;
+				Log.Info( $"[Cocoon] Hit +{damage} ({clickCount}/{ClicksRequired}), stored points: {storedPoints}" );
+			}
+		}, damage );
 	}
 
 	[PickPoint]
 	private void awardPointsToEnemies()
 	{
-		if ( storedPoints <= 0 )
+		EventSystem.onEventCall( new WrappedMethod
 		{
-			Log.Info( "[Cocoon] No enemy points awarded (stored points is 0)" );
-			return;
-		}
+			Object = this,
+			Attributes = [new PickPointAttribute()],
+			Resume = () =>
+			{
+				if ( storedPoints <= 0 )
+				{
+					Log.Info( "[Cocoon] No enemy points awarded (stored points is 0)" );
+					return;
+				}
 
-		var foundEnemyPoints = false;
+				var foundEnemyPoints = false;
 
-		// Only the first EnemyPoints found gets the points, because the return ends the loop.
-		foreach ( EnemyPoints enemyPoints in Scene.GetAllComponents<EnemyPoints>() )
-		{
-			foundEnemyPoints = true;
+				// Only the first EnemyPoints found gets the points, because the return ends the loop.
+				foreach ( EnemyPoints enemyPoints in Scene.GetAllComponents<EnemyPoints>() )
+				{
+					foundEnemyPoints = true;
 
-			Log.Info( $"[Cocoon] Awarding {storedPoints} points to EnemyPoints" );
-			enemyPoints.addPoints( storedPoints );
+					Log.Info( $"[Cocoon] Awarding {storedPoints} points to EnemyPoints" );
+					enemyPoints.addPoints( storedPoints );
 				
-			return;
-		}
+					return;
+				}
 
-		if ( !foundEnemyPoints )
-		{
-			Log.Warning( "[Cocoon] EnemyPoints component not found in scene" );
-		}
+				if ( !foundEnemyPoints )
+				{
+					Log.Warning( "[Cocoon] EnemyPoints component not found in scene" );
+				}
+			}
+		} );
 	}
 
 	private void scheduleDestroy()

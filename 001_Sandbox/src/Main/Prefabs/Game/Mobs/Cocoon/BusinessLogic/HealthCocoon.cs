@@ -93,5 +93,10 @@ public partial class HealthCocoon : Health
 		return false;
 	}
 
+	private bool isInvulnerable()
+	{
+		return timeSinceSpawn < SpawnInvulnerabilityDuration;
+	}
+
 	private TimeSince timeSinceSpawn;
 }

@@ -1,7 +1,5 @@
 using Sandbox;
 using Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
-using Sandbox.Main.Prefabs.Game.Mobs.Shared.DataAttribute;
-using Sandbox.Main.Prefabs.Game.Mobs.Shared.Visual.Structs;
 using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
 
 namespace Sandbox.Main.Prefabs.Game.Mobs.Hodun.BusinessLogic;

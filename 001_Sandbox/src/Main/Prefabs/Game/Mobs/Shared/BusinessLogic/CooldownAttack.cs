@@ -1,3 +1,4 @@
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
 using Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic.Events;
 
 namespace Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
@@ -11,6 +12,8 @@ public class CooldownAttack : AttackValid
     /// the next one may land.
     /// </summary>
     protected TimeSince lastAttack = 0f;
+
+    public bool CanAttack => lastAttack >= AttackInterval;
 
     protected override void OnEnabled()
     {
@@ -47,7 +50,15 @@ public class CooldownAttack : AttackValid
     [WeaponHit]
     protected void permanentAttack(GameObject objectAttack)
     {
-        base.attack(objectAttack);
+        EventSystem.onEventCall(new WrappedMethod
+        {
+            Object = this,
+            Attributes = [new WeaponHitAttribute()],
+            Resume = () =>
+            {
+                base.attack(objectAttack);
+            }
+        }, objectAttack);
     }
 
     protected void permanentAttackList(IEnumerable<GameObject> objectAttacks)

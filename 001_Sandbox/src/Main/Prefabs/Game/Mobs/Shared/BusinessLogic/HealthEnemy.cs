@@ -18,25 +18,33 @@ public class HealthEnemy : Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Health
     [Death]
     protected override void death()
     {
-        // Repeated calls return here, so points, cocoon and the died notification happen at most
-        // once per enemy.
-        if (isDead || !GameObject.IsValid())
+        EventSystem.onEventCall(new WrappedMethod
         {
-            return;
-        }
+            Object = this,
+            Attributes = [new DeathAttribute()],
+            Resume = () =>
+            {
+                // Repeated calls return here, so points, cocoon and the died notification happen at most
+                // once per enemy.
+                if (isDead || !GameObject.IsValid())
+                {
+                    return;
+                }
 
-        // Set before the side effects, so a death call re-entered from them returns early.
-        isDead = true;
-        awardPointsToHero();
-        spawnCocoon();
-        notifyDied();
+                // Set before the side effects, so a death call re-entered from them returns early.
+                isDead = true;
+                awardPointsToHero();
+                spawnCocoon();
+                notifyDied();
 
-        // With a MobVisualState the object is not destroyed here and stays in place for the death
-        // visuals.
-        if (!hasMobVisualState())
-        {
-            destroyAfterDeath();
-        }
+                // With a MobVisualState the object is not destroyed here and stays in place for the death
+                // visuals.
+                if (!hasMobVisualState())
+                {
+                    destroyAfterDeath();
+                }
+            }
+        });
     }
 
     private bool hasMobVisualState()

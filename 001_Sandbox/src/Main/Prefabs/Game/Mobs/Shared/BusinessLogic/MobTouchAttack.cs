@@ -1,4 +1,5 @@
 using Sandbox;
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
 
 namespace Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
 

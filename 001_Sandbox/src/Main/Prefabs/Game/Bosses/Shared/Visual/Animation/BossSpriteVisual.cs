@@ -196,7 +196,7 @@ public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
 	private static bool IsRuntime()
 	{
 		// True in a built game, or in the editor while playing.
-		return !Game.IsEditor || Game.IsPlaying;
+		return !Sandbox.Game.IsEditor || Sandbox.Game.IsPlaying;
 	}
 
 	private void EnsureEditorPreview()

@@ -19,7 +19,7 @@ public sealed class LowHealthWeightedUpgradeChoiceStrategy : IHeroUpgradeChoiceS
 		var totalWeight = 0f;
 		foreach ( var upgrade in board ) totalWeight += getWeight( upgrade, health );
 
-		var roll = Game.Random.Float( 0f, totalWeight );
+		var roll = Sandbox.Game.Random.Float( 0f, totalWeight );
 		var accumulated = 0f;
 
 		foreach ( var upgrade in board )

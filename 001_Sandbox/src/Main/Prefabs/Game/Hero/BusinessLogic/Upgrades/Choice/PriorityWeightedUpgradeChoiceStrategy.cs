@@ -32,7 +32,7 @@ public sealed class PriorityWeightedUpgradeChoiceStrategy : IHeroUpgradeChoiceSt
 		if ( board.Count == 1 ) return board[0];
 
 		// The default of 0.15 means about one pick in seven skips weighting.
-		if ( Game.Random.Float( 0f, 1f ) < ExploreChance ) return chooseWeakest( board );
+		if ( Sandbox.Game.Random.Float( 0f, 1f ) < ExploreChance ) return chooseWeakest( board );
 
 		return chooseWeighted( board, health );
 	}
@@ -46,7 +46,7 @@ public sealed class PriorityWeightedUpgradeChoiceStrategy : IHeroUpgradeChoiceSt
 		var totalWeight = 0f;
 		foreach ( var upgrade in board ) totalWeight += getWeight( upgrade, health );
 
-		var roll = Game.Random.Float( 0f, totalWeight );
+		var roll = Sandbox.Game.Random.Float( 0f, totalWeight );
 		var accumulated = 0f;
 
 		foreach ( var upgrade in board )

@@ -135,7 +135,7 @@ public sealed class CocoonSpriteVisual : Component, Component.ExecuteInEditor
 	{
 		// True in a built game or while playing in the editor. Editor preview skips damage events
 		// and health checks.
-		return !Game.IsEditor || Game.IsPlaying;
+		return !Sandbox.Game.IsEditor || Sandbox.Game.IsPlaying;
 	}
 
 	private void ensureEditorPreview()

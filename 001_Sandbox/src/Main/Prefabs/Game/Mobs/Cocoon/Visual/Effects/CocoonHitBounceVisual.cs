@@ -140,6 +140,47 @@ public sealed partial class CocoonHitBounceVisual : Component
     }
 
     /// <summary>
+    /// Lifts the cocoon above its rest position while the hop lasts, then puts it back exactly.
+    /// </summary>
+    private void applyJumpOffset()
+    {
+        if ( !isJumping )
+        {
+            return;
+        }
+
+        if ( timeSinceJump >= getJumpStopTime() )
+        {
+            isJumping = false;
+            LocalPosition = baseLocalPosition;
+            return;
+        }
+
+        LocalPosition = baseLocalPosition + Vector3.Up * getJumpOffset( timeSinceJump );
+    }
+
+    /// <summary>
+    /// Tilts the cocoon from its rest rotation while the twitch lasts, then puts it back exactly.
+    /// </summary>
+    private void applyRotationTwitch()
+    {
+        if ( !isRotationTwitching )
+        {
+            return;
+        }
+
+        if ( timeSinceRotationTwitch >= getRotationTwitchStopTime() )
+        {
+            isRotationTwitching = false;
+            LocalRotation = baseLocalRotation;
+            return;
+        }
+
+        var angle = getRotationTwitchAngle( timeSinceRotationTwitch );
+        LocalRotation = baseLocalRotation * Rotation.From( angle, 0f, angle );
+    }
+
+    /// <summary>
     /// The first JumpDuration seconds are a half-sine arch: with 12 units and 0.2 s, the peak is 12
     /// units at 0.1 s. After landing, the absolute sine keeps every bounce above the rest height.
     /// At 14 Hz that gives 28 humps per second under an exp(-9·t) envelope.

@@ -173,7 +173,7 @@ public sealed class MobSpriteVisual : Component, Component.ExecuteInEditor
 
 	private static bool isRuntime()
 	{
-		return !Game.IsEditor || Game.IsPlaying;
+		return !Sandbox.Game.IsEditor || Sandbox.Game.IsPlaying;
 	}
 
 	private void ensureEditorPreview()
