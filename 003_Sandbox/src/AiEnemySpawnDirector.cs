@@ -50,6 +50,8 @@ public sealed class AiEnemySpawnDirector : Component
         }
     }
 
+    private Vector3 GizmoLocal( Vector3 world ) => WorldTransform.PointToLocal( world );
+
     protected override void DrawGizmos()
     {
         if ( RadiusSpread <= 0f ) return;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Sandbox;
+using TheFirstSpark.AI;
 
 /// <summary>
 /// Contrôleur IA pour les animaux non-hostiles : errance + fuite + comportement de troupeau.
@@ -59,7 +60,7 @@ public sealed partial class AnimalAiController : Component
             WorldRotation = Rotation.LookAt( wish.Normal, Vector3.Up );
 
         UpdateMoodBubble( wish.LengthSquared > 4f );
-        _movement.Drive( wish, allowAgentSteering: true );
+        _movement.Drive( wish, allowNavMesh: true );
     }
 
     // ── Troupeau ──────────────────────────────────────────────────────────────
@@ -83,7 +84,7 @@ public sealed partial class AnimalAiController : Component
     private long HerdKey()
     {
         int sceneHash = Scene?.GetHashCode() ?? 0;
-        int cfgHash   = _cfg?.GetHashCode() ?? 0;
+        int cfgHash   = _cfg?.GameObject.Name?.GetHashCode() ?? 0; // espèce = nom du prefab, commun aux congénères
         return ((long)sceneHash << 32) | (uint)cfgHash;
     }
 

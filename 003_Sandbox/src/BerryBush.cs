@@ -16,7 +16,13 @@ public sealed class BerryBush : InteractableBase
 
 	[Sync( SyncFlags.FromHost )]
 	[Change( nameof( OnBerriesPickedChanged ) )]
-	public bool BerriesPicked { get; set; }
+	public bool BerriesPicked
+	{
+		get => _berriesPicked;
+		set { var old = _berriesPicked; _berriesPicked = value; if ( old != value ) OnBerriesPickedChanged( old, value ); }
+	}
+
+	private bool _berriesPicked;
 
 	private GameObject _berrysVisualGo;
 

@@ -3,12 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-public sealed class BiomeMaterialMapping
-{
-	public string MaterialContains { get; set; } = "";
-	public BiomeType Biome { get; set; } = BiomeType.Forest;
-}
-
 [Title( "World — Biome Map" )]
 [Description( "Détermine le biome en un point du monde en lisant directement la couche dominante peinte sur le <b>Terrain</b> (via <code style=\"color: #DCDCDC; background-color: #111111; padding: 4px;\">TerrainStorage.ControlMap</code>). Ajoute une entrée dans <span style=\"color: #4EC9B0;\">BiomeMapConfig</span>.<span style=\"color: #DCDCDC;\">Mappings</span> avec <code style=\"color: #DCDCDC; background-color: #111111; padding: 4px;\">MaterialContains = \"forest\"</code> et <code style=\"color: #DCDCDC; background-color: #111111; padding: 4px;\">Biome = Forest</code> pour que les zones peintes avec <code style=\"color: #DCDCDC; background-color: #111111; padding: 4px;\">materials/environment/forest.tmat</code> deviennent le biome Forêt." )]
 public sealed class BiomeMapConfig : Component

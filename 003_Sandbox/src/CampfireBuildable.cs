@@ -19,12 +19,24 @@ public sealed class CampfireBuildable : InteractableBase
 
 	private const string DevBoxModel = "models/dev/box.vmdl";
 
-	[Sync( flags: SyncFlags.FromHost ), Change( nameof( OnStagingBlobChanged ) )] public string StagingBlob { get; set; } = "";
+	[Sync( flags: SyncFlags.FromHost ), Change( nameof( OnStagingBlobChanged ) )] public string StagingBlob
+	{
+		get => _stagingBlob;
+		set { var old = _stagingBlob; _stagingBlob = value; if ( old != value ) OnStagingBlobChanged( old, value ); }
+	}
+
+	private string _stagingBlob = "";
 
 	private readonly Dictionary<string, int> _hostStaging = new Dictionary<string, int>( System.StringComparer.Ordinal );
 	private Dictionary<string, int> _proxyStaging = new Dictionary<string, int>( System.StringComparer.Ordinal );
 
-	[Sync( flags: SyncFlags.FromHost ), Change( nameof( OnCampfireLevelChanged ) )] public int CampfireLevel { get; set; } = 1;
+	[Sync( flags: SyncFlags.FromHost ), Change( nameof( OnCampfireLevelChanged ) )] public int CampfireLevel
+	{
+		get => _campfireLevel;
+		set { var old = _campfireLevel; _campfireLevel = value; if ( old != value ) OnCampfireLevelChanged( old, value ); }
+	}
+
+	private int _campfireLevel = 1;
 	[Sync( flags: SyncFlags.FromHost )] public int CookPhaseSync { get; set; }
 	[Sync( flags: SyncFlags.FromHost )] public float CookingEndsAt { get; set; }
 	[Sync( flags: SyncFlags.FromHost )] public string ReadyResourceId { get; set; } = "";
@@ -35,6 +47,9 @@ public sealed class CampfireBuildable : InteractableBase
 	private const int PhaseIdle = 0;
 	private const int PhaseCooking = 1;
 	private const int PhaseReady = 2;
+
+	/// <summary>Valeurs de <see cref="CookPhaseSync"/> (le plat prêt = fumé).</summary>
+	public enum CampfireCookPhase { Idle = PhaseIdle, Cooking = PhaseCooking, SmokedDone = PhaseReady }
 
 	private string _hostPendingOutputResourceId = "";
 	private int _hostPendingOutputCount;

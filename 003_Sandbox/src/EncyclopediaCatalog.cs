@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Sandbox;
+using Package.Bravarel.TheFirstSpark;
 
 /// <summary>Contenu de l’encyclopédie HUD : <code style="color: #DCDCDC; background-color: #111111; padding: 4px;">config/encyclopedia.json</code>. Les recettes affichées sont croisées avec les autres fichiers config (buildable, workbench, four, cuisson).</summary>
 public static class EncyclopediaCatalog

@@ -55,7 +55,13 @@ public sealed class GameManager : Component, Component.INetworkListener
 
     [Sync( SyncFlags.Query ), Change( "OnSyncedTrainChanged" )]
     [Description( "Train d’équipe unique (coop). Répliqué depuis le host." )]
-    public GameObject SyncedTrain { get; set; }
+    public GameObject SyncedTrain
+    {
+        get => _syncedTrain;
+        set { var old = _syncedTrain; _syncedTrain = value; if ( old != value ) OnSyncedTrainChanged( old, value ); }
+    }
+
+    private GameObject _syncedTrain;
 
     private void OnSyncedTrainChanged( GameObject oldValue, GameObject newValue )
     {
@@ -92,6 +98,9 @@ public sealed class GameManager : Component, Component.INetworkListener
             SyncedTrain = null;
     }
 
+    /// <summary>GameManager démarré de la scène courante (null avant son OnStart).</summary>
+    public static GameManager Instance { get; private set; }
+
     /// <summary>Premier <see cref="GameManager"/> dans la scène.</summary>
     [Description( "Premier <span style=\"color: #4EC9B0;\">GameManager</span> dans la scène." )]
     public static GameManager FindInScene( Scene scene )
@@ -116,6 +125,8 @@ public sealed class GameManager : Component, Component.INetworkListener
 
     protected override void OnStart()
     {
+        Instance = this;
+
         if ( WeaponRegistry == null || !WeaponRegistry.IsValid )
         {
             WeaponRegistry = Scene.GetAllComponents< WeaponRegistry >().FirstOrDefault();
@@ -126,6 +137,12 @@ public sealed class GameManager : Component, Component.INetworkListener
             Log.Info( "[Network] Création du serveur…" );
             Networking.CreateLobby( new Sandbox.Network.LobbyConfig() );
         }
+    }
+
+    protected override void OnDestroy()
+    {
+        if ( Instance == this )
+            Instance = null;
     }
 
     // -------------------------------------------------------

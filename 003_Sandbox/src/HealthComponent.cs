@@ -10,7 +10,13 @@ public sealed class HealthComponent : Component, IDamageable
     public float MaxHealth { get; set; } = 100f;
 
     [Sync(SyncFlags.FromHost), Change(nameof( OnCurrentHealthChanged))]
-    public float CurrentHealth { get; set; }
+    public float CurrentHealth
+    {
+        get => _currentHealth;
+        set { var old = _currentHealth; _currentHealth = value; if (old != value) OnCurrentHealthChanged(old, value); }
+    }
+
+    private float _currentHealth;
 
     /// <summary>Identifiant stable pour les hits réseau (hitscan). Assigné par le host.</summary>
     [Sync(SyncFlags.FromHost)]
@@ -49,7 +55,13 @@ public sealed class HealthComponent : Component, IDamageable
 
     /// <summary>Mort « gameplay » : masquage + pas de contrôle jusqu’au respawn (répliqué).</summary>
     [Sync(SyncFlags.FromHost), Change(nameof(OnIsDeadChanged))]
-    public bool IsDead { get; set; }
+    public bool IsDead
+    {
+        get => _isDead;
+        set { var old = _isDead; _isDead = value; if (old != value) OnIsDeadChanged(old, value); }
+    }
+
+    private bool _isDead;
 
     public bool IsAlive => CurrentHealth > 0f && !IsDead;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Sandbox;
+using TheFirstSpark.AI;
 
 /// <summary>
 /// Cerveau d'un NPC humain armé. Patrouille sur waypoints (ou errance), suspicion progressive, recherche,
@@ -286,6 +287,8 @@ public sealed partial class HumanNpcBrain : NpcBrainBase, Sandbox.Internal.IFixe
 			DrawCircleGizmo( AwarenessRange, 24 );
 		}
 	}
+
+	Vector3 WorldToGizmoLocal( Vector3 world ) => WorldTransform.PointToLocal( world );
 
 	void DrawCircleGizmo( float radius, int segs )
 	{

@@ -37,7 +37,13 @@ public sealed class MetalFurnaceBuildable : InteractableBase, IHoldInteractable
 	}
 
 	[Sync( SyncFlags.FromHost ), ChangeAttribute( nameof( OnStagingBlobChanged ) )]
-	public string StagingBlob { get; set; } = "";
+	public string StagingBlob
+	{
+		get => _stagingBlob;
+		set { var old = _stagingBlob; _stagingBlob = value; if ( old != value ) OnStagingBlobChanged( old, value ); }
+	}
+
+	private string _stagingBlob = "";
 
 	[Sync( SyncFlags.FromHost )] public int SmeltPhaseSync { get; set; } = PhaseIdle;
 	[Sync( SyncFlags.FromHost )] public float SmeltingEndsAt { get; set; }

@@ -1,5 +1,6 @@
 using Sandbox;
 using Sandbox.UI;
+using TheFirstSpark.AI;
 
 /// <summary>Bulle ... / ? / ! au-dessus du NPC (pair avec <code>WorldPanel</code>).</summary>
 public sealed class NpcAiMoodBubble : PanelComponent

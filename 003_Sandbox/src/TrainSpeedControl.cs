@@ -187,7 +187,7 @@ public sealed class TrainSpeedControl : InteractableFocused
 		if ( pivot == null || !pivot.IsValid )
 			return;
 
-		var angle = MathX.Lerp( MaxLeverAngle, MinLeverAngle, LeverPosition );
+		var angle = MathX.Lerp( MinLeverAngle, MaxLeverAngle, LeverPosition );
 		var delta = Rotation.From( angle, 0f, 0f );
 		LeverPivot.LocalRotation = _leverBaseLocalRotation * delta;
 	}

@@ -246,7 +246,7 @@ public sealed class WorldChunkManager : Component, Component.IFixedUpdateSubscri
 
         var biome = BiomeConfig?.IsValid == true
             ? BiomeConfig.SampleAt( samplePos )
-            : BiomeType.PlainsGrass;
+            : BiomeType.Plains;
 
         var profile = FindProfile( biome );
         var container = new GameObject( true, $"Chunk_{chunkX}_{chunkY}" );
@@ -476,6 +476,8 @@ public sealed class WorldChunkManager : Component, Component.IFixedUpdateSubscri
         cx = (int)(key >> 32);
         cy = (int)(key & 0xFFFFFFFF);
     }
+
+    private Vector3 WorldToGizmoLocal( Vector3 world ) => WorldTransform.PointToLocal( world );
 
     protected override void DrawGizmos()
     {

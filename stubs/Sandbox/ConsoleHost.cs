@@ -125,7 +125,7 @@ public partial class ConsoleHost
 	private static void PrintObject( GameObject go, int depth )
 	{
 		var components = go.Components.list.Select( c => c.GetType().Name + (c.Enabled ? "" : " (disabled)") );
-		Console.WriteLine( $"{new string( ' ', depth * 2 )}{go.Name}{(go.Enabled ? "" : " (disabled)")}: {string.Join( ", ", components )}" );
+		Console.WriteLine( $"{new string( ' ', depth * 2 )}{go.Name}{(go.Enabled ? "" : " (disabled)")} @ {go.WorldPosition}: {string.Join( ", ", components )}" );
 		foreach ( var child in go.Children )
 			PrintObject( child, depth + 1 );
 	}

@@ -336,12 +336,12 @@ public class HUDEscapeMenu : Sandbox.PanelComponent
 		if ( !ShouldProcessInput() )
 			return;
 
-		if ( !IsMenuPressed() )
+		// Another UI's Escape only cancels a toggle of that same frame: the suppression is consumed
+		// every frame, so it never swallows a later P press.
+		if ( HUDHelper.ConsumeEscapeMenuSuppression() )
 			return;
 
-		// This is checked only after a real press, so the suppression is consumed by that press
-		// and not on an idle frame.
-		if ( HUDHelper.ConsumeEscapeMenuSuppression() )
+		if ( !IsMenuPressed() )
 			return;
 
 		if ( _open )

@@ -1,0 +1,8 @@
+using Sandbox003.Example.Scenes;
+
+// Game 2's start: the local settings are kept beside the program, the main menu and the world scene are
+// registered, the menu is loaded and the console host reads commands from stdin.
+FileSystem.SetDataFolder( Path.Combine( AppContext.BaseDirectory, "data" ) );
+GameScenes.Register();
+new Scene().Load( GameScenes.MainMenu );
+new ConsoleHost().Run();

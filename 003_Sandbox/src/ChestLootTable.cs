@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using Sandbox;
+
+/// <summary>
+/// Table de loot d’un coffre du monde : au démarrage (host), les lignes <see cref="Entries"/> sont tirées par
+/// <see cref="LootTableRoller"/> dans le <see cref="WagonChestBuildable"/> du même objet. Désactivée pour les coffres
+/// posés par un joueur.
+/// </summary>
+[Title( "Chest Loot Table" )]
+public sealed class ChestLootTable : Component
+{
+	[Property] public List<ChestLootRollEntry> Entries { get; set; } = new();
+
+	/// <summary>Coffre construit par un joueur : pas de loot.</summary>
+	public static void DisableForPlayerPlacedChest( GameObject chestRoot ) => throw new NotImplementedException();
+}

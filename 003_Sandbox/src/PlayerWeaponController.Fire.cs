@@ -1,0 +1,6 @@
+using Sandbox;
+
+public sealed partial class PlayerWeaponController
+{
+	private Vector3 GetMuzzlePosition() => throw new NotImplementedException();
+}
