@@ -372,27 +372,6 @@ public partial class ActionGraph : IMessageContext, INodeContainer
 	}
 
 	//
-	// Validation
-	//
-
-	/// <summary>
-	/// Throws if the graph has validation errors.
-	/// </summary>
-	public void AssertNoErrors()
-	{
-		throw new NotImplementedException();
-	}
-
-	//
-	// Serialization
-	//
-
-	/// <summary>
-	/// Options of the serialization in progress on this thread, <see cref="SerializationOptions.Empty"/> outside of one.
-	/// </summary>
-	public static SerializationOptions SerializationOptions => throw new NotImplementedException();
-
-	//
 	// Compilation
 	//
 

@@ -10,11 +10,13 @@ internal sealed class ActionGraphConverter : ExtendedJsonConverter<ActionGraph>
 
 	protected override ActionGraph OnRead( ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		var model = JsonExtensions.DeserializeActionGraphModel( ref reader, NodeLibrary, options );
+
+		return ActionGraph.Load( model, ActionGraph.SerializationOptions, NodeLibrary, options );
 	}
 
 	protected override void OnWrite( Utf8JsonWriter writer, ActionGraph value, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		JsonSerializer.Serialize( writer, value.Serialize( options ), options );
 	}
 }

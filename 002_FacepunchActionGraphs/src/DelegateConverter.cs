@@ -29,8 +29,6 @@ internal class DelegateConverter<T> : ExtendedJsonConverter<T>
             reader.Read();
         }
 
-        reader.Read();
-
         return (T?)Delegate.Combine( delegates.ToArray() );
     }
 

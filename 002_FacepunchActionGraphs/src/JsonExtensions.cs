@@ -41,7 +41,8 @@ public static class JsonExtensions
 
     /// <summary>
     /// Gets a copy of <paramref name="options"/> with converters for types (using <paramref name="typeLoader"/>),
-    /// values stored as <see cref="object"/>, and link models. Options that already have them are returned as they are.
+    /// values stored as <see cref="object"/>, and link models, which leave out null values. Options that already have
+    /// them are returned as they are.
     /// </summary>
     internal static JsonSerializerOptions ExtendOptions( this JsonSerializerOptions options, ITypeLoader typeLoader )
     {
@@ -52,7 +53,7 @@ public static class JsonExtensions
 
         return ExtendedOptions.GetOrCreateValue( options ).GetValue( typeLoader, _ =>
         {
-            var extended = new JsonSerializerOptions( options );
+            var extended = new JsonSerializerOptions( options ) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
             extended.Converters.Insert( 0, new TypeConverter( typeLoader ) );
             extended.Converters.Insert( 1, new ObjectConverter() );
             extended.Converters.Insert( 2, new LinkModelConverter() );

@@ -48,8 +48,27 @@ public class Link : IMessageContext, IComparable<Link>
 
 	public override string ToString() => $"{Source} -> {Target}";
 
+	/// <summary>
+	/// Checks the link's type against its target, and that its value is available wherever it's read.
+	/// Only graph validation collects messages; a rebind passes <see langword="null"/>.
+	/// </summary>
 	internal void Validate( List<ValidationMessage>? outMessages )
 	{
-		throw new NotImplementedException();
+		if ( outMessages is null )
+			return;
+
+		// A constant null has no type of its own, it fits any reference or nullable input.
+		var type = Source.Node.Definition == Source.Node.NodeLibrary.Constant && Source.Node.Properties.Value.Value is null
+			? typeof( Null )
+			: Type;
+		var expected = IsArrayElement ? Target.ElementType : Target.Type;
+
+		if ( IsArrayElement && !Target.IsArray )
+			outMessages.Add( ValidationMessage.NotArrayInput( this ) );
+		else if ( !type.IsAssignableToExtended( expected ) )
+			outMessages.Add( ValidationMessage.TypeMismatch( this, expected, type ) );
+
+		if ( Source is { IsSignal: false, Definition.ProvidedBy: not null } && !ActionGraph.IsAlwaysAvailable( this ) )
+			outMessages.Add( ValidationMessage.ValueNotAlwaysAvailable( this ) );
 	}
 }

@@ -9,11 +9,15 @@ internal sealed class LinkModelConverter : JsonConverter<LinkModel>
 {
 	public override LinkModel? Read( ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		var obj = JsonSerializer.Deserialize<JsonObject>( ref reader, options )!;
+
+		return obj["SrcId"] is not null ? obj.Deserialize<OutputLinkModel>( options )
+			: obj["Variable"] is not null ? obj.Deserialize<VariableLinkModel>( options )
+			: obj.Deserialize<ConstantLinkModel>( options );
 	}
 
 	public override void Write( Utf8JsonWriter writer, LinkModel value, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		JsonSerializer.Serialize( writer, value, value.GetType(), options );
 	}
 }

@@ -549,7 +549,9 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 			outputs: actionOutputs,
 			messages: messages,
 			attributes: attributes,
-			isAsync: isAsync,
+			// An InheritAsync node is only async when one of its output signals invokes something async,
+			// which graph validation sets through Node.ForceAsync.
+			isAsync: isAsync && !attributes.OfType<INodeAttribute>().Any( x => x.InheritAsync ),
 			target: method );
 	}
 

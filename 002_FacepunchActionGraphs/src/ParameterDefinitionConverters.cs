@@ -9,12 +9,12 @@ public sealed class InputDefinitionConverter : JsonConverter<InputDefinition>
 {
 	public override InputDefinition? Read( ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		return InputDefinition.Deserialize( JsonSerializer.Deserialize<ActionGraphInputModel>( ref reader, options )!, options );
 	}
 
 	public override void Write( Utf8JsonWriter writer, InputDefinition value, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		JsonSerializer.Serialize( writer, value.Serialize( options ), options );
 	}
 }
 
@@ -25,11 +25,11 @@ public sealed class OutputDefinitionConverter : JsonConverter<OutputDefinition>
 {
 	public override OutputDefinition? Read( ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		return OutputDefinition.Deserialize( JsonSerializer.Deserialize<ActionGraphOutputModel>( ref reader, options )!, options );
 	}
 
 	public override void Write( Utf8JsonWriter writer, OutputDefinition value, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		JsonSerializer.Serialize( writer, value.Serialize( options ), options );
 	}
 }

@@ -30,8 +30,11 @@ internal sealed class VariableNodeDefinition : AccessorNodeDefinition<Variable>
 	protected override bool CanWrite( Variable member ) => true;
 	protected override DisplayInfo GetDisplayInfo( Variable member ) => DefaultBinding.DisplayInfo with { Title = member.Name };
 
+	// Reading a variable is reading its local, which can be inlined wherever the value is used.
+	protected override bool IsTrivial => true;
+
 	protected override Expression BuildAccessExpression( INodeExpressionBuilder builder, Variable member )
 	{
-		throw new NotImplementedException();
+		return ((NodeExpressionBuilder)builder).Compiler.GetVariableValue( member );
 	}
 }

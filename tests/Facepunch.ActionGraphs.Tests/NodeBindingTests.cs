@@ -44,7 +44,8 @@ public class NodeBindingTests
 		} );
 
 		Assert.Empty( binding.Messages );
-		Assert.Equal( (NodeKind.Action, true), (binding.Kind, binding.IsAsync) );
+		// InheritAsync: only async when its body is, which graph validation decides.
+		Assert.Equal( (NodeKind.Action, false), (binding.Kind, binding.IsAsync) );
 		Assert.Equal( ["_signal:Signal", "body:Signal", "body.value:Int32", "body.index:Int32"],
 			binding.Outputs.Select( x => $"{x.Name}:{x.Type.Name}" ) );
 		Assert.Equal( ["body"], binding.Outputs.Single( x => x.Name == "body.value" ).ProvidedBy! );

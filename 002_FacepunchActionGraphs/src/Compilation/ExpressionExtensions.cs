@@ -46,7 +46,7 @@ internal static class ExpressionExtensions
 
 		return expression.IsTaskExpression()
 			? Expression.Convert( expression, typeof( Task ) )
-			: Expression.Block( expression, Expression.Constant( Task.CompletedTask ) );
+			: Expression.Block( expression, Expression.Constant( Task.CompletedTask, typeof( Task ) ) );
 	}
 
 	/// <summary>
@@ -128,7 +128,7 @@ internal static class ExpressionExtensions
 
 	/// <summary>
 	/// Converts <paramref name="expression"/> to <paramref name="type"/>: numeric and user-defined conversions, boxing
-	/// and unboxing. Union types (<see cref="Either"/>) are held as <see cref="object"/>.
+	/// and unboxing, and arrays element by element. Union types (<see cref="Either"/>) are held as <see cref="object"/>.
 	/// </summary>
 	public static Expression Coerce( this Expression expression, Type type )
 	{
@@ -140,6 +140,16 @@ internal static class ExpressionExtensions
 
 		if ( Either.IsEitherType( expression.Type ) )
 			expression = Expression.Convert( expression, typeof( object ) );
+
+		if ( expression.Type.IsSZArray && type.IsSZArray && !expression.Type.IsAssignableTo( type ) )
+		{
+			var from = expression.Type.GetElementType()!;
+			var to = type.GetElementType()!;
+			var item = Expression.Parameter( from, "item" );
+
+			return Expression.Call( typeof( Array ).GetMethod( nameof( Array.ConvertAll ) )!.MakeGenericMethod( from, to ),
+				expression, Expression.Lambda( typeof( Converter<,> ).MakeGenericType( from, to ), item.Coerce( to ), item ) );
+		}
 
 		return expression.Type == type ? expression : Expression.Convert( expression, type );
 	}

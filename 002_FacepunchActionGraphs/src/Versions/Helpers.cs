@@ -60,7 +60,7 @@ internal static class Helpers
 					continue;
 				}
 
-				if ( properties[oldName]?.GetValue<string>() is not { } value )
+				if ( properties[oldName] is not { } value )
 				{
 					continue;
 				}
