@@ -15,6 +15,10 @@ public sealed class PlayerInventory : Component
 	[DefaultValue(25)]
 	public int InventorySlotCount { get; set; } = 25;
 
+	/// <summary>Weapons (<see cref="WeaponCatalog"/> ids) given at start.</summary>
+	[Property]
+	public List<string> StartingWeaponIds { get; set; } = ["Pistol", "Shotgun", "AR", "Sniper"];
+
 	/// <summary>Main inventory slots (index 0..InventorySlotCount-1).</summary>
 	public List<InventoryItem> InventorySlots { get; private set; }
 
@@ -64,7 +68,14 @@ public sealed class PlayerInventory : Component
 			InventorySlots.Add( null );
 		EquippedWeapons = new InventoryItem[EquippedWeaponCount];
 
-		IsLocalPlayer();
+		if ( !IsLocalPlayer() )
+			return;
+
+		// Starting loadout: the 4 weapons in the bag, the first two moved to the weapon slots.
+		foreach ( var id in StartingWeaponIds )
+			TryAddItem( InventoryItem.FromWeapon( WeaponCatalog.GetById( id ) ) );
+		EquipWeapon( 0, 0 );
+		EquipWeapon( 1, 1 );
 	}
 
 	protected override void OnUpdate()

@@ -51,13 +51,15 @@ public partial class ConsoleHost
 	private static IEnumerable<PanelComponent> EnabledPanelComponents() =>
 		Game.ActiveScene.GetAllComponents<PanelComponent>().Where( component => component.on );
 
-	/// <summary>One line per panel: element (or type) name, .classes, "text", and (hidden) for display: none.</summary>
+	/// <summary>One line per panel: element (or type) name, .classes, "text", its width, and (hidden) for display: none.</summary>
 	private static void PrintPanel( Panel panel, int depth )
 	{
 		var line = new string( ' ', depth * 2 ) + (panel.ElementName ?? panel.GetType().Name.ToLowerInvariant());
 		line += string.Concat( panel.Classes.Select( className => "." + className ) );
 		if ( panel is Label { Text: not null } label )
 			line += $" \"{label.Text.Replace( "\n", "\\n" )}\"";
+		if ( panel.Style.Width is { } width )
+			line += $" width: {width}";
 		if ( panel.Style.Display == DisplayMode.None )
 			line += " (hidden)";
 		Console.WriteLine( line );

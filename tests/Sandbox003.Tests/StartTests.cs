@@ -104,7 +104,9 @@ public class StartTests
 		host.Execute( "tick 5" );
 		host.Execute( "key p" );
 		Assert.True( HUDHelper.IsEscapeMenuOpen );
+		host.Execute( "tick 1" );
 		host.Execute( "key p" );
+		Assert.False( HUDHelper.IsEscapeMenuOpen );
 	}
 
 	[Fact]

@@ -1,5 +1,5 @@
 // Stand-in for the game engine: a panel's style. It only holds values (nothing is drawn); of a "style"
-// attribute only `display` is read, since a panel with display: none can't be clicked.
+// attribute only `display` (a panel with display: none can't be clicked) and a `width` in % (bars) are read.
 namespace Sandbox.UI;
 
 public class Styles
@@ -35,6 +35,9 @@ public class Styles
 			if ( parts.Length == 2 && parts[0].Trim().Equals( "display", StringComparison.OrdinalIgnoreCase )
 				&& Enum.TryParse<DisplayMode>( parts[1].Trim(), true, out var display ) )
 				Display = display;
+			else if ( parts.Length == 2 && parts[0].Trim().Equals( "width", StringComparison.OrdinalIgnoreCase )
+				&& parts[1].Trim().EndsWith( '%' ) && float.TryParse( parts[1].Trim().TrimEnd( '%' ), System.Globalization.CultureInfo.InvariantCulture, out var percent ) )
+				Width = Length.Fraction( percent / 100f );
 		}
 	}
 }
