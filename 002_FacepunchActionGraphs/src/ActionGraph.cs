@@ -1,6 +1,3 @@
-using System.Reflection;
-using Facepunch.ActionGraphs.Compilation;
-
 namespace Facepunch.ActionGraphs;
 
 /// <summary>
@@ -369,39 +366,6 @@ public partial class ActionGraph : IMessageContext, INodeContainer
 		{
 			node.Remove();
 		}
-	}
-
-	//
-	// Compilation
-	//
-
-	internal static MethodInfo VoidTaskExceptionWrapperMethod => throw new NotImplementedException();
-
-	internal void RegisterDelegate( IActionGraphDelegate graphDelegate )
-	{
-		throw new NotImplementedException();
-	}
-
-	internal CompiledActionGraph<T> Compile<T>()
-		where T : Delegate
-	{
-		throw new NotImplementedException();
-	}
-
-	internal string GetLambdaName( string? suffix = null )
-	{
-		throw new NotImplementedException();
-	}
-
-	public Task<IReadOnlyDictionary<string, object?>> InvokeAsync( IReadOnlyDictionary<string, object?> inputs,
-		IReadOnlyDictionary<string, OutputDelegate> outputs )
-	{
-		throw new NotImplementedException();
-	}
-
-	public IReadOnlyDictionary<string, object?> Evaluate( IReadOnlyDictionary<string, object?> inputs )
-	{
-		throw new NotImplementedException();
 	}
 
 	//

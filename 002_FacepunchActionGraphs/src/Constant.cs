@@ -32,5 +32,5 @@ public record struct Constant( object? Value ) : ILinkSource
 	/// </summary>
 	bool ILinkSource.Equals( Node.Output output )
 		=> (object)output.Node.Definition == output.Node.NodeLibrary.Constant
-		&& output.Node.Properties.Value.Value == Value;
+		&& Equals( output.Node.Properties.Value.Value, Value );
 }
