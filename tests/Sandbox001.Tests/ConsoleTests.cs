@@ -1,7 +1,9 @@
 using Sandbox.Main.Prefabs.Game.Console.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Console.BusinessLogic.Interfaces.InterfacesData;
+using Sandbox.Main.Prefabs.Game.Crate.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.GameState.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Hero.BusinessLogic;
+using Sandbox.Main.Prefabs.Game.Mobs.Spawner.BusinessLogic;
 using Sandbox001.Example.Scenes;
 
 namespace Sandbox001.Tests;
@@ -12,6 +14,9 @@ public class ConsoleTests
 	public void CommandsGiveTheirResultsAndTheHistoryComesBackOnTheNextStart()
 	{
 		var host = Start.Load( GameScenes.Game );
+		// No mob or crate of the match's own comes in between the commands' results.
+		Start.Get<MobSpawner>().Enabled = false;
+		Start.Get<CrateSpawner>().AutoSpawnEnabled = false;
 		host.Tick( 90 ); // the hero's startup delay
 		host.Run( "type }" );
 		var console = Start.Get<DebugConsoleState>();

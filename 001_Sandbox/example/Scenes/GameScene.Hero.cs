@@ -26,7 +26,8 @@ public sealed partial class GameScene
 		Hero.Components.Create<HeroMovement>();
 		Hero.Components.Create<HeroAttack>();
 		Hero.Components.Create<HeroProgression>();
-		var sprites = Hero.Components.Create<HeroSpriteVisual>();
+		// The sprites (and the visual state they read) sit on a child, which they move to the sprite's height.
+		var sprites = GameScenes.Object( "Visual", Hero ).Components.Create<HeroSpriteVisual>();
 		sprites.IdleSprite = GameScenes.Sprite( "hero/idle" );
 		sprites.WalkSprite = GameScenes.Sprite( "hero/walk" );
 		sprites.DashSprite = GameScenes.Sprite( "hero/dash" );

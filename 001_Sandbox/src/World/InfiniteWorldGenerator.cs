@@ -139,6 +139,17 @@ public sealed class InfiniteWorldGenerator : Component
 		updateLoadedChunks();
 	}
 
+	protected override void OnUpdate()
+	{
+		// Every LoadCheckInterval seconds the chunks follow the player, once there is one.
+		if ( timeSinceLoadCheck < LoadCheckInterval || !ensurePlayer() )
+			return;
+
+		ensureChunkRoot();
+		timeSinceLoadCheck = 0;
+		updateLoadedChunks();
+	}
+
 	protected override void OnDestroy()
 	{
 		unloadAllChunks();

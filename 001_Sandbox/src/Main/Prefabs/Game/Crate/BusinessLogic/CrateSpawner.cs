@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Sandbox.Main.Prefabs.Game.Crate.BusinessLogic.Interfaces.Commands;
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
 
 namespace Sandbox.Main.Prefabs.Game.Crate.BusinessLogic;
 
@@ -62,6 +63,23 @@ public sealed class CrateSpawner : Component, ICrateSpawnCommands
 		timeSinceLastSpawn = SpawnInterval;
 		nextSpawnDelay = SpawnInterval;
 		timeUntilFirstSpawn = InitialSpawnDelay;
+	}
+
+	protected override void OnUpdate()
+	{
+		// Nothing spawns by timer when it is off, during a pause or a cutscene, or before the
+		// initial delay.
+		if ( !AutoSpawnEnabled || GameplayPause.IsActive( Scene ) || CutscenePause.IsActive( Scene ) || !timeUntilFirstSpawn )
+			return;
+
+		// Up to MaxAliveCrates live at once. A spawn that fails (no hero or prefab) is retried on
+		// the next update.
+		cleanupAliveCrates();
+		if ( aliveCrates.Count >= MaxAliveCrates || timeSinceLastSpawn < nextSpawnDelay || !spawnOnField() )
+			return;
+
+		timeSinceLastSpawn = 0;
+		nextSpawnDelay = randomizedSpawnDelay();
 	}
 
 	public bool spawnFromPlayer( float distance )

@@ -23,6 +23,9 @@ public class HeroAttack : MobWeaponAttack
 
 	[RequireComponent] public HeroMovement HeroMovement { get; set; }
 
+	/// <summary>The weapon's own tags while a crate-only hit is under way; null otherwise.</summary>
+	private List<string> tagAttackBeforeCrateHit;
+
 	/// <summary>
 	/// Weapon progress in the base update is frozen during either pause, so a windup never advances
 	/// while the game is paused.
@@ -44,6 +47,13 @@ public class HeroAttack : MobWeaponAttack
 
 	private void tryAttack()
 	{
+		// A crate-only hit is over once the weapon may attack again, so its own tags come back.
+		if ( tagAttackBeforeCrateHit is not null && canStartWeaponAttack() )
+		{
+			weapon.TagAttack = tagAttackBeforeCrateHit;
+			tagAttackBeforeCrateHit = null;
+		}
+
 		// Priority order: a healing crate first, then the hunted cocoon, then the nearest enemy.
 		// Each step returns true once it has attacked, which ends this update.
 		if ( tryAttackVisibleCrate() ) return;
@@ -155,14 +165,16 @@ public class HeroAttack : MobWeaponAttack
 
 		if ( getDistanceTo( crate ) > AttackRange ) return false;
 
-		// Target crates exclusively for this hit, then restore the weapon's tags.
-		var tagAttackBefore = weapon.TagAttack?.ToList() ?? new List<string>();
-		// For this hit the weapon damages only crates, so nearby enemies are not struck instead.
-		weapon.TagAttack = new List<string> { CrateTag };
+		// Target crates exclusively for this hit: the delayed slash lands later, so the weapon's
+		// tags are restored only once it can attack again (see tryAttack). For this hit the weapon
+		// damages only crates, so nearby enemies are not struck instead.
+		if ( canStartWeaponAttack() )
+		{
+			tagAttackBeforeCrateHit = weapon.TagAttack?.ToList() ?? new List<string>();
+			weapon.TagAttack = new List<string> { CrateTag };
+		}
 
 		performWeaponHit( getDirectionTo( crate ) );
-
-		weapon.TagAttack = tagAttackBefore;
 		return true;
 	}
 

@@ -81,6 +81,18 @@ public sealed class HeroProgression : Component, IHeroProgressionData, IHeroBoar
     Phase phase = Phase.Idle;
     TimeUntil phaseTimer;
 
+    protected override void OnUpdate()
+    {
+        // Idle waits for a full bar; each later phase moves on once its timer has run out.
+        switch ( phase )
+        {
+            case Phase.Idle: tryOpenBoard(); break;
+            case Phase.Presenting when phaseTimer: revealChoice(); break;
+            case Phase.Chosen when phaseTimer: applyChoice(); break;
+            case Phase.Closing when phaseTimer: closeBoard(); break;
+        }
+    }
+
     public bool debugFillPointsBar()
     {
         if ( HeroPoints == null ) return false;

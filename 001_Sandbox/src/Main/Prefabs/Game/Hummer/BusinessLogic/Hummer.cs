@@ -93,6 +93,16 @@ public sealed class Hummer : Component, IHummerCommands, IHummerStrikeData, IHum
 			executeStrike( strikePoint );
 	}
 
+	/// <summary>
+	/// Strikes the given point when striking is allowed. The cooldown is left to the caller, as the
+	/// auto strike keeps its own interval.
+	/// </summary>
+	public void strikeAt( Vector3 strikePoint )
+	{
+		if ( canStrike() )
+			executeStrike( strikePoint );
+	}
+
 	public int StrikeSequence => strikeSequence;
 
 	public Vector3 LastStrikePosition => lastStrikePosition;

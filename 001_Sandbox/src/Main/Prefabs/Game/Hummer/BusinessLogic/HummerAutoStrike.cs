@@ -16,6 +16,25 @@ public sealed class HummerAutoStrike : Component, Sandbox.Internal.IUpdateSubscr
 
 	private TimeSince timeSinceLastAutoStrike;
 
+	protected override void OnUpdate()
+	{
+		var upgrade = findAutoHammerUpgrade();
+		if ( upgrade is null || !upgrade.IsActive || timeSinceLastAutoStrike < strikeIntervalForLevel( upgrade ) )
+			return;
+
+		if ( findPlayerPosition() is not Vector3 playerPosition )
+			return;
+
+		// Without a cocoon in reach the interval stays elapsed, so the next one in reach is struck
+		// at once.
+		var cocoon = findNearestCocoonInRadius( playerPosition, upgrade.SearchRadius );
+		if ( cocoon is null )
+			return;
+
+		timeSinceLastAutoStrike = 0;
+		Hummer?.strikeAt( cocoon.WorldPosition );
+	}
+
 	private IAutoHammerStrikeData findAutoHammerUpgrade()
 	{
 		return Scene.GetAllComponents<IAutoHammerStrikeData>()

@@ -32,6 +32,24 @@ public sealed class EnemyBoardInputController : Component, IEnemyBoardInputGate
 	/// <summary>True only while the current board can be completed by clicking.</summary>
 	public bool CanSelect => inputArmed;
 
+	protected override void OnUpdate()
+	{
+		ensureReferences();
+		var boardOpen = boardData?.HasBoard == true;
+
+		// A board that has just opened starts disarmed, with a fresh settle window.
+		if ( boardOpen && !boardWasOpen )
+			timeSinceLastClick = 0;
+
+		boardWasOpen = boardOpen;
+
+		// Every click restarts the window, so the spam clicks of the hammer cannot pick an upgrade.
+		if ( Sandbox.Input.Pressed( ClickAction ) )
+			timeSinceLastClick = 0;
+
+		inputArmed = boardOpen && timeSinceLastClick >= InputSettleTime;
+	}
+
 	/// <summary>
 	/// Resolves the board source lazily. Until some IEnemyBoardData component exists, the scene
 	/// search repeats on every call.

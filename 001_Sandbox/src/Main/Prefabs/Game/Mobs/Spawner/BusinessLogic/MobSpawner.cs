@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic;
 
 namespace Sandbox.Main.Prefabs.Game.Mobs.Spawner.BusinessLogic;
 
@@ -53,6 +54,22 @@ public class MobSpawner : Component
 		timeSinceLastSpawn = SpawnInterval;
 		nextSpawnDelay = SpawnInterval;
 		timeUntilFirstSpawn = InitialSpawnDelay;
+	}
+
+	protected override void OnUpdate()
+	{
+		// Nothing spawns during a pause or a cutscene, before the initial delay or without a player.
+		if ( GameplayPause.IsActive( Scene ) || CutscenePause.IsActive( Scene ) || !timeUntilFirstSpawn || !player.IsValid() )
+			return;
+
+		// Up to MaxAliveMobs live at once; each spawn draws the delay until the next one.
+		cleanupAliveMobs();
+		if ( aliveMobs.Count >= MaxAliveMobs || timeSinceLastSpawn < nextSpawnDelay )
+			return;
+
+		spawnMob();
+		timeSinceLastSpawn = 0;
+		nextSpawnDelay = randomizedSpawnDelay();
 	}
 
 	public bool unlockRandomEnemy()
