@@ -6,7 +6,6 @@ namespace Facepunch.ActionGraphs;
 /// <remarks>
 /// Each part lives in its own file: ActionGraph.cs (the graph model), ActionGraph.Validation.cs,
 /// ActionGraph.Serialization.cs, ActionGraph.Compilation.cs and ActionGraph.SubGraph.cs.
-/// Members still throwing <see cref="NotImplementedException"/> are moved to their part's file when implemented.
 /// </remarks>
 public partial class ActionGraph : IMessageContext, INodeContainer
 {
@@ -366,19 +365,5 @@ public partial class ActionGraph : IMessageContext, INodeContainer
 		{
 			node.Remove();
 		}
-	}
-
-	//
-	// Sub-graphs
-	//
-
-	/// <summary>
-	/// Moves <paramref name="nodes"/> into a new graph, replacing them with the node <paramref name="createNode"/> returns.
-	/// Returns <see langword="null"/> if that isn't possible.
-	/// </summary>
-	public Task<CreateSubGraphResult?> CreateSubGraphAsync( IEnumerable<Node> nodes, JsonSerializerOptions jsonOptions,
-		CreateSubGraphNodeDelegate createNode )
-	{
-		throw new NotImplementedException();
 	}
 }

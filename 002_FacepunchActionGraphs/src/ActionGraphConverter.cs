@@ -17,6 +17,6 @@ internal sealed class ActionGraphConverter : ExtendedJsonConverter<ActionGraph>
 
 	protected override void OnWrite( Utf8JsonWriter writer, ActionGraph value, JsonSerializerOptions options )
 	{
-		JsonSerializer.Serialize( writer, value.Serialize( options ), options );
+		JsonSerializer.Serialize( writer, value.Serialize( null, options ), options );
 	}
 }

@@ -21,6 +21,6 @@ internal sealed class DelegateConverterFactory : JsonConverterFactory
 
 	public override JsonConverter? CreateConverter( Type typeToConvert, JsonSerializerOptions options )
 	{
-		throw new NotImplementedException();
+		return (JsonConverter)Activator.CreateInstance( typeof( DelegateConverter<> ).MakeGenericType( typeToConvert ), GetNodeLibrary )!;
 	}
 }

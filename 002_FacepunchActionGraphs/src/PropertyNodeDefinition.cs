@@ -67,7 +67,7 @@ internal sealed class PropertyNodeDefinition : AccessorNodeDefinition<MemberInfo
 	{
 		PropertyInfo property => property.PropertyType,
 		FieldInfo field => field.FieldType,
-		_ => throw new NotImplementedException()
+		_ => throw new ArgumentException( $"Unsupported member '{member}'.", nameof( member ) )
 	};
 
 	protected override bool CanRead( MemberInfo member ) => member switch

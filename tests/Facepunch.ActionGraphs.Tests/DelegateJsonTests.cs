@@ -1,0 +1,115 @@
+using System.Diagnostics.CodeAnalysis;
+using Facepunch.ActionGraphs;
+
+namespace Facepunch.ActionGraphs.Tests;
+
+[ExposeWhenCached]
+public class Crate
+{
+	public int Count { get; set; }
+}
+
+public class DelegateJsonTests
+{
+	public delegate int AddFn( int x );
+	public delegate int CountFn();
+
+	private sealed class Cache( params ActionGraph[] graphs ) : IActionGraphCache
+	{
+		public bool TryGetValue( Guid id, [NotNullWhen( true )] out ActionGraph? cached ) =>
+			(cached = graphs.FirstOrDefault( x => x.Guid == id )) is not null;
+	}
+
+	private static NodeLibrary Library { get; } = new( new DefaultTypeLoader() );
+	private static JsonSerializerOptions Options { get; } = SerializationTests.CreateOptions( Library );
+
+	/// <summary>
+	/// x + offset, where offset is an optional input.
+	/// </summary>
+	private static ActionGraph AddGraph()
+	{
+		var graph = new ActionGraph( Library );
+		graph.SetParameters(
+			[InputDefinition.PrimarySignal(), new( "x", typeof( int ), InputFlags.Required, new DisplayInfo( "X" ) ),
+				new( "offset", typeof( int ), InputFlags.None, new DisplayInfo( "Offset" ), Default: 1 )],
+			[OutputDefinition.PrimarySignal(), new( "_result", typeof( int ), OutputFlags.None, new DisplayInfo( "Result" ), new HashSet<string> { "_signal" } )] );
+
+		var input = graph.AddNode( "input" );
+		var add = graph.AddNode( "op.add" );
+		var output = graph.AddNode( "output" );
+		add.Inputs["a"].SetLink( input.Outputs["x"] );
+		add.Inputs["b"].SetLink( input.Outputs["offset"] );
+		output.Inputs.Signal.SetLink( input.Outputs.Signal );
+		output.Inputs.Result.SetLink( add.Outputs.Result );
+		return graph;
+	}
+
+	[Fact]
+	public void DelegateSavesWithItsDefaultsAndLoadsBackWorking()
+	{
+		var graph = AddGraph();
+		AddFn fn = graph.CreateDelegate<AddFn>( new Dictionary<string, object> { ["offset"] = 10 } );
+
+		var loaded = JsonSerializer.Deserialize<AddFn>( JsonSerializer.Serialize( fn, Options ), Options )!;
+		var instance = loaded.GetActionGraphInstance()!;
+
+		Assert.Same( graph, fn.GetActionGraphInstance()!.Graph );
+		Assert.Equal( (15, 10, graph.Guid), (loaded( 5 ), instance.Defaults["offset"], instance.Graph.Guid) );
+		Assert.NotSame( graph, instance.Graph );
+
+		var both = (AddFn)Delegate.Combine( fn, graph.CreateDelegate<AddFn>( new Dictionary<string, object> { ["offset"] = 100 } ).Delegate );
+		var loadedBoth = JsonSerializer.Deserialize<AddFn>( JsonSerializer.Serialize( both, Options ), Options )!;
+
+		Assert.Equal( [15, 105], loadedBoth.GetInvocationList().Cast<AddFn>().Select( x => x( 5 ) ) );
+	}
+
+	[Fact]
+	public void ExposedConstantKeepsItsValueInTheDefaults()
+	{
+		var graph = new ActionGraph( Library );
+		graph.SetParameters( [InputDefinition.PrimarySignal()],
+			[OutputDefinition.PrimarySignal(), new( "_result", typeof( int ), OutputFlags.None, new DisplayInfo( "Result" ), new HashSet<string> { "_signal" } )] );
+
+		var input = graph.AddNode( "input" );
+		var count = graph.AddNode( "property" );
+		var output = graph.AddNode( "output" );
+		count.Properties["_type"].Value = typeof( Crate );
+		count.Properties["_name"].Value = "Count";
+		count.Inputs.Target.Value = new Crate { Count = 4 };
+		output.Inputs.Signal.SetLink( input.Outputs.Signal );
+		output.Inputs.Result.SetLink( count.Outputs.Result );
+
+		var json = JsonSerializer.Serialize( graph.CreateDelegate<CountFn>(), Options );
+		var loaded = JsonSerializer.Deserialize<ActionGraphDelegate<CountFn>>( json, Options )!;
+
+		Assert.Contains( "\"Defaults\":{\"$3._value\":{\"Count\":4}}", json );
+		Assert.Equal( 4, loaded.Delegate() );
+		Assert.Equal( json, JsonSerializer.Serialize( loaded, Options ) );
+	}
+
+	[Fact]
+	public void SerializationOptionsReferToCachedGraphsAndRemapGuids()
+	{
+		var graph = AddGraph();
+		var cache = new SerializationOptions( Cache: new Cache( graph ) );
+		var json = JsonSerializer.Serialize( graph, Options );
+
+		using ( ActionGraph.PushSerializationOptions( cache with { WriteCacheReferences = true } ) )
+			Assert.Equal( $$"""{"__version":9,"__ref":"{{graph.Guid}}"}""", JsonSerializer.Serialize( graph, Options ) );
+
+		ActionGraph Load( SerializationOptions options, string source )
+		{
+			using var scope = ActionGraph.PushSerializationOptions( options );
+			return JsonSerializer.Deserialize<ActionGraph>( source, Options )!;
+		}
+
+		var newGuid = Guid.NewGuid();
+
+		Assert.Same( graph, Load( cache, json ) );
+		Assert.Same( graph, Load( cache, $$"""{"__version":9,"__ref":"{{graph.Guid}}"}""" ) );
+		Assert.NotSame( graph, Load( cache with { ForceUpdateCached = true }, json ) );
+		Assert.Equal( newGuid, Load( new SerializationOptions( GuidMap: new Dictionary<Guid, Guid> { [graph.Guid] = newGuid } ), json ).Guid );
+		Assert.NotEqual( graph.Guid, Load( new SerializationOptions( MakeGuidsUnique: true ), json ).Guid );
+		Assert.Equal( graph.Guid, Load( SerializationOptions.Empty, json ).Guid );
+	}
+}
