@@ -19,7 +19,7 @@ public sealed partial class AnimalAiController : Component
     [Property] public float HerdAlertRadius { get; set; } = 300f;
 
     // Registre statique des alertes par clé de troupeau (scene × species).
-    private static readonly Dictionary<long, (Vector3 FleeDir, float Time)> HerdAlerts = new();
+    private static readonly Dictionary<long, (Vector3 FleeDir, Vector3 Origin, float Time)> HerdAlerts = new();
     private const float HerdAlertMaxAge = 3f;
 
     private AnimalSpeciesConfig _cfg;
@@ -59,7 +59,7 @@ public sealed partial class AnimalAiController : Component
         if ( wish.LengthSquared > 4f )
             WorldRotation = Rotation.LookAt( wish.Normal, Vector3.Up );
 
-        UpdateMoodBubble( wish.LengthSquared > 4f );
+        UpdateMoodBubble( _fleeing );
         _movement.Drive( wish, allowNavMesh: true );
     }
 
@@ -68,7 +68,7 @@ public sealed partial class AnimalAiController : Component
     private void PublishHerdAlert( Vector3 fleeDir )
     {
         long key = HerdKey();
-        HerdAlerts[key] = ( fleeDir, Time.Now );
+        HerdAlerts[key] = ( fleeDir, WorldPosition, Time.Now );
     }
 
     private bool TryConsumeHerdAlert( out Vector3 fleeDir )
@@ -77,6 +77,7 @@ public sealed partial class AnimalAiController : Component
         long key = HerdKey();
         if ( !HerdAlerts.TryGetValue( key, out var alert ) ) return false;
         if ( Time.Now - alert.Time > HerdAlertMaxAge ) { HerdAlerts.Remove( key ); return false; }
+        if ( ( alert.Origin - WorldPosition ).Length > HerdAlertRadius ) return false;
         fleeDir = alert.FleeDir;
         return true;
     }

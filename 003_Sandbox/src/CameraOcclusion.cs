@@ -43,6 +43,61 @@ public sealed class CameraOcclusion : Component
 	[Property, Range( 1, 16 ), DefaultValue( 8 )]
 	public int MaxOcclusionChain { get; set; } = 8;
 
+	protected override void OnUpdate()
+	{
+		var target = ResolveTarget();
+		var camera = ResolveCamera();
+		if ( target == null || camera == null )
+			return;
+
+		// Rayon caméra -> joueur : chaque obstacle touché est ignoré par le rayon suivant.
+		var blockers = new HashSet<ModelRenderer>();
+		var bounds = target.GetBounds();
+		var trace = Scene.Trace.Ray( camera.WorldPosition, (bounds.Mins + bounds.Maxs) * 0.5f ).IgnoreGameObjectHierarchy( target );
+		for ( var i = 0; i < MaxOcclusionChain; i++ )
+		{
+			var hit = trace.Run();
+			if ( !hit.Hit )
+				break;
+			trace = trace.IgnoreGameObjectHierarchy( hit.GameObject );
+
+			var occluder = string.IsNullOrWhiteSpace( IncludeTags ) ? hit.GameObject : FindSmallestDescendantWithTag( hit.GameObject, IncludeTags );
+			if ( occluder == null || IsExcludedName( occluder.Name ) || IsExcludedName( occluder.Root.Name ) || HierarchyHasAnyTag( occluder, ExcludeTags ) )
+				continue;
+
+			var renderers = new HashSet<ModelRenderer>();
+			CollectRenderers( occluder, renderers );
+			if ( MaxRenderersToHide <= 0 || renderers.Count <= MaxRenderersToHide )
+				blockers.UnionWith( renderers );
+		}
+
+		if ( blockers.Count > 0 )
+			_sinceUnobstructedRay = 0f;
+		else if ( _sinceUnobstructedRay < RestoreDelaySeconds )
+			return;
+
+		foreach ( var mr in _hiddenRenderers.Where( mr => mr.IsValid() && !blockers.Contains( mr ) ) )
+			SetOccluded( mr, false );
+		foreach ( var mr in blockers )
+			SetOccluded( mr, true );
+		_hiddenRenderers.Clear();
+		_hiddenRenderers.UnionWith( blockers );
+
+		if ( DebugLog && _lastLog > 1f )
+		{
+			_lastLog = 0f;
+			Log.Info( $"[CameraOcclusion] {_hiddenRenderers.Count} renderer(s) masqué(s)" );
+		}
+	}
+
+	private void SetOccluded( ModelRenderer mr, bool hidden )
+	{
+		if ( OcclusionMaterial != null )
+			mr.MaterialOverride = hidden ? OcclusionMaterial : null;
+		else
+			mr.Enabled = !hidden;
+	}
+
 
 	private void CollectRenderers( GameObject occluderRoot, HashSet<ModelRenderer> into )
 	{

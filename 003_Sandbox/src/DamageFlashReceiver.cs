@@ -38,6 +38,15 @@ public sealed class DamageFlashReceiver : Component
 		_sinceFlashStarted = 0f;
 	}
 
+	protected override void OnUpdate()
+	{
+		if ( !_playing || _sinceFlashStarted < FlashDuration )
+			return;
+
+		Restore();
+		_playing = false;
+	}
+
 	private void Restore()
 	{
 		foreach ( var rend in _flashing )

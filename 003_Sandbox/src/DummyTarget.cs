@@ -36,6 +36,21 @@ public sealed class DummyTarget : Component
 		if ( Networking.IsHost && DummyNetworkId == 0 )
 			DummyNetworkId = ++_nextHostId;
 	}
+
+	protected override void OnUpdate()
+	{
+		if ( WasHitThisFrame && !_wasHitLastFrame )
+			_timeSinceHit = 0f;
+		_wasHitLastFrame = WasHitThisFrame;
+
+		var flashing = WasHitThisFrame && _timeSinceHit < HitFlashDuration;
+		if ( _renderer.IsValid() )
+			_renderer.Tint = flashing ? Color.Red : Color.White;
+
+		// Flash fini : chaque machine (le tir est diffusé à tous) réarme le mannequin pour le coup suivant.
+		if ( WasHitThisFrame && !flashing )
+			WasHitThisFrame = false;
+	}
 }
 
 /// <summary>Noyau hitscan partagé (joueur + IA) : trace + application des dégâts côté host via <span style="color: #4EC9B0;">HealthComponent</span>.<span style="color: #DCDCDC;">DamageSyncId</span>.</summary>

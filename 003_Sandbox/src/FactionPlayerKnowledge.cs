@@ -19,4 +19,27 @@ public static class FactionPlayerKnowledge
     }
 
     private static readonly Dictionary<Faction, Record> Records = new();
+
+    /// <summary>Un NPC de <paramref name="faction"/> voit le joueur en <paramref name="position"/> : l'info est rafraîchie,
+    /// la position n'est reprise que toutes les <see cref="ResampleInterval"/> s et si le joueur a bougé d'au moins <see cref="ResampleMinMove"/>.</summary>
+    public static void Report( Faction faction, Vector3 position )
+    {
+        if ( !Records.TryGetValue( faction, out var record )
+            || record.SinceResample >= ResampleInterval && (position - record.Position).Length >= ResampleMinMove )
+        {
+            record.Position = position;
+            record.SinceResample = 0f;
+        }
+
+        record.Age = 0f;
+        Records[faction] = record;
+    }
+
+    /// <summary>Dernière position du joueur connue de la faction, si le rapport date de moins de <paramref name="maxAge"/> secondes.</summary>
+    public static bool TryGet( Faction faction, float maxAge, out Vector3 position )
+    {
+        var known = Records.TryGetValue( faction, out var record ) && record.Age <= maxAge;
+        position = known ? record.Position : default;
+        return known;
+    }
 }

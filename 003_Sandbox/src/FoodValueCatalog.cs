@@ -1,7 +1,15 @@
 using System;
+using System.Collections.Generic;
 
 /// <summary>Valeur de faim rendue par chaque ressource mangeable (double-clic dans l’inventaire).</summary>
 public static class FoodValueCatalog
 {
-	public static bool TryGetHungerValue( string normalizedResourceId, out float hungerRestore ) => throw new NotImplementedException();
+	private static readonly Dictionary<string, float> HungerByResource = new( StringComparer.Ordinal )
+	{
+		["berry"] = 5f,
+		["rabbit_meat"] = 20f,
+	};
+
+	public static bool TryGetHungerValue( string normalizedResourceId, out float hungerRestore ) =>
+		HungerByResource.TryGetValue( normalizedResourceId ?? "", out hungerRestore );
 }

@@ -56,6 +56,38 @@ public sealed class IsometricCamera : Component
 			_playerController = Target.Components.Get<PlayerController>();
 	}
 
+	protected override void OnUpdate()
+	{
+		if ( FocusOverride is { IsValid: true } )
+		{
+			var focusLerp = FocusLerpSpeed * Time.Delta;
+			WorldPosition = Vector3.Lerp( WorldPosition, FocusOverride.WorldPosition, focusLerp );
+			WorldRotation = Rotation.Slerp( WorldRotation, FocusOverride.WorldRotation, focusLerp );
+			return;
+		}
+
+		// Sans Target : le joueur local, qui n’existe qu’après son spawn.
+		var target = Target ?? HUDHelper.GetLocalPlayer( Scene )?.GameObject;
+		if ( target is not { IsValid: true } )
+			return;
+		if ( _playerController?.GameObject != target )
+			_playerController = target.Components.Get<PlayerController>();
+
+		var turn = (TryDownInputAction( "CameraRotateLeft" ) ? 1f : 0f) - (TryDownInputAction( "CameraRotateRight" ) ? 1f : 0f);
+		if ( turn != 0f )
+			ApplyCameraRotation( turn * RotateSpeed * (ClientLocalSettings.ReduceCameraMotion ? 0.5f : 1f) * Time.Delta );
+
+		var wantedOffset = _playerController is { IsValid: true, SyncedSeat: not null } ? DriveOffset
+			: _playerController is { IsValid: true, IsAiming: true } ? AimOffset : Offset;
+		_activeOffset = Vector3.Lerp( _activeOffset, wantedOffset, DriveZoomSpeed * Time.Delta );
+
+		// Les offsets sont écrits pour le lacet d’origine : ils tournent avec le lacet courant.
+		var orbit = Rotation.FromYaw( Yaw - _orbitAuthorRotation.Angles().yaw );
+		var wantedPosition = target.WorldPosition + orbit * _activeOffset;
+		WorldPosition = FollowSpeed > 0f ? Vector3.Lerp( WorldPosition, wantedPosition, FollowSpeed * Time.Delta ) : wantedPosition;
+		WorldRotation = Rotation.From( Pitch, Yaw, 0f );
+	}
+
 	/// <summary>
 	/// Même garde que pour <see cref="Input.Pressed(string)"/> : <see cref="Input.Down(string,bool)"/> lève si l’action est absente.
 	/// </summary>

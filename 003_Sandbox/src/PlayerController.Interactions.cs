@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Sandbox;
 
@@ -15,26 +14,135 @@ public sealed partial class PlayerController
 	/// <summary>Véhicule dans lequel le joueur est entré par une <see cref="VehicleInteriorDoor"/>, ou null.</summary>
 	[Sync] public GameObject SyncedInteriorVehicle { get; set; }
 
-	public void StartCarry( CarryableProp prop ) => throw new NotImplementedException();
+	/// <summary>Prend <paramref name="prop"/> devant soi (lâche d’abord l’objet déjà porté).</summary>
+	public void StartCarry( CarryableProp prop )
+	{
+		if ( prop == null || prop == CarriedProp )
+			return;
 
-	public void StopCarry( bool throwIt = false ) => throw new NotImplementedException();
+		StopCarry();
+		CarriedProp = prop;
+		prop.OnPickedUp( this );
+	}
 
-	public void RequestEnterInterior( GameObject vehicle, VehicleInteriorDoor door ) => throw new NotImplementedException();
+	/// <summary>Lâche l’objet porté ; <paramref name="throwIt"/> : le lance devant soi (ThrowForce, ThrowUpFraction).</summary>
+	public void StopCarry( bool throwIt = false )
+	{
+		var prop = CarriedProp;
+		if ( prop == null )
+			return;
 
-	public void RequestExitInterior( GameObject vehicle, VehicleInteriorDoor door ) => throw new NotImplementedException();
+		CarriedProp = null;
+		var velocity = throwIt ? (WorldRotation.Forward + Vector3.Up * prop.ThrowUpFraction).Normal * prop.ThrowForce : Vector3.Zero;
+		prop.OnDropped( velocity );
+	}
 
-	public void ApplyInteriorEnterAuthoritative( GameObject vehicle, VehicleInteriorDoor door ) => throw new NotImplementedException();
+	/// <summary>
+	/// Propriétaire, chaque frame : assis, le joueur suit son siège et Vault le fait quitter ; l’objet porté suit le
+	/// joueur (CarryDistance devant, CarryHeight au-dessus) et Attack1 le lance.
+	/// </summary>
+	protected override void OnUpdate()
+	{
+		if ( IsProxy )
+			return;
 
-	public void ApplyInteriorExitAuthoritative( GameObject vehicle, VehicleInteriorDoor door ) => throw new NotImplementedException();
+		if ( SyncedSeat != null )
+		{
+			WorldPosition = SyncedSeat.WorldPosition;
+			WorldRotation = SyncedSeat.WorldRotation;
+			if ( Input.Pressed( "Vault" ) && !HUDHelper.IsAnyModalUiOpen )
+				RpcHostLeaveSeat();
+		}
+
+		var prop = CarriedProp;
+		if ( prop == null )
+			return;
+
+		prop.CarryUpdate( WorldPosition + WorldRotation.Forward * prop.CarryDistance + Vector3.Up * prop.CarryHeight, WorldRotation );
+		if ( prop.CanThrow && Input.Pressed( "Attack1" ) && !HUDHelper.IsAnyModalUiOpen )
+			StopCarry( true );
+	}
+
+	/// <summary>Host : libère le siège de ce joueur (Vault en étant assis).</summary>
+	[Rpc.Host( NetFlags.Reliable )]
+	private void RpcHostLeaveSeat()
+	{
+		CurrentSeat?.Vacate();
+	}
+
+	/// <summary>Côté local : le host (ou hors ligne) applique lui-même ; un client passe par la RPC host de la porte.</summary>
+	public void RequestEnterInterior( GameObject vehicle, VehicleInteriorDoor door )
+	{
+		if ( GameNetworkAuthority.IsOfflineOrHost )
+			ApplyInteriorEnterAuthoritative( vehicle, door );
+	}
+
+	/// <summary>Côté local : le host (ou hors ligne) applique lui-même ; un client passe par la RPC host de la porte.</summary>
+	public void RequestExitInterior( GameObject vehicle, VehicleInteriorDoor door )
+	{
+		if ( GameNetworkAuthority.IsOfflineOrHost )
+			ApplyInteriorExitAuthoritative( vehicle, door );
+	}
+
+	/// <summary>Host : le joueur devient enfant du véhicule, EnterOffset à l’intérieur de la porte, tourné vers l’intérieur.</summary>
+	public void ApplyInteriorEnterAuthoritative( GameObject vehicle, VehicleInteriorDoor door )
+	{
+		var outward = GetDoorExitDirection( door );
+		GameObject.SetParent( vehicle, true );
+		PlaceAt( door.WorldPosition - outward * door.EnterOffset, -outward );
+		SyncedInteriorVehicle = vehicle;
+	}
+
+	/// <summary>Host : le joueur quitte le véhicule, ExitOffset dehors devant la porte, tourné vers l’extérieur.</summary>
+	public void ApplyInteriorExitAuthoritative( GameObject vehicle, VehicleInteriorDoor door )
+	{
+		var outward = GetDoorExitDirection( door );
+		GameObject.SetParent( null, true );
+		PlaceAt( door.WorldPosition + outward * door.ExitOffset, outward );
+		SyncedInteriorVehicle = null;
+	}
+
+	/// <summary>Sens de sortie de la porte dans le monde, à plat.</summary>
+	private static Vector3 GetDoorExitDirection( VehicleInteriorDoor door ) => (door.GetDoorWorldRotation() * door.ExitDirection).WithZ( 0f ).Normal;
+
+	private void PlaceAt( Vector3 position, Vector3 facing )
+	{
+		WorldPosition = position;
+		if ( !facing.IsNearlyZero() )
+			WorldRotation = Rotation.LookAt( facing, Vector3.Up );
+		if ( _cc is not null )
+			_cc.Velocity = Vector3.Zero;
+	}
 
 	/// <summary>Host, à la mort : libère le siège, sort de l’intérieur du véhicule.</summary>
-	public void HostClearVehicleAndInteriorForDeath() => throw new NotImplementedException();
+	public void HostClearVehicleAndInteriorForDeath()
+	{
+		CurrentSeat?.Vacate();
+		SyncedInteriorVehicle = null;
+		GameObject.SetParent( null, true );
+	}
 
-	public void UseHealItem( HealItemDefinition def ) => throw new NotImplementedException();
+	/// <summary>Host : soigne selon le type du consommable, d’un coup (Instant) ou dans la durée (OverTime).</summary>
+	[Rpc.Host( NetFlags.Reliable )]
+	public void UseHealItem( HealItemDefinition def )
+	{
+		var health = Components.Get<HealthComponent>();
+		if ( health == null )
+			return;
+
+		if ( def.HealType == HealItemType.Instant )
+			health.ApplyHealInstant( def.HealAmount );
+		else
+			health.ApplyHealOverTime( def.HealPerSecond, def.DurationSeconds );
+	}
 
 	/// <summary>Propriétaire : reçoit dans son inventaire le ramassage validé par le host (<see cref="GroundItemCodec"/>).</summary>
+	[Rpc.Owner( NetFlags.Reliable )]
 	public void RpcOwnerGrantInventoryPickup( byte kind, string weaponId, int magazineAmmo, int ammoTypeOrdinal, int ammoCount, string resourceId, int resourceCount )
-		=> throw new NotImplementedException();
+	{
+		var item = GroundItemCodec.FromParts( kind, weaponId, magazineAmmo, ammoTypeOrdinal, ammoCount, resourceId, resourceCount );
+		Components.Get<PlayerInventory>()?.TryAddItem( item );
+	}
 
 	/// <summary>
 	/// Après le pas physique de <paramref name="rail"/> : un joueur debout sur une caisse de ce convoi (ou sur la passerelle

@@ -31,6 +31,31 @@ public sealed class PlayerFocusController : Component
 			RestoreLocalPlayerRenderers();
 	}
 
+	protected override void OnUpdate()
+	{
+		// Réactive l’interaction un peu après la sortie, pour que la touche de sortie ne relance pas le focus.
+		if ( _pendingReenableInteraction && _sinceInteractionSystemDisabled > 0.2f )
+		{
+			_pendingReenableInteraction = false;
+			if ( _interactionSystem is { IsValid: true } )
+				_interactionSystem.Enabled = true;
+		}
+
+		if ( !IsFocused || IsProxy )
+			return;
+
+		// Le E qui vient d’ouvrir le focus (même frame) ne le referme pas.
+		if ( _sinceInteractionSystemDisabled > 0f && (Input.Pressed( "Use" ) || Input.EscapePressed) )
+		{
+			if ( Input.EscapePressed )
+				HUDHelper.NotifyEscapeConsumedByOtherUi();
+			ExitFocus();
+			return;
+		}
+
+		CurrentFocus.OnFocusUpdate( GameObject );
+	}
+
 	private void EnsureRefs()
 	{
 		_pc ??= Components.Get<PlayerController>();
@@ -63,7 +88,10 @@ public sealed class PlayerFocusController : Component
 
 		// ── Disable interaction while in focus (avoids conflicting hints) ─────
 		if ( _interactionSystem is { IsValid: true } )
+		{
 			_interactionSystem.Enabled = false;
+			_sinceInteractionSystemDisabled = 0f;
+		}
 
 		HideLocalPlayerRenderers();
 

@@ -40,6 +40,19 @@ public sealed class PlayerProximityRenderCull : Component
 		_sinceCheck = (float)(System.Random.Shared.NextDouble() * Math.Max( 0.02, CheckIntervalSeconds ));
 	}
 
+	protected override void OnUpdate()
+	{
+		if ( _sinceCheck < CheckIntervalSeconds || GetViewerWorldPosition() is not Vector3 viewer )
+			return;
+
+		_sinceCheck = 0f;
+		var distance = MeasureDistance( viewer );
+		if ( distance > HideBeyondDistance )
+			SetHidden( true );
+		else if ( distance < ShowWithinDistance )
+			SetHidden( false );
+	}
+
 	Vector3? GetViewerWorldPosition()
 	{
 		if ( UseMainCameraPosition && Scene is not null )

@@ -53,6 +53,12 @@ public static class Rpc
 	}
 
 	[AttributeUsage( AttributeTargets.Method )]
+	public sealed class OwnerAttribute( NetFlags flags = 0 ) : Attribute
+	{
+		public NetFlags Flags { get; } = flags;
+	}
+
+	[AttributeUsage( AttributeTargets.Method )]
 	public sealed class BroadcastAttribute( NetFlags flags = 0 ) : Attribute
 	{
 		public NetFlags Flags { get; } = flags;

@@ -57,7 +57,7 @@ public class PlayerTests
 		Assert.Equal( player.HungerMax, player.Hunger );
 	}
 
-	[Fact( Skip = "Dying calls PlayerController.HostClearVehicleAndInteriorForDeath, a placeholder until issue 15" )]
+	[Fact]
 	public void AtZeroHealthThePlayerIsDeadThenRespawnsAtASpawnPointRefilled()
 	{
 		var host = World.Load( GameScenes.World );

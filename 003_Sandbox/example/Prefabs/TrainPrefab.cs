@@ -36,6 +36,7 @@ public static class TrainPrefab
 		GameScenes.Collider( grip, new Vector3( 12f, 12f, 40f ) );
 		GameScenes.Model( grip, new Color( 0.8f, 0.2f, 0.2f ) );
 		lever.CameraFocusPoint = GameScenes.Object( "CameraFocusPoint", locomotive, new Vector3( -120f, 160f, 220f ) );
+		lever.CameraFocusPoint.LocalRotation = Rotation.LookAt( lever.LeverPivot.WorldPosition - lever.CameraFocusPoint.WorldPosition );
 		lever.PlayerStandAnchor = GameScenes.Object( "PlayerStandAnchor", locomotive, new Vector3( 60f, 40f, 24f ) );
 
 		root.Components.Create<TrainFuelTank>().InitialFuel = 300f;

@@ -4,7 +4,8 @@ namespace Sandbox003.Example.Scenes;
 
 /// <summary>
 /// The world: the GameManager with its player prefab, the camera, the HUD, a looping rail with its station (whose
-/// terminal spawns the team train prefab on start) and a few pickups. Each part is built in its own file.
+/// terminal spawns the team train prefab on start), a few pickups, the NPCs and the yard's interactables. Each part is
+/// built in its own file.
 /// </summary>
 public static partial class WorldScene
 {
@@ -17,6 +18,9 @@ public static partial class WorldScene
 		BuildCamera();
 		BuildHud();
 		BuildPickups();
+		BuildNpcs();
+		BuildInteractables();
+		BuildWaterTowerAndDummy();
 	}
 
 	/// <summary>The root of the game: it creates the lobby on start and spawns the player on the team train.</summary>
