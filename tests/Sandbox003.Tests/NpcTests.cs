@@ -15,8 +15,6 @@ public class NpcTests
 		var host = World.Load( GameScenes.World );
 		var player = GameManager.LocalPlayer;
 		player.WorldPosition = Field;
-		// The player's body, that shots hit (the example's player prefab has none).
-		GameScenes.Collider( player.GameObject, new Vector3( 32f, 32f, 72f ), new Vector3( 0f, 0f, 36f ) );
 		return (host, player);
 	}
 

@@ -5,7 +5,7 @@ namespace Sandbox003.Example.Prefabs;
 /// <summary>
 /// The player prefab (a disabled root that the GameManager clones for each connection): the game's own
 /// PlayerController with the engine's CharacterController, health, inventory, weapons, interaction, wagon
-/// building and focus, and a child "Weapon" where weapons are held.
+/// building and focus, a body collider that shots can hit, and a child "Weapon" where weapons are held.
 /// </summary>
 public static class PlayerPrefab
 {
@@ -23,6 +23,7 @@ public static class PlayerPrefab
 		root.Components.Create<WagonBuildController>();
 		root.Components.Create<PlayerFocusController>();
 		GameScenes.Model( root, new Color( 0.9f, 0.7f, 0.5f ) );
+		GameScenes.Collider( root, new Vector3( 32f, 32f, 72f ), new Vector3( 0f, 0f, 36f ) );
 		return root;
 	}
 }
