@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Sandbox;
 
@@ -12,6 +11,18 @@ public sealed class ChestLootTable : Component
 {
 	[Property] public List<ChestLootRollEntry> Entries { get; set; } = new();
 
+	protected override void OnStart()
+	{
+		var chest = Components.Get<WagonChestBuildable>( true );
+		if ( GameNetworkAuthority.IsOfflineOrHost && chest is not null )
+			chest.HostFillEmptySlots( LootTableRoller.RollLootStacks( Entries ) );
+	}
+
 	/// <summary>Coffre construit par un joueur : pas de loot.</summary>
-	public static void DisableForPlayerPlacedChest( GameObject chestRoot ) => throw new NotImplementedException();
+	public static void DisableForPlayerPlacedChest( GameObject chestRoot )
+	{
+		var table = chestRoot?.Components.Get<ChestLootTable>( true );
+		if ( table is not null )
+			table.Enabled = false;
+	}
 }

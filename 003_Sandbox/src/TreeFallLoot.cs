@@ -42,6 +42,9 @@ public sealed class TreeFallLoot : Component, Component.IFixedUpdateSubscriber
 	{
 		if ( Health is null || !Health.IsValid )
 			Health = Components.Get<HealthComponent>();
+		// Comme les autres loots à la mort : l'arbre reste pour tomber, la boucle le détruit après ses bûches.
+		if ( Health is not null )
+			Health.DestroyOnDeath = false;
 		if ( Body is null || !Body.IsValid )
 			Body = Components.Get<Rigidbody>();
 		if ( Body is not null )
@@ -49,6 +52,55 @@ public sealed class TreeFallLoot : Component, Component.IFixedUpdateSubscriber
 			Body.MotionEnabled = false;
 			Body.Gravity = false;
 		}
+	}
+
+	/// <summary>À 0 PV : l'arbre tombe (couple <see cref="FallTorque"/> ou bascule auto), puis après <see cref="FallDelaySeconds"/> ses bûches apparaissent et il disparaît.</summary>
+	protected override void OnFixedUpdate()
+	{
+		if ( !GameNetworkAuthority.IsOfflineOrHost || _spawnedLoot || Health is null || !Health.IsValid || Health.IsAlive )
+			return;
+
+		if ( !_felled )
+		{
+			_felled = true;
+			_sinceFell = 0f;
+			if ( Body is null || !Body.IsValid )
+				return;
+			Body.MotionEnabled = true;
+			Body.Gravity = true;
+			if ( FallTorque.IsNearlyZero() )
+			{
+				ApplyAutoTumble();
+				Body.Velocity = Rotation.FromYaw( System.Random.Shared.NextSingle() * 360f ).Forward * AutoTumblePushSpeed;
+			}
+			else
+				Body.ApplyTorque( FallTorque );
+			return;
+		}
+
+		if ( _sinceFell < FallDelaySeconds )
+			return;
+		_spawnedLoot = true;
+
+		// Une bûche portable par unité ; sans prefab, des pickups de LogsPerPickup bûches.
+		for ( int left = LogCount; left > 0; )
+		{
+			float angle = System.Random.Shared.NextSingle() * MathF.PI * 2f;
+			float dist = System.Random.Shared.NextSingle() * LogSpawnRadius;
+			var pos = SnapLogSpawnToGround( WorldPosition + new Vector3( MathF.Cos( angle ) * dist, MathF.Sin( angle ) * dist, 0f ) );
+			var rot = Rotation.FromYaw( System.Random.Shared.NextSingle() * 360f );
+			var log = WorldPickupSpawner.SpawnCarryablePrefabAt( Scene, pos, rot, LogPrefabPath );
+			if ( log is not null )
+			{
+				WakeLogRigidbody( log );
+				left--;
+				continue;
+			}
+			int n = Math.Min( left, Math.Max( 1, LogsPerPickup ) );
+			WorldPickupSpawner.SpawnAt( Scene, pos, rot, InventoryItem.FromResource( LogResourceId, n ) );
+			left -= n;
+		}
+		GameObject.Destroy();
 	}
 
 	/// <summary>Raycast vers le bas depuis au-dessus du point cible (Z = haut).</summary>

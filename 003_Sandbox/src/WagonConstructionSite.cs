@@ -50,6 +50,14 @@ public sealed class WagonConstructionSite : InteractableBase, Component.ITrigger
 		EnsureDepositTrigger();
 	}
 
+	protected override void OnFixedUpdate()
+	{
+		if ( !GameNetworkAuthority.IsOfflineOrHost || _sinceGroundPull < GroundPullInterval )
+			return;
+		_sinceGroundPull = 0f;
+		HostTryPullOneGroundResource();
+	}
+
 	/// <summary>Trigger : <see cref="CarryableProp"/> + <see cref="WorldPickup"/> (drop inventaire).</summary>
 	private void EnsureDepositTrigger()
 	{

@@ -21,6 +21,7 @@ public static partial class WorldScene
 		BuildNpcs();
 		BuildInteractables();
 		BuildWaterTowerAndDummy();
+		BuildItems();
 	}
 
 	/// <summary>The root of the game: it creates the lobby on start and spawns the player on the team train.</summary>

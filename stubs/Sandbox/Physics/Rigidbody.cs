@@ -24,6 +24,9 @@ public class Rigidbody : Component
 
 	public void ApplyForce( Vector3 force ) => Velocity += force / Mass * Time.Delta;
 
+	/// <summary>Changes the spin at once like ApplyForce does the velocity (the body's inertia is taken as its Mass).</summary>
+	public void ApplyTorque( Vector3 torque ) => AngularVelocity += torque / Mass * Time.Delta;
+
 	/// <summary>Like ApplyForce: the turn a force off the centre would give is not simulated.</summary>
 	public void ApplyForceAt( Vector3 position, Vector3 force ) => ApplyForce( force );
 
