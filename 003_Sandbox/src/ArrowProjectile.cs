@@ -80,6 +80,37 @@ public sealed class ArrowProjectile : Component
 		go.NetworkSpawn();
 	}
 
+	/// <summary>
+	/// Host : avance la flèche sous la gravité en traçant chaque segment. Un <see cref="HealthComponent"/> vivant touché
+	/// prend les dégâts ; toute autre surface la plante et laisse un pickup <c>ammo_arrow</c> temporaire.
+	/// </summary>
+	protected override void OnFixedUpdate()
+	{
+		if ( _finished || !GameNetworkAuthority.IsOfflineOrHost )
+			return;
+
+		_velocity += Vector3.Down * Gravity * Time.Delta;
+		var from = WorldPosition;
+		var step = _velocity * Time.Delta;
+		if ( TryTraceArrow( from, step.Normal, step.Length, out var hitPos, out var hitNormal, out var hitGo ) )
+		{
+			_finished = true;
+			var health = hitGo.Components.Get<HealthComponent>( FindMode.InSelf | FindMode.InParent );
+			if ( health is not null && health.IsAlive )
+				health.ApplyDamage( _damage, _attackerRoot );
+			else
+				WorldPickupSpawner.SpawnAt( Scene, hitPos + hitNormal * StuckPickupSurfaceOffset, WorldRotation, InventoryItem.FromResource( "ammo_arrow", 1 ) )
+					?.Components.Create<HostTemporaryPickupCleanup>();
+			GameObject.Destroy();
+			return;
+		}
+
+		WorldPosition = from + step;
+		WorldRotation = Rotation.LookAt( _velocity );
+		if ( _flightAge > MaxFlightSeconds )
+			GameObject.Destroy();
+	}
+
 	bool TryTraceArrow( Vector3 from, Vector3 dirUnit, float distance, out Vector3 hitPos, out Vector3 hitNormal, out GameObject hitGo )
 	{
 		hitPos = default;
@@ -118,5 +149,11 @@ public sealed class HostTemporaryPickupCleanup : Component
 	protected override void OnStart()
 	{
 		_age = 0f;
+	}
+
+	protected override void OnUpdate()
+	{
+		if ( GameNetworkAuthority.IsOfflineOrHost && _age > LifetimeSeconds )
+			GameObject.Destroy();
 	}
 }

@@ -45,6 +45,27 @@ public sealed class VehicleDriverSeat : VehicleSeat
 		return true;
 	}
 
+	/// <summary>Client conducteur, chaque frame : envoie throttle / steer au véhicule quand ils changent.</summary>
+	protected override void OnUpdate()
+	{
+		if ( Vehicle == null || Vehicle.IsBotDriven || !IsLocalHumanDrivingThisSeat() )
+			return;
+
+		var move = ReadVehicleMove();
+		if ( LogDrivingInputs && _driveInputLogTimer > DriveInputLogInterval )
+		{
+			_driveInputLogTimer = 0;
+			Log.Info( $"[Vehicle] entrées conducteur throttle={move.y:0.00} steer={move.x:0.00}" );
+		}
+
+		if ( move.y == _lastThrottle && move.x == _lastSteer )
+			return;
+
+		_lastThrottle = move.y;
+		_lastSteer = move.x;
+		Vehicle.SetDriveInputs( move.y, move.x );
+	}
+
 	[Description( "Release the driver seat and broadcast zero inputs so the vehicle coasts to a stop." )]
 	public override void Vacate()
 	{

@@ -4,8 +4,10 @@ namespace Sandbox003.Example.Prefabs;
 
 /// <summary>
 /// The team train prefab ("prefabs/train/team_train.prefab", which the station terminal clones): a root with the
-/// rail follower, the speed lever, the fuel tank and the coupling, and two cars (a locomotive and a wagon), each a
-/// moving platform with its deck and gangway socket; the wagon holds the players' spawn points.
+/// rail follower, the speed lever, the fuel tank and the coupling, and three cars (a locomotive, a wagon and a flatcar),
+/// each a moving platform with its deck; the locomotive and the wagon face each other with gangway sockets, the flatcar
+/// has none (its gangway joins the decks' edges). The wagon holds the players' spawn points, the locomotive the hold
+/// where sticks are dropped as fuel and the hold's fuel display.
 /// </summary>
 public static class TrainPrefab
 {
@@ -13,6 +15,9 @@ public static class TrainPrefab
 
 	/// <summary>Arc distance from the locomotive back to the wagon.</summary>
 	public const float WagonArcOffset = 360f;
+
+	/// <summary>Arc distance from the locomotive back to the flatcar.</summary>
+	public const float FlatcarArcOffset = 720f;
 
 	public static GameObject Build()
 	{
@@ -22,13 +27,14 @@ public static class TrainPrefab
 
 		var locomotive = Car( "Locomotive", root, GangwaySocketSide.Back, -150f );
 		var wagon = Car( "Wagon", root, GangwaySocketSide.Front, 150f );
+		var flatcar = Car( "Flatcar", root, null, 0f );
 		for ( var i = 0; i < 2; i++ )
 			GameScenes.Object( $"PlayerSpawn_{i}", wagon, new Vector3( i * 60f - 30f, 0f, 24f ) )
 				.Components.Create<TrainPlayerSpawnPoint>().SpawnOrder = i;
 
 		var along = root.Components.Create<TrainAlongRail>();
-		along.CarsInOrder = [locomotive, wagon];
-		along.ArcOffsetFromLead = [0f, WagonArcOffset];
+		along.CarsInOrder = [locomotive, wagon, flatcar];
+		along.ArcOffsetFromLead = [0f, WagonArcOffset, FlatcarArcOffset];
 
 		var lever = root.Components.Create<TrainSpeedControl>();
 		lever.LeverPivot = GameScenes.Object( "LeverPivot", locomotive, new Vector3( 100f, 40f, 24f ) );
@@ -40,6 +46,13 @@ public static class TrainPrefab
 		lever.PlayerStandAnchor = GameScenes.Object( "PlayerStandAnchor", locomotive, new Vector3( 60f, 40f, 24f ) );
 
 		root.Components.Create<TrainFuelTank>().InitialFuel = 300f;
+		var hold = GameScenes.Object( "Hold_area", locomotive, new Vector3( 120f, -30f, 44f ) );
+		hold.Components.Create<TrainNoseFuelDropZone>();
+		GameScenes.Collider( hold, new Vector3( 40f, 60f, 40f ) );
+		GameScenes.Model( hold, new Color( 0.3f, 0.25f, 0.2f ) );
+		var display = GameScenes.Object( "Hold_display", locomotive, new Vector3( 120f, -30f, 110f ) );
+		display.Components.Create<WorldPanel>();
+		display.Components.Create<TrainHoldFuelDisplay>();
 		root.Components.Create<TrainCouplingManager>();
 		return root;
 	}
@@ -47,8 +60,8 @@ public static class TrainPrefab
 	/// <summary>Makes <paramref name="root"/> the prefab found under <see cref="Path"/>.</summary>
 	public static void Register( GameObject root ) => ResourceLibrary.Register( Path, new PrefabFile { ResourcePath = Path, Root = root } );
 
-	/// <summary>A car: a moving platform with a 300 x 140 deck (top 24 units above the rail) and one gangway socket.</summary>
-	private static GameObject Car( string name, GameObject root, GangwaySocketSide side, float socketX )
+	/// <summary>A car: a moving platform with a 300 x 140 deck (top 24 units above the rail) and a gangway socket on <paramref name="side"/> if any.</summary>
+	private static GameObject Car( string name, GameObject root, GangwaySocketSide? side, float socketX )
 	{
 		var car = GameScenes.Object( name, root );
 		car.Tags.Add( "train" );
@@ -59,7 +72,8 @@ public static class TrainPrefab
 		deck.Tags.Add( "train_floor" );
 		GameScenes.Collider( deck, new Vector3( 300f, 140f, 8f ) );
 
-		GameScenes.Object( $"Gangway{side}", car, new Vector3( socketX, 0f, 24f ) ).Components.Create<TrainGangwaySocket>().Side = side;
+		if ( side is { } s )
+			GameScenes.Object( $"Gangway{s}", car, new Vector3( socketX, 0f, 24f ) ).Components.Create<TrainGangwaySocket>().Side = s;
 		return car;
 	}
 }

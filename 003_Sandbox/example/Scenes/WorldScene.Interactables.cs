@@ -7,7 +7,7 @@ public static partial class WorldScene
 
 	/// <summary>
 	/// Things to use with E in the yard: a shed door, a log to carry and throw, a bandage and rabbit meat to pick up,
-	/// and a parked van with a passenger seat and a side door into its interior.
+	/// and a van to drive, with a passenger seat and a side door into its interior.
 	/// </summary>
 	private static void BuildInteractables()
 	{
@@ -29,15 +29,15 @@ public static partial class WorldScene
 		BuildVan( YardPosition + new Vector3( 400f, 0f, 0f ) );
 	}
 
-	/// <summary>A parked van: a passenger seat inside and a door on its right side (exit towards its right).</summary>
+	/// <summary>
+	/// A van parked on the lot: a driver seat at the front, a passenger seat inside and a door on its right side
+	/// (exit towards its right).
+	/// </summary>
 	private static void BuildVan( Vector3 position )
 	{
-		var van = GameScenes.Object( "Van", position: position );
-		van.Tags.Add( "vehicle" );
-		van.Components.Create<BaseVehicle>();
-		GameScenes.Collider( van, new Vector3( 200f, 100f, 80f ), new Vector3( 0f, 0f, 40f ) );
-		GameScenes.Model( van, new Color( 0.2f, 0.4f, 0.6f ) );
+		var van = Vehicle( "Van", position, new Color( 0.2f, 0.4f, 0.6f ) ).GameObject;
 
+		GameScenes.Object( "DriverSeat", van, new Vector3( 75f, 0f, 30f ) ).Components.Create<VehicleDriverSeat>();
 		GameScenes.Object( "Seat", van, new Vector3( 40f, 0f, 30f ) ).Components.Create<VehicleSeat>();
 		GameScenes.Object( "Door", van, new Vector3( 0f, -60f, 0f ) ).Components.Create<VehicleInteriorDoor>().ExitDirection = Vector3.Right;
 	}

@@ -3,9 +3,9 @@ using Sandbox003.Example.Prefabs;
 namespace Sandbox003.Example.Scenes;
 
 /// <summary>
-/// The world: the GameManager with its player prefab, the camera, the HUD, a looping rail with its station (whose
-/// terminal spawns the team train prefab on start), a few pickups, the NPCs and the yard's interactables. Each part is
-/// built in its own file.
+/// The world: the GameManager with its player prefab, the camera, the HUD, a looping rail with its track and station
+/// (whose terminal spawns the team train prefab on start), a few pickups, the NPCs, the lot's vehicles and the yard's
+/// interactables. Each part is built in its own file.
 /// </summary>
 public static partial class WorldScene
 {
@@ -13,15 +13,18 @@ public static partial class WorldScene
 	{
 		var rail = BuildRail();
 		var station = BuildStation();
+		BuildTrack( rail );
 		TrainPrefab.Register( TrainPrefab.Build() );
 		BuildGameManager( rail, station );
 		BuildCamera();
 		BuildHud();
 		BuildPickups();
 		BuildNpcs();
+		BuildVehicles();
 		BuildInteractables();
 		BuildWaterTowerAndDummy();
 		BuildItems();
+		BuildWeapons();
 	}
 
 	/// <summary>The root of the game: it creates the lobby on start and spawns the player on the team train.</summary>
