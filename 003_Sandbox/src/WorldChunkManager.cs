@@ -262,7 +262,8 @@ public sealed class WorldChunkManager : Component, Component.IFixedUpdateSubscri
             return;
         }
 
-        var rng = new Random( WorldSeed ^ HashCode.Combine( chunkX, chunkY ) );
+        // Graine stable d'une partie à l'autre (HashCode.Combine change à chaque lancement du processus).
+        var rng = new Random( WorldSeed ^ (chunkX * 73856093) ^ (chunkY * 19349663) );
         var spawned = new List<GameObject>();
         var placed = new List<Vector2>();
 

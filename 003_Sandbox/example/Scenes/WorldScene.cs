@@ -25,6 +25,7 @@ public static partial class WorldScene
 		BuildWaterTowerAndDummy();
 		BuildItems();
 		BuildWeapons();
+		BuildTerrain();
 	}
 
 	/// <summary>The root of the game: it creates the lobby on start and spawns the player on the team train.</summary>

@@ -70,7 +70,8 @@ public static class Input
 	public static void ClearActions() => actionsCleared = true;
 
 	public static string GetButtonOrigin( string action, bool ignoreKeyboard = false ) =>
-		origins.TryGetValue( action, out var key ) ? key : null;
+		IGameInstance.Current is GameInstance game && game.TryGetBind( action, out var bound ) ? bound
+		: origins.TryGetValue( action, out var key ) ? key : null;
 
 	internal static void SetAction( string action, bool down )
 	{
