@@ -8,6 +8,9 @@ public static class FoodValueCatalog
 	{
 		["berry"] = 5f,
 		["rabbit_meat"] = 20f,
+		// Plats du feu de camp (config/campfire_cooking.json).
+		["cooked_rabbit_meat"] = 35f,
+		["rabbit_stew"] = 50f,
 	};
 
 	public static bool TryGetHungerValue( string normalizedResourceId, out float hungerRestore ) =>

@@ -268,6 +268,21 @@ public sealed class MetalFurnaceBuildable : InteractableBase, IHoldInteractable
 			OnStagingBlobChanged( "", StagingBlob ?? "" );
 	}
 
+	protected override void OnFixedUpdate()
+	{
+		base.OnFixedUpdate();
+		if ( !GameNetworkAuthority.IsOfflineOrHost )
+			return;
+		if ( SmeltPhaseSync == PhaseSmelting && SmeltingEndsAt > 0f && Time.Now >= SmeltingEndsAt )
+			HostFinishSmelting();
+		else if ( SmeltPhaseSync == PhaseIdle && _sinceDepositRetry >= DepositRetryInterval )
+		{
+			// Pickups restés dans le volume (posés pendant une fusion ou juste après un vidage).
+			_sinceDepositRetry = 0f;
+			HostTryAbsorbOverlappingPickup();
+		}
+	}
+
 	private void HostFinishSmelting()
 	{
 		SmeltPhaseSync = PhaseReady;

@@ -22,37 +22,195 @@ public sealed class WorkbenchBuildable : InteractableBase
 	/// <summary>Le panneau établi du HUD se ferme au-delà de cette distance.</summary>
 	[Property] public float BenchUiAutoCloseDistance { get; set; } = 300f;
 
-	public override string InteractLabel => throw new NotImplementedException();
+	/// <summary>Host : le contenu ; client : décodé de <see cref="StagingBlob"/> à chaque changement.</summary>
+	private InventoryItem[] _slots = new InventoryItem[WorkbenchInventoryCodec.SlotCount];
+	private string _decodedBlob = "";
 
-	public override void Interact( GameObject interactor ) => throw new NotImplementedException();
+	public override string InteractLabel => "Établi";
 
-	public InventoryItem GetSlotForUi( int index ) => throw new NotImplementedException();
+	public override void Interact( GameObject interactor ) => HUDHelper.OpenWorkbenchStorageUi( this );
 
-	public IEnumerable<WorkbenchRecipeDto> GetCraftRecipesForUi() => throw new NotImplementedException();
+	protected override void OnStart()
+	{
+		base.OnStart();
+		EnsureDepositTrigger();
+	}
 
-	public bool IsRecipeCraftable( WorkbenchRecipeDto recipe ) => throw new NotImplementedException();
+	/// <summary>Volume de dépôt (enfant <code>WorkbenchDepositVolume</code>) : l'établi et l'espace au-dessus, s'il manque (établi sans prefab).</summary>
+	private void EnsureDepositTrigger()
+	{
+		foreach ( var ch in GameObject.Children )
+		{
+			if ( ch != null && ch.IsValid && ch.Name == "WorkbenchDepositVolume" )
+				return;
+		}
 
-	public bool IsRecipeCraftable( CraftRecipeId recipe ) => throw new NotImplementedException();
+		var go = new GameObject( true, "WorkbenchDepositVolume" ) { NetworkMode = NetworkMode.Never, Parent = GameObject, LocalPosition = new Vector3( 0f, 0f, 25f ) };
+		var col = go.Components.Create<BoxCollider>();
+		col.IsTrigger = true;
+		col.Scale = new Vector3( 50f, 50f, 100f );
+		go.Components.Create<WorkbenchDepositVolume>();
+	}
+
+	private InventoryItem[] Slots
+	{
+		get
+		{
+			if ( !GameNetworkAuthority.IsOfflineOrHost && _decodedBlob != StagingBlob )
+			{
+				_decodedBlob = StagingBlob;
+				_slots = WorkbenchInventoryCodec.Decode( StagingBlob );
+			}
+			return _slots;
+		}
+	}
+
+	public InventoryItem GetSlotForUi( int index ) => index >= 0 && index < WorkbenchInventoryCodec.SlotCount ? Slots[index] : null;
+
+	public IEnumerable<WorkbenchRecipeDto> GetCraftRecipesForUi() => WorkbenchRecipeCatalog.GetRecipesOrdered();
+
+	public bool IsRecipeCraftable( WorkbenchRecipeDto recipe ) => WorkbenchRecipeCatalog.CanCraft( Slots, recipe );
+
+	public bool IsRecipeCraftable( CraftRecipeId recipe ) => WorkbenchRecipeCatalog.TryGetRecipe( recipe, out var r ) && IsRecipeCraftable( r );
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostTryCraft( int recipe ) => throw new NotImplementedException();
+	public void RpcHostTryCraft( int recipe ) => HostTryCraft( WorkbenchRecipeCatalog.GetRecipeId( (CraftRecipeId)recipe ) );
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostTryCraftById( string recipeId ) => throw new NotImplementedException();
+	public void RpcHostTryCraftById( string recipeId ) => HostTryCraft( recipeId );
 
-	public void HostNotifyPickupDeposit( GameObject pickupGo ) => throw new NotImplementedException();
+	/// <summary>Host : consomme les entrées dans les emplacements ; la sortie s'y range, sinon (arme, munitions, plus de place) elle est posée sur l'établi.</summary>
+	private void HostTryCraft( string recipeId )
+	{
+		if ( !GameNetworkAuthority.IsOfflineOrHost || !WorkbenchRecipeCatalog.TryGetRecipe( recipeId, out var recipe )
+			|| !WorkbenchRecipeCatalog.CanCraft( _slots, recipe ) )
+			return;
 
-	public void HostDrainAllSlotsAsPickups( Vector3 worldOrigin, ref int scatterIndex ) => throw new NotImplementedException();
+		foreach ( var input in recipe.Inputs )
+		{
+			var rid = GameItemCatalog.NormalizeResourceId( input.ResourceId );
+			var left = input.Count;
+			for ( var i = 0; i < _slots.Length && left > 0; i++ )
+			{
+				if ( _slots[i]?.IsResource != true || GameItemCatalog.NormalizeResourceId( _slots[i].ResourceId ) != rid )
+					continue;
+				var take = Math.Min( left, _slots[i].ResourceCount );
+				_slots[i].ResourceCount -= take;
+				left -= take;
+				if ( _slots[i].ResourceCount <= 0 )
+					_slots[i] = null;
+			}
+		}
+
+		var output = WorkbenchRecipeCatalog.BuildOutputItem( recipe );
+		if ( output is { IsResource: true } )
+			output.ResourceCount = HostAddResource( output.ResourceId, output.ResourceCount );
+		if ( output is not null && (output.IsWeapon || output.IsAmmo || output.IsResource) )
+			WorldPickupSpawner.SpawnAt( Scene, WorldPosition + Vector3.Up * 40f, WorldRotation, output );
+		HostSyncBlob();
+	}
+
+	/// <summary>Host : un <see cref="WorldPickup"/> ressource entré dans le volume de dépôt remplit les emplacements ; le reste reste au sol.</summary>
+	public void HostNotifyPickupDeposit( GameObject pickupGo )
+	{
+		var wp = pickupGo?.Components.Get<WorldPickup>( FindMode.InSelf | FindMode.InAncestors );
+		if ( !GameNetworkAuthority.IsOfflineOrHost || wp is null || !wp.IsValid || wp.IsProxy
+			|| wp.Kind != ItemGroundKind.Resource || wp.ResourceCount <= 0 )
+			return;
+
+		var left = HostAddResource( GameItemCatalog.NormalizeResourceId( wp.ResourceId ), wp.ResourceCount );
+		if ( left == wp.ResourceCount )
+			return;
+		if ( left <= 0 )
+			wp.GameObject.Destroy();
+		else
+		{
+			wp.ResourceCount = left;
+			wp.HostRefreshResourceVisual();
+		}
+		HostSyncBlob();
+	}
+
+	/// <summary>Host : empile sur la même ressource (plafond <see cref="ResourceStackLimits"/>) puis remplit les emplacements vides ; rend ce qui reste.</summary>
+	private int HostAddResource( string resourceId, int count )
+	{
+		var max = ResourceStackLimits.GetMaxStack( resourceId );
+		for ( var i = 0; i < _slots.Length && count > 0; i++ )
+		{
+			var take = _slots[i]?.ResourceId == resourceId ? Math.Min( count, max - _slots[i].ResourceCount ) : 0;
+			if ( take <= 0 )
+				continue;
+			_slots[i].ResourceCount += take;
+			count -= take;
+		}
+		for ( var i = 0; i < _slots.Length && count > 0; i++ )
+		{
+			if ( _slots[i] is not null )
+				continue;
+			_slots[i] = InventoryItem.FromResource( resourceId, Math.Min( count, max ) );
+			count -= _slots[i].ResourceCount;
+		}
+		return count;
+	}
+
+	/// <summary>Host : tout le contenu tombe au sol autour de <paramref name="worldOrigin"/> (destruction de l'établi).</summary>
+	public void HostDrainAllSlotsAsPickups( Vector3 worldOrigin, ref int scatterIndex )
+	{
+		for ( var i = 0; i < _slots.Length; i++ )
+		{
+			if ( _slots[i] is not null )
+				WagonBuildDestructionDrops.SpawnInventoryItemScatter( Scene, worldOrigin, ref scatterIndex, _slots[i] );
+			_slots[i] = null;
+		}
+		HostSyncBlob();
+	}
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostBenchInternalMove( int fromBenchSlot, int toBenchSlot ) => throw new NotImplementedException();
+	public void RpcHostBenchInternalMove( int fromBenchSlot, int toBenchSlot ) => HostMove( _slots, fromBenchSlot, _slots, toBenchSlot );
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostBenchToPlayerInv( int benchSlot, int inventorySlot ) => throw new NotImplementedException();
+	public void RpcHostBenchToPlayerInv( int benchSlot, int inventorySlot ) => HostMove( _slots, benchSlot, CallerInventorySlots(), inventorySlot );
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostSwapBenchAndPlayerInv( int benchSlot, int inventorySlot ) => throw new NotImplementedException();
+	public void RpcHostSwapBenchAndPlayerInv( int benchSlot, int inventorySlot ) => HostMove( _slots, benchSlot, CallerInventorySlots(), inventorySlot );
 
 	[Rpc.Host( NetFlags.Reliable )]
-	public void RpcHostPlayerInvToBench( int inventorySlot, int benchSlot ) => throw new NotImplementedException();
+	public void RpcHostPlayerInvToBench( int inventorySlot, int benchSlot ) => HostMove( CallerInventorySlots(), inventorySlot, _slots, benchSlot );
+
+	private IList<InventoryItem> CallerInventorySlots() =>
+		ScenePlayerRegistry.FindByOwner( Scene, Rpc.Caller )?.Components.Get<PlayerInventory>()?.InventorySlots;
+
+	/// <summary>Host : même ressource ou munition = empilement (plafond <see cref="ResourceStackLimits"/>), sinon échange.</summary>
+	private void HostMove( IList<InventoryItem> from, int fromIndex, IList<InventoryItem> to, int toIndex )
+	{
+		if ( !GameNetworkAuthority.IsOfflineOrHost || from is null || to is null
+			|| fromIndex < 0 || fromIndex >= from.Count || toIndex < 0 || toIndex >= to.Count )
+			return;
+		var a = from[fromIndex];
+		var b = to[toIndex];
+		if ( a is null || ReferenceEquals( a, b ) )
+			return;
+
+		if ( a.IsResource && b?.IsResource == true && string.Equals( a.ResourceId, b.ResourceId, StringComparison.Ordinal ) )
+		{
+			var moved = Math.Min( a.ResourceCount, ResourceStackLimits.GetMaxStack( b.ResourceId ) - b.ResourceCount );
+			b.ResourceCount += moved;
+			a.ResourceCount -= moved;
+			if ( a.ResourceCount <= 0 )
+				from[fromIndex] = null;
+		}
+		else if ( a.IsAmmo && b?.IsAmmo == true && a.AmmoType == b.AmmoType )
+		{
+			b.AmmoCount += a.AmmoCount;
+			from[fromIndex] = null;
+		}
+		else
+		{
+			from[fromIndex] = b;
+			to[toIndex] = a;
+		}
+		HostSyncBlob();
+	}
+
+	private void HostSyncBlob() => StagingBlob = WorkbenchInventoryCodec.Encode( _slots );
 }

@@ -26,6 +26,7 @@ public static partial class WorldScene
 		BuildItems();
 		BuildWeapons();
 		BuildTerrain();
+		BuildCrafting();
 	}
 
 	/// <summary>The root of the game: it creates the lobby on start and spawns the player on the team train.</summary>
