@@ -43,6 +43,8 @@ public class BossCrateWorldTests
 		host.Run( "press Jump" );
 		Assert.True( movement.IsDashing );
 		Assert.True( movement.IsDashRecharging );
+		host.Tick( 1 );
+		Assert.NotNull( ConsoleHost.FindPanel( "boss-dash-fill" ) );
 		host.Tick( 50 );
 		Assert.False( movement.IsDashRecharging );
 

@@ -1,4 +1,5 @@
 using Sandbox.Main.Prefabs.Game.Bosses.Shared.Visual.Camera;
+using Sandbox.Main.Prefabs.Game.Bosses.Shared.Visual.UI;
 using Sandbox.Main.Prefabs.Game.GameState.Visual.UI;
 using Sandbox.Main.Prefabs.Game.Hero.Visual.UI;
 using Sandbox.Main.Prefabs.Game.Match.DeathCutscene.BusinessLogic;
@@ -46,6 +47,8 @@ public sealed partial class GameScene
 		hud.Components.Create<HeroAcquiredUpgradesHud>();
 		hud.Components.Create<EnemyAcquiredUpgradesHud>();
 		hud.Components.Create<HeroBossDamageNumbersHud>();
+		hud.Components.Create<BossHealthHud>();
+		hud.Components.Create<BossPlayerEdgeIndicator>();
 		hud.Components.Create<DeathCutsceneBlackoutHud>();
 		hud.Components.Create<LoseCutsceneEndScreenHud>();
 	}
