@@ -56,5 +56,5 @@ public class MainMenuPanel : PanelComponent
 	protected override int BuildHash()
 		=> System.HashCode.Combine( ShowTitle, TitleText, TitleLeft, TitleTop, TitleFontSize, ShowBackground, BackgroundOpacity );
 
-	string TitleStyle => $"left: {TitleLeft}px; top: {TitleTop}px; font-size: {TitleFontSize}px;";
+	string TitleStyle => FormattableString.Invariant( $"left: {TitleLeft}px; top: {TitleTop}px; font-size: {TitleFontSize}px;" );
 }
