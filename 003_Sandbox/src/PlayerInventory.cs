@@ -110,6 +110,44 @@ public sealed class PlayerInventory : Component
 			InventorySlots.Add( null );
 	}
 
+	/// <summary>Les emplacements du sac du joueur qui appelle la RPC en cours (coffre, établi).</summary>
+	public static IList<InventoryItem> SlotsOfCaller( Scene scene ) =>
+		ScenePlayerRegistry.FindByOwner( scene, Rpc.Caller )?.Components.Get<PlayerInventory>()?.InventorySlots;
+
+	/// <summary>
+	/// Déplace un emplacement d'une liste vers une autre (coffre, établi, sac) : même ressource ou munition = empilement
+	/// (plafond <see cref="ResourceStackLimits"/>), sinon échange. Faux quand rien n'a bougé.
+	/// </summary>
+	public static bool MoveBetweenSlots( IList<InventoryItem> from, int fromIndex, IList<InventoryItem> to, int toIndex )
+	{
+		if ( from is null || to is null || fromIndex < 0 || fromIndex >= from.Count || toIndex < 0 || toIndex >= to.Count )
+			return false;
+		var a = from[fromIndex];
+		var b = to[toIndex];
+		if ( a is null || ReferenceEquals( a, b ) )
+			return false;
+
+		if ( a.IsResource && b?.IsResource == true && string.Equals( a.ResourceId, b.ResourceId, StringComparison.Ordinal ) )
+		{
+			var moved = Math.Min( a.ResourceCount, ResourceStackLimits.GetMaxStack( b.ResourceId ) - b.ResourceCount );
+			b.ResourceCount += moved;
+			a.ResourceCount -= moved;
+			if ( a.ResourceCount <= 0 )
+				from[fromIndex] = null;
+		}
+		else if ( a.IsAmmo && b?.IsAmmo == true && a.AmmoType == b.AmmoType )
+		{
+			b.AmmoCount += a.AmmoCount;
+			from[fromIndex] = null;
+		}
+		else
+		{
+			from[fromIndex] = b;
+			to[toIndex] = a;
+		}
+		return true;
+	}
+
 	/// <summary>Move or swap between two inventory slots. Ammo of same type stacks.</summary>
 	public void MoveItem( int fromSlot, int toSlot )
 	{

@@ -74,39 +74,12 @@ public sealed class WagonChestBuildable : InteractableBase
 	[Rpc.Host( NetFlags.Reliable )]
 	public void RpcHostPlayerInvToChest( int inventorySlot, int chestSlot ) => HostMove( CallerInventorySlots(), inventorySlot, _slots, chestSlot );
 
-	private IList<InventoryItem> CallerInventorySlots() =>
-		ScenePlayerRegistry.FindByOwner( Scene, Rpc.Caller )?.Components.Get<PlayerInventory>()?.InventorySlots;
+	private IList<InventoryItem> CallerInventorySlots() => PlayerInventory.SlotsOfCaller( Scene );
 
-	/// <summary>Host : même ressource ou munition = empilement (plafond <see cref="ResourceStackLimits"/>), sinon échange.</summary>
 	private void HostMove( IList<InventoryItem> from, int fromIndex, IList<InventoryItem> to, int toIndex )
 	{
-		if ( !GameNetworkAuthority.IsOfflineOrHost || from is null || to is null
-			|| fromIndex < 0 || fromIndex >= from.Count || toIndex < 0 || toIndex >= to.Count )
-			return;
-		var a = from[fromIndex];
-		var b = to[toIndex];
-		if ( a is null || ReferenceEquals( a, b ) )
-			return;
-
-		if ( a.IsResource && b?.IsResource == true && string.Equals( a.ResourceId, b.ResourceId, StringComparison.Ordinal ) )
-		{
-			var moved = Math.Min( a.ResourceCount, ResourceStackLimits.GetMaxStack( b.ResourceId ) - b.ResourceCount );
-			b.ResourceCount += moved;
-			a.ResourceCount -= moved;
-			if ( a.ResourceCount <= 0 )
-				from[fromIndex] = null;
-		}
-		else if ( a.IsAmmo && b?.IsAmmo == true && a.AmmoType == b.AmmoType )
-		{
-			b.AmmoCount += a.AmmoCount;
-			from[fromIndex] = null;
-		}
-		else
-		{
-			from[fromIndex] = b;
-			to[toIndex] = a;
-		}
-		HostSyncBlob();
+		if ( GameNetworkAuthority.IsOfflineOrHost && PlayerInventory.MoveBetweenSlots( from, fromIndex, to, toIndex ) )
+			HostSyncBlob();
 	}
 
 	/// <summary>Un emplacement par ligne « ; » : champs de <see cref="ItemDropRpc.TryEncode"/> séparés par « | », vide = rien.</summary>

@@ -177,39 +177,12 @@ public sealed class WorkbenchBuildable : InteractableBase
 	[Rpc.Host( NetFlags.Reliable )]
 	public void RpcHostPlayerInvToBench( int inventorySlot, int benchSlot ) => HostMove( CallerInventorySlots(), inventorySlot, _slots, benchSlot );
 
-	private IList<InventoryItem> CallerInventorySlots() =>
-		ScenePlayerRegistry.FindByOwner( Scene, Rpc.Caller )?.Components.Get<PlayerInventory>()?.InventorySlots;
+	private IList<InventoryItem> CallerInventorySlots() => PlayerInventory.SlotsOfCaller( Scene );
 
-	/// <summary>Host : même ressource ou munition = empilement (plafond <see cref="ResourceStackLimits"/>), sinon échange.</summary>
 	private void HostMove( IList<InventoryItem> from, int fromIndex, IList<InventoryItem> to, int toIndex )
 	{
-		if ( !GameNetworkAuthority.IsOfflineOrHost || from is null || to is null
-			|| fromIndex < 0 || fromIndex >= from.Count || toIndex < 0 || toIndex >= to.Count )
-			return;
-		var a = from[fromIndex];
-		var b = to[toIndex];
-		if ( a is null || ReferenceEquals( a, b ) )
-			return;
-
-		if ( a.IsResource && b?.IsResource == true && string.Equals( a.ResourceId, b.ResourceId, StringComparison.Ordinal ) )
-		{
-			var moved = Math.Min( a.ResourceCount, ResourceStackLimits.GetMaxStack( b.ResourceId ) - b.ResourceCount );
-			b.ResourceCount += moved;
-			a.ResourceCount -= moved;
-			if ( a.ResourceCount <= 0 )
-				from[fromIndex] = null;
-		}
-		else if ( a.IsAmmo && b?.IsAmmo == true && a.AmmoType == b.AmmoType )
-		{
-			b.AmmoCount += a.AmmoCount;
-			from[fromIndex] = null;
-		}
-		else
-		{
-			from[fromIndex] = b;
-			to[toIndex] = a;
-		}
-		HostSyncBlob();
+		if ( GameNetworkAuthority.IsOfflineOrHost && PlayerInventory.MoveBetweenSlots( from, fromIndex, to, toIndex ) )
+			HostSyncBlob();
 	}
 
 	private void HostSyncBlob() => StagingBlob = WorkbenchInventoryCodec.Encode( _slots );
