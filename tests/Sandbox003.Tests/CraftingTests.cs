@@ -1,21 +1,11 @@
 using Sandbox003.Example.Scenes;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class CraftingTests
 {
-	private static (ConsoleHost Host, PlayerController Player) Stand( Vector3 position, float yaw )
-	{
-		var host = World.Load( GameScenes.World );
-		var player = GameManager.LocalPlayer;
-		player.WorldPosition = position;
-		player.WorldRotation = Rotation.FromYaw( yaw );
-		host.Tick( 1 );
-		return (host, player);
-	}
-
-	private static T Named<T>( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name ).Components.Get<T>();
-
 	/// <summary>Drops a pickup of <paramref name="count"/> x <paramref name="resourceId"/> just above <paramref name="on"/>.</summary>
 	private static GameObject Drop( Component on, string resourceId, int count, ConsoleHost host )
 	{

@@ -1,5 +1,7 @@
 using Sandbox003.Example.Scenes;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class InteractionTests
@@ -14,19 +16,6 @@ public class InteractionTests
 		public float HoldClearSeconds => 1f;
 		public void OnHoldInteractComplete( GameObject interactor ) => Holds++;
 	}
-
-	/// <summary>Loads the world and stands the player at <paramref name="position"/>, turned to <paramref name="yaw"/>.</summary>
-	private static (ConsoleHost Host, PlayerController Player) Stand( Vector3 position, float yaw )
-	{
-		var host = World.Load( GameScenes.World );
-		var player = GameManager.LocalPlayer;
-		player.WorldPosition = position;
-		player.WorldRotation = Rotation.FromYaw( yaw );
-		host.Tick( 1 );
-		return (host, player);
-	}
-
-	private static GameObject Named( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name );
 
 	[Fact]
 	public void TheFacedInteractableInRangeIsFocusedEUsesItAndHoldingECompletesAHold()

@@ -1,22 +1,12 @@
 using Sandbox003.Example.Scenes;
 using Sandbox.UI;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class ItemTests
 {
-	private static (ConsoleHost Host, PlayerController Player) Stand( Vector3 position, float yaw )
-	{
-		var host = World.Load( GameScenes.World );
-		var player = GameManager.LocalPlayer;
-		player.WorldPosition = position;
-		player.WorldRotation = Rotation.FromYaw( yaw );
-		host.Tick( 1 );
-		return (host, player);
-	}
-
-	private static T Named<T>( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name ).Components.Get<T>();
-
 	/// <summary>The items of the ground pickups within <paramref name="radius"/> of <paramref name="position"/>.</summary>
 	private static List<InventoryItem> PickupsNear( Vector3 position, float radius = 150f ) =>
 		Game.ActiveScene.GetAllComponents<WorldPickup>().Where( p => (p.WorldPosition - position).WithZ( 0f ).Length < radius ).Select( p => p.BuildItem() ).ToList();

@@ -15,4 +15,19 @@ internal static class World
 		host.Tick( 1 );
 		return host;
 	}
+
+	/// <summary>Loads the world and stands the player at <paramref name="position"/>, turned to <paramref name="yaw"/>.</summary>
+	public static (ConsoleHost Host, PlayerController Player) Stand( Vector3 position, float yaw )
+	{
+		var host = Load( GameScenes.World );
+		var player = GameManager.LocalPlayer;
+		player.WorldPosition = position;
+		player.WorldRotation = Rotation.FromYaw( yaw );
+		host.Tick( 1 );
+		return (host, player);
+	}
+
+	public static GameObject Named( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name );
+
+	public static T Named<T>( string name ) => Named( name ).Components.Get<T>();
 }
