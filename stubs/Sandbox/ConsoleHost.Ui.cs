@@ -1,6 +1,11 @@
-// Stand-in for the game engine: the console host's UI commands. `click TEXT` fires onmousedown, onmouseup and
-// onclick on the first visible panel (of an enabled PanelComponent) whose class or text holds TEXT, then runs
-// a frame; `ui` prints the panel tree of every enabled PanelComponent.
+// Stand-in for the game engine: the console host's UI commands. `click TEXT` moves the mouse to the centre of
+// the first visible panel (of an enabled PanelComponent) whose class or text holds TEXT and fires onmousedown,
+// onmouseup and onclick on it, `click` alone on the panel under the mouse, then runs a frame. `down [TEXT]`
+// presses the same way (onmousedown) and runs a frame; `mouse X Y` and `tick` then move it while it is held;
+// `up` fires onmouseup on the panel under the mouse in the component that was pressed, or on that component's
+// root (a release over the world or another component), then runs a frame. The panel under the mouse is the
+// last visible panel, in draw order, whose rect (Panel.Layout) holds the mouse and that handles a mouse event.
+// `ui` prints the panel tree of every enabled PanelComponent, with each panel's rect.
 using Sandbox.UI;
 
 namespace Sandbox;
@@ -13,7 +18,7 @@ public partial class ConsoleHost
 		{
 			case "click":
 				handled = true;
-				var panel = FindPanel( argument );
+				var panel = Target( argument );
 				if ( panel is null )
 					Console.WriteLine( $"no panel holds '{argument}'" );
 				else
@@ -22,6 +27,25 @@ public partial class ConsoleHost
 					panel.Fire( "onmouseup" );
 					panel.Fire( "onclick" );
 				}
+				Tick( 1 );
+				break;
+			case "down":
+				handled = true;
+				pressed = Target( argument );
+				if ( pressed is null )
+					Console.WriteLine( $"no panel holds '{argument}'" );
+				else
+				{
+					pressed.Fire( "onmousedown" );
+					pressed = Root( pressed );
+				}
+				Tick( 1 );
+				break;
+			case "up":
+				handled = true;
+				if ( pressed?.Owner is { } owner )
+					(PanelUnderMouse( new[] { owner } ) ?? pressed).Fire( "onmouseup" );
+				pressed = null;
 				Tick( 1 );
 				break;
 			case "ui":
@@ -34,6 +58,30 @@ public partial class ConsoleHost
 				break;
 		}
 	}
+
+	/// <summary>The root panel of the component that got the last `down`, until `up`.</summary>
+	private Panel pressed;
+
+	/// <summary>The panel under the mouse for no <paramref name="text"/>; else the first that holds it, with the mouse moved to its centre.</summary>
+	private static Panel Target( string text )
+	{
+		if ( text == "" )
+			return PanelUnderMouse( EnabledPanelComponents() );
+		var panel = FindPanel( text );
+		if ( panel is not null )
+			Mouse.Position = new Vector2( panel.Box.Rect.Left + panel.Box.Rect.Width / 2f, panel.Box.Rect.Top + panel.Box.Rect.Height / 2f );
+		return panel;
+	}
+
+	private static Panel Root( Panel panel ) => panel.Parent is null ? panel : Root( panel.Parent );
+
+	private static Panel PanelUnderMouse( IEnumerable<PanelComponent> components ) =>
+		components
+			.SelectMany( component => component.Panel.Descendants.Prepend( component.Panel ) )
+			.LastOrDefault( panel => panel.IsVisible
+				&& new[] { "onclick", "onmousedown", "onmouseup" }.Any( panel.Handles )
+				&& Mouse.Position.x >= panel.Box.Rect.Left && Mouse.Position.x < panel.Box.Rect.Right
+				&& Mouse.Position.y >= panel.Box.Rect.Top && Mouse.Position.y < panel.Box.Rect.Bottom );
 
 	/// <summary>
 	/// The first visible panel, depth first through the enabled PanelComponents in scene order, that has a class
@@ -51,7 +99,7 @@ public partial class ConsoleHost
 	private static IEnumerable<PanelComponent> EnabledPanelComponents() =>
 		Game.ActiveScene.GetAllComponents<PanelComponent>().Where( component => component.on );
 
-	/// <summary>One line per panel: element (or type) name, .classes, "text", its width, and (hidden) for display: none.</summary>
+	/// <summary>One line per panel: element (or type) name, .classes, "text", its width, its place on screen, and (hidden) for display: none.</summary>
 	private static void PrintPanel( Panel panel, int depth )
 	{
 		var line = new string( ' ', depth * 2 ) + (panel.ElementName ?? panel.GetType().Name.ToLowerInvariant());
@@ -60,6 +108,8 @@ public partial class ConsoleHost
 			line += $" \"{label.Text.Replace( "\n", "\\n" )}\"";
 		if ( panel.Style.Width is { } width )
 			line += $" width: {width}";
+		if ( panel.Box.Rect is { Width: > 0f, Height: > 0f } rect )
+			line += FormattableString.Invariant( $" @ {rect.Left:0},{rect.Top:0} {rect.Width:0}x{rect.Height:0}" );
 		if ( panel.Style.Display == DisplayMode.None )
 			line += " (hidden)";
 		Console.WriteLine( line );

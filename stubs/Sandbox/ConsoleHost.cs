@@ -32,7 +32,7 @@ public partial class ConsoleHost
 		}
 	}
 
-	/// <summary>Runs one command: tick [N], hold|release|press ACTION, key NAME, type TEXT, escape, mouse X Y, objects, quit (and click TEXT, ui).</summary>
+	/// <summary>Runs one command: tick [N], hold|release|press ACTION, key NAME, type TEXT, escape, mouse X Y, objects, quit (and the UI commands of ConsoleHost.Ui.cs).</summary>
 	public void Execute( string commandLine )
 	{
 		var parts = commandLine.Trim().Split( ' ', 2, StringSplitOptions.RemoveEmptyEntries );
@@ -86,7 +86,7 @@ public partial class ConsoleHost
 		}
 	}
 
-	/// <summary>`click TEXT` and `ui`, written with the UI stand-in: sets <paramref name="handled"/> for its commands.</summary>
+	/// <summary>The UI commands (click, down, up, ui), written with the UI stand-in: sets <paramref name="handled"/> for its commands.</summary>
 	partial void ExecuteUiCommand( string verb, string argument, ref bool handled );
 
 	/// <summary>Runs <paramref name="frames"/> frames of 1/60 s of the active scene (stops early once the game closes).</summary>

@@ -43,22 +43,18 @@ public class MenuTests
 	}
 
 	[Fact]
-	public void SliderDragSetsTheVolumeAndMouseUpSavesIt()
+	public void AClickOrADragOnASliderSetsItsVolumeWhichTheMouseUpSavesAndTheSliderShowsAgain()
 	{
 		var host = Start.Load( GameScenes.Menu );
-		host.Run( "click Settings", "mouse 50 10" );
+		// The music slider spans x 960-1536 at y 432-475, the sounds slider the same x at y 594-637.
+		host.Run( "click Settings", "mouse 1104 450", "click", "mouse 1392 610", "down", "mouse 1248 610" );
+		Assert.Equal( (0.25f, 0.5f), (SoundSettings.getVolume( AudioChannel.Music ), SoundSettings.getVolume( AudioChannel.Sounds )) );
 
-		// There is no layout engine: the music slider's track gets its 200 px width here.
-		var track = ConsoleHost.FindPanel( "menu-sprite-slider" );
-		track.Box.Rect = new Rect( 0f, 0f, 200f, 20f );
-		track.Fire( "onmousedown" );
-		Assert.Equal( 0.25f, SoundSettings.getVolume( AudioChannel.Music ) );
-		Assert.Equal( 1f, SoundSettings.getVolume( AudioChannel.Sounds ) );
-		Assert.False( FileSystem.Data.FileExists( "sound_settings.json" ) );
-
-		track.Fire( "onmouseup" );
-		Assert.Contains( "0.25", FileSystem.Data.ReadAllText( "sound_settings.json" ) );
+		host.Run( "up", "click MainMenu", "click Settings" );
+		Assert.Equal( "{\"SoundsVolume\":0.5,\"MusicVolume\":0.25}", FileSystem.Data.ReadAllText( "sound_settings.json" ) );
+		Assert.Equal( 144f, ConsoleHost.FindPanel( "fill-clip" ).Box.Rect.Width );
 		SoundSettings.setVolume( AudioChannel.Music, 1f );
+		SoundSettings.setVolume( AudioChannel.Sounds, 1f );
 	}
 
 	[Fact]

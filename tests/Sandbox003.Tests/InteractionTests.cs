@@ -100,7 +100,6 @@ public class InteractionTests
 		var hunger = player.Hunger;
 
 		host.Execute( "press Use" );
-		host.Execute( "mouse 0 0" );
 		host.Execute( "press Inventory" );
 		host.Execute( "click inventory-slot" );
 		host.Execute( "click inventory-slot" );

@@ -22,7 +22,7 @@ public class ItemTests
 		host.Execute( "press Inventory" );
 		void DragOut( string button )
 		{
-			host.Execute( "mouse 0 0" );
+			host.Execute( "mouse 48 594" );
 			ConsoleHost.FindPanel( "inventory-slot" ).Fire( "onmousedown", new MousePanelEvent { Button = button } );
 			host.Execute( "mouse 200 200" );
 			host.Tick( 1 );

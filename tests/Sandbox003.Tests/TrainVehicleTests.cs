@@ -55,18 +55,16 @@ public class TrainVehicleTests
 		Assert.Equal( 0f, tank.CurrentFuel );
 		Assert.Equal( 0f, along.Speed );
 
-		// Drag the sticks from the bag (no layout: the first slot is at the mouse's origin) onto the hold.
+		// Drag the sticks from the bag's first slot onto the hold.
 		var inventory = player.Components.Get<PlayerInventory>();
 		inventory.TryAddItem( InventoryItem.FromResource( "stick", 2 ) );
 		host.Execute( "press Inventory" );
-		host.Execute( "mouse 0 0" );
-		var slot = ConsoleHost.FindPanel( "inventory-slot" );
-		slot.Fire( "onmousedown" );
+		host.Execute( "down inventory-slot" );
 		MouseAt( host, Named( "Hold_area" ).WorldPosition );
-		slot.Fire( "onmouseup" );
-		Assert.Equal( 200f, tank.CurrentFuel );
+		host.Execute( "up" );
+		// The release's frame already runs the train at full speed again.
+		Assert.Equal( 200f - tank.FuelAtMaxSpeedPerSecond / 60f, tank.CurrentFuel, 0.01f );
 		Assert.DoesNotContain( inventory.InventorySlots, item => item?.ResourceId == "stick" );
-		host.Tick( 1 );
 		Assert.Equal( lever.MaxSpeed, along.Speed );
 		host.Execute( "press Use" );
 	}

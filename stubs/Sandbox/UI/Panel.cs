@@ -1,6 +1,11 @@
 // Stand-in for the game engine: a UI panel, a node of a PanelComponent's tree with classes, style and text.
-// There is no layout engine: Box.Rect is only what someone set. Event attributes from the render tree
-// (onclick, onmousedown, ...) are kept so the console host can fire them.
+// Event attributes from the render tree (onclick, onmousedown, ...) are kept so the console host can fire them.
+// There is no layout engine, only a plain rule that gives each panel a distinct place (Box.Rect, in screen
+// pixels) every frame: a screen panel's root covers the screen; a panel whose style sets left, top, width or
+// height takes them against its parent's rect (left and top default to 0, width and height to the rest of the
+// parent); the other children of a panel share its rect in equal parts, side by side at the root's children,
+// stacked one level down, and so on alternately (so a grid's rows are stacked and their cells side by side).
+// No stylesheet is read and nothing else (flex, margins, transforms) is taken into account.
 namespace Sandbox.UI;
 
 public class Panel : IValid
@@ -127,6 +132,29 @@ public class Panel : IValid
 
 	internal void SetEvent( string eventName, Delegate handler ) => events[eventName] = handler;
 
+	/// <summary>Has a handler for <paramref name="eventName"/> itself (its parents not counted).</summary>
+	internal bool Handles( string eventName ) => events.ContainsKey( eventName );
+
+	/// <summary>Gives this panel <paramref name="rect"/> and its children theirs, by the rule at the top of this file.</summary>
+	internal void Layout( Rect rect, bool sideBySide = true )
+	{
+		Box.Rect = rect;
+		var shared = children.Where( child => child.Style is { Left: null, Top: null, Width: null, Height: null } ).ToList();
+		foreach ( var child in children )
+		{
+			var style = child.Style;
+			var part = shared.IndexOf( child );
+			var x = rect.Left + (style.Left?.Resolve( rect.Width ) ?? 0f);
+			var y = rect.Top + (style.Top?.Resolve( rect.Height ) ?? 0f);
+			var childRect = part < 0
+				? new Rect( x, y, style.Width?.Resolve( rect.Width ) ?? rect.Right - x, style.Height?.Resolve( rect.Height ) ?? rect.Bottom - y )
+				: sideBySide
+					? new Rect( rect.Left + rect.Width * part / shared.Count, rect.Top, rect.Width / shared.Count, rect.Height )
+					: new Rect( rect.Left, rect.Top + rect.Height * part / shared.Count, rect.Width, rect.Height / shared.Count );
+			child.Layout( childRect, !sideBySide );
+		}
+	}
+
 	/// <summary>Removes what the last build's attributes set on a panel that outlives builds (a component's root).</summary>
 	internal void ClearAttributes()
 	{
@@ -159,7 +187,7 @@ public class Label : Panel
 	public string Text { get; set; }
 }
 
-/// <summary>Where a panel is on screen: only what was set, there is no layout.</summary>
+/// <summary>Where a panel is on screen, in pixels: set each frame by <see cref="Panel.Layout"/>.</summary>
 public class Box
 {
 	public Rect Rect { get; set; }

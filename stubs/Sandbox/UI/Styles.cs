@@ -1,5 +1,6 @@
 // Stand-in for the game engine: a panel's style. It only holds values (nothing is drawn); of a "style"
-// attribute only `display` (a panel with display: none can't be clicked) and a `width` in % (bars) are read.
+// attribute only `display` (a panel with display: none can't be clicked) and left, top, width and height (the
+// panel's place, see Panel.Layout) are read.
 namespace Sandbox.UI;
 
 public class Styles
@@ -26,18 +27,33 @@ public class Styles
 
 	public void SetBackgroundImage( Texture texture ) => BackgroundImage = texture;
 
-	/// <summary>Reads the declarations of a "style" attribute ("display: none; left: 4px").</summary>
+	/// <summary>Reads the declarations of a "style" attribute ("display: none; left: 4px"): display, and left, top, width and height in px or %.</summary>
 	internal void Parse( string css )
 	{
 		foreach ( var declaration in css.Split( ';', StringSplitOptions.RemoveEmptyEntries ) )
 		{
 			var parts = declaration.Split( ':', 2 );
-			if ( parts.Length == 2 && parts[0].Trim().Equals( "display", StringComparison.OrdinalIgnoreCase )
-				&& Enum.TryParse<DisplayMode>( parts[1].Trim(), true, out var display ) )
-				Display = display;
-			else if ( parts.Length == 2 && parts[0].Trim().Equals( "width", StringComparison.OrdinalIgnoreCase )
-				&& parts[1].Trim().EndsWith( '%' ) && float.TryParse( parts[1].Trim().TrimEnd( '%' ), System.Globalization.CultureInfo.InvariantCulture, out var percent ) )
-				Width = Length.Fraction( percent / 100f );
+			if ( parts.Length != 2 )
+				continue;
+			var value = parts[1].Trim();
+			switch ( parts[0].Trim().ToLowerInvariant() )
+			{
+				case "display" when Enum.TryParse<DisplayMode>( value, true, out var display ):
+					Display = display;
+					break;
+				case "left":
+					Left = Length.Parse( value ) ?? Left;
+					break;
+				case "top":
+					Top = Length.Parse( value ) ?? Top;
+					break;
+				case "width":
+					Width = Length.Parse( value ) ?? Width;
+					break;
+				case "height":
+					Height = Length.Parse( value ) ?? Height;
+					break;
+			}
 		}
 	}
 }
@@ -56,6 +72,19 @@ public readonly struct Length
 
 	public static Length? Pixels( float pixels ) => new Length( pixels, false );
 	public static Length? Fraction( float fraction ) => new Length( fraction, true );
+
+	/// <summary>"12px", "12" or "50%"; null for anything else (auto, calc...).</summary>
+	internal static Length? Parse( string text )
+	{
+		var percent = text.EndsWith( '%' );
+		var number = percent ? text[..^1] : text.EndsWith( "px" ) ? text[..^2] : text;
+		if ( !float.TryParse( number.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value ) )
+			return null;
+		return percent ? Fraction( value / 100f ) : Pixels( value );
+	}
+
+	/// <summary>In pixels, against a parent of <paramref name="parentSize"/> pixels.</summary>
+	internal float Resolve( float parentSize ) => fraction ? value * parentSize : value;
 
 	public override string ToString() => fraction ? $"{value * 100f}%" : $"{value}px";
 }
