@@ -282,7 +282,7 @@ public sealed class HealthComponent : Component, IDamageable
         GameObject.Parent = null;
         GameObject.WorldPosition = spawn;
         GameObject.WorldRotation = respawnRotation;
-        cc = player.Components.Get<CharacterController>(false);
+        cc = player.Components.Get<CharacterController>(true);
         if (cc != null)
             cc.Enabled = true;
 
@@ -300,7 +300,7 @@ public sealed class HealthComponent : Component, IDamageable
 
     private void ApplyDeathVisual(bool dead)
     {
-        var cc = GameObject.Components.Get<CharacterController>();
+        var cc = GameObject.Components.Get<CharacterController>(true);
         if (cc != null)
             cc.Enabled = !dead;
 

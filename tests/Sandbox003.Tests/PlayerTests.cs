@@ -58,7 +58,7 @@ public class PlayerTests
 	}
 
 	[Fact]
-	public void AtZeroHealthThePlayerIsDeadThenRespawnsAtASpawnPointRefilled()
+	public void AtZeroHealthThePlayerIsDeadThenRespawnsAtASpawnPointRefilledAndWalksAgain()
 	{
 		var host = World.Load( GameScenes.World );
 		var player = GameManager.LocalPlayer;
@@ -68,6 +68,7 @@ public class PlayerTests
 		host.Execute( "tick 60" );
 		host.Execute( "release Run" );
 		host.Execute( "release Forward" );
+		host.Execute( "tick 30" ); // he stops first: the respawn then leaves him on the spawn point
 		player.AddHunger( -50f );
 
 		health.ApplyDamage( health.MaxHealth, null );
@@ -82,6 +83,12 @@ public class PlayerTests
 		Assert.Equal( player.HungerMax, player.Hunger, 0.1f );
 		var spawns = GameManager.GetOrderedTrainPlayerSpawnPoints( GameManager.Instance.SyncedTrain );
 		Assert.Contains( spawns, spawn => (spawn.WorldPosition - player.WorldPosition).Length < 0.01f );
+
+		var respawned = player.WorldPosition;
+		host.Execute( "hold Forward" );
+		host.Execute( "tick 30" );
+		host.Execute( "release Forward" );
+		Assert.True( (player.WorldPosition - respawned).WithZ( 0f ).Length > 50f );
 	}
 
 	[Fact]
