@@ -54,6 +54,9 @@ public sealed partial class PlayerController : Component
 
 	private CharacterController _cc;
 
+	/// <summary>Endurance épuisée : Run ne fait que marcher jusqu’à ce qu’elle soit revenue au maximum.</summary>
+	private bool _winded;
+
 	protected override void OnStart()
 	{
 		Stamina = StaminaMax;
@@ -88,7 +91,8 @@ public sealed partial class PlayerController : Component
 		var input = locked ? Vector3.Zero : Input.AnalogMove.WithZ( 0f );
 		var moving = !input.IsNearlyZero();
 		var ducking = Input.Down( "Duck" );
-		var running = moving && !ducking && Input.Down( "Run" ) && Stamina > 0f;
+		_winded = Stamina <= 0f || _winded && Stamina < StaminaMax;
+		var running = moving && !ducking && Input.Down( "Run" ) && !_winded;
 		var speed = ducking ? DuckSpeed : running ? RunSpeed : Input.Down( "Walk" ) ? SlowWalkSpeed : WalkSpeed;
 		var wish = moving ? Rotation.FromYaw( CameraYaw ) * input.Normal * speed : Vector3.Zero;
 

@@ -8,7 +8,7 @@ public class PlayerTests
 	private static float Bar( string fill ) => float.Parse( ConsoleHost.FindPanel( fill ).Style.Width.ToString().TrimEnd( '%' ) );
 
 	[Fact]
-	public void ForwardMovesAlongTheCameraRunningTiresRestRecoversAndHungerFalls()
+	public void ForwardMovesAlongTheCameraRunningTiresRestRecoversASpentRunnerWalksAndHungerFalls()
 	{
 		var host = World.Load( GameScenes.World );
 		var player = GameManager.LocalPlayer;
@@ -32,6 +32,16 @@ public class PlayerTests
 		host.Execute( "tick 60" );
 		Assert.Equal( tired + player.StaminaRegenPerSecond, player.Stamina, 0.5f );
 		Assert.True( player.Hunger < player.HungerMax );
+
+		player.Stamina = 0f;
+		var spent = player.WorldPosition;
+		host.Execute( "hold Forward" );
+		host.Execute( "hold Run" );
+		host.Execute( "tick 60" );
+		host.Execute( "release Run" );
+		host.Execute( "release Forward" );
+		Assert.True( (player.WorldPosition - spent).WithZ( 0f ).Length < player.WalkSpeed );
+		Assert.Equal( player.StaminaRegenPerSecond, player.Stamina, 0.5f );
 	}
 
 	[Fact]
