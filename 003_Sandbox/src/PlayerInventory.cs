@@ -387,7 +387,7 @@ public sealed class PlayerInventory : Component
 		var toInv = InventorySlots[inventorySlot];
 		if ( w is null || !w.IsWeapon )
 			return;
-		if ( toInv != null && toInv.IsAmmo )
+		if ( toInv != null && !toInv.IsWeapon )
 			return;
 		EquippedWeapons[weaponSlot] = toInv;
 		InventorySlots[inventorySlot] = w;

@@ -46,7 +46,7 @@ public class ItemTests
 	}
 
 	[Fact]
-	public void MovingABagStackFillsAnEmptySlotStacksUpToTheLimitAndOtherwiseSwaps()
+	public void MovingABagStackFillsAnEmptySlotStacksUpToTheLimitAndOtherwiseSwapsAndAWeaponIsNotUnequippedOntoAResource()
 	{
 		var (_, player) = Stand( WorldScene.GrovePosition, 0f );
 		var inventory = player.Components.Get<PlayerInventory>();
@@ -61,6 +61,10 @@ public class ItemTests
 		Assert.Equal( (null, 5), (slots[6], slots[8].ResourceCount) );
 		inventory.MoveItem( 7, 8 );
 		Assert.Equal( ("berry", "pierre"), (slots[7].ResourceId, slots[8].ResourceId) );
+
+		var pistol = inventory.EquippedWeapons[0];
+		inventory.MoveToInventorySlot( 0, 7 );
+		Assert.Equal( (pistol, "berry"), (inventory.EquippedWeapons[0], slots[7].ResourceId) );
 	}
 
 	[Fact]
