@@ -119,7 +119,7 @@ public class CraftingTests
 	}
 
 	[Fact]
-	public void TheBuildMenuSelectsAWorkbenchWhoseSiteOnTheFlatcarCompletesWithItsMaterialsAndDestroyingItDropsContentsAndMaterials()
+	public void TheBuildMenuSelectsAWorkbenchWhoseSiteOnTheFlatcarCanBeDestroyedOrCompletesWithItsMaterialsAndDestroyingItDropsContentsAndMaterials()
 	{
 		var host = World.Load( GameScenes.World );
 		var player = GameManager.LocalPlayer;
@@ -139,6 +139,15 @@ public class CraftingTests
 		Point( host, grid.GetCellWorldCenter( 30, 10 ) );
 		host.Execute( "press Attack1" );
 		var site = flatcar.Components.GetAll<WagonConstructionSite>( FindMode.InDescendants ).Single();
+		host.Execute( "press WagonDestroyMode" );
+		host.Execute( "hold Attack1" );
+		host.Tick( 50 );
+		host.Execute( "release Attack1" );
+		host.Tick( 1 );
+		Assert.False( site.IsValid );
+		host.Execute( "press WagonDestroyMode" );
+		host.Execute( "press Attack1" );
+		site = flatcar.Components.GetAll<WagonConstructionSite>( FindMode.InDescendants ).Single();
 		Assert.Equal( BuildableType.Workbench, site.Kind );
 		foreach ( var need in BuildableRecipes.GetMaterials( BuildableType.Workbench ) )
 			WorldPickupSpawner.SpawnAt( Game.ActiveScene, site.WorldPosition, Rotation.Identity, InventoryItem.FromResource( need.ResourceId, need.Count ) );

@@ -60,7 +60,10 @@ public static class TrainPrefab
 	/// <summary>Makes <paramref name="root"/> the prefab found under <see cref="Path"/>.</summary>
 	public static void Register( GameObject root ) => ResourceLibrary.Register( Path, new PrefabFile { ResourcePath = Path, Root = root } );
 
-	/// <summary>A car: a moving platform with a 300 x 140 deck (top 24 units above the rail) and a gangway socket on <paramref name="side"/> if any.</summary>
+	/// <summary>
+	/// A car: a moving platform whose own collider is its 300 x 140 deck (top 24 units above the rail), as a build grid's
+	/// floor is, and a gangway socket on <paramref name="side"/> if any.
+	/// </summary>
 	private static GameObject Car( string name, GameObject root, GangwaySocketSide? side, float socketX )
 	{
 		var car = GameScenes.Object( name, root );
@@ -68,9 +71,8 @@ public static class TrainPrefab
 		car.Components.Create<TrainPlatform>();
 		GameScenes.Model( car, new Color( 0.45f, 0.3f, 0.2f ) );
 
-		var deck = GameScenes.Object( "Deck", car, new Vector3( 0f, 0f, 20f ) );
-		deck.Tags.Add( "train_floor" );
-		GameScenes.Collider( deck, new Vector3( 300f, 140f, 8f ) );
+		car.Tags.Add( "train_floor" );
+		GameScenes.Collider( car, new Vector3( 300f, 140f, 8f ), new Vector3( 0f, 0f, 20f ) );
 
 		if ( side is { } s )
 			GameScenes.Object( $"Gangway{s}", car, new Vector3( socketX, 0f, 24f ) ).Components.Create<TrainGangwaySocket>().Side = s;
