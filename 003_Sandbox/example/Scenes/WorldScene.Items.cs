@@ -15,6 +15,7 @@ public static partial class WorldScene
 		bush.Components.Create<HealthComponent>().MaxHealth = 20f;
 		bush.Components.Create<BerryBush>();
 		bush.Components.Create<BerryBushFiberLoot>();
+		GameScenes.Collider( bush, new Vector3( 40f, 40f, 40f ), new Vector3( 0f, 0f, 20f ) );
 		GameScenes.Model( GameScenes.Object( "berrys", bush, new Vector3( 0f, 0f, 30f ) ), new Color( 0.8f, 0.2f, 0.3f ) );
 		GameScenes.Model( bush, new Color( 0.2f, 0.45f, 0.2f ) );
 
