@@ -1,6 +1,8 @@
 // Stand-in for the game engine: traces through the scene's box and sphere colliders.
 // A ray passes through a shape it starts inside (so a trace from inside its own object goes on); a sphere that
 // starts overlapping a shape hits it at once. Triggers are hit only with HitTriggers(). A miss ends at the end point.
+// The flat ground at z = 0 (where characters stand when no collider is below them) is hit too, as the scene's own
+// object, by a trace without WithTag that goes down through it.
 namespace Sandbox;
 
 public readonly struct SceneTrace
@@ -74,6 +76,20 @@ public readonly struct SceneTrace
 				HitPosition = inside ? end : end - normal * radius,
 				Normal = inside ? -direction : normal,
 				Distance = t * length,
+			};
+		}
+		var ground = from.z > radius && to.z < radius ? (from.z - radius) / (from.z - to.z) : float.PositiveInfinity;
+		if ( withTags.Length == 0 && ground < best )
+		{
+			var end = from + (to - from) * ground;
+			result = new SceneTraceResult
+			{
+				Hit = true,
+				GameObject = scene,
+				EndPosition = end,
+				HitPosition = end.WithZ( 0f ),
+				Normal = Vector3.Up,
+				Distance = ground * length,
 			};
 		}
 		return result;
