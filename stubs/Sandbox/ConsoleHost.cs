@@ -124,9 +124,13 @@ public partial class ConsoleHost
 
 	private static void PrintObject( GameObject go, int depth )
 	{
-		var components = go.Components.list.Select( c => c.GetType().Name + (c.Enabled ? "" : " (disabled)") );
+		var components = go.Components.list.Select( c => c.GetType().Name + Tint( c ) + (c.Enabled ? "" : " (disabled)") );
 		Console.WriteLine( $"{new string( ' ', depth * 2 )}{go.Name}{(go.Enabled ? "" : " (disabled)")} @ {go.WorldPosition}: {string.Join( ", ", components )}" );
 		foreach ( var child in go.Children )
 			PrintObject( child, depth + 1 );
 	}
+
+	/// <summary>A model renderer's tint when it is not white, e.g. " (tint 1,0,0,1)".</summary>
+	private static string Tint( Component c ) =>
+		c is ModelRenderer { Tint: var t } && !t.Equals( Color.White ) ? FormattableString.Invariant( $" (tint {t.r},{t.g},{t.b},{t.a})" ) : "";
 }
