@@ -1,12 +1,11 @@
 using Sandbox003.Example.Scenes;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class CameraFocusTests
 {
-	private static void Near( Vector3 expected, Vector3 actual, float tolerance = 0.01f ) =>
-		Assert.True( (expected - actual).Length < tolerance, $"{actual} is not {expected}" );
-
 	private static ModelRenderer Renderer( string objectName ) =>
 		Game.ActiveScene.GetAllObjects( true ).Single( go => go.Name == objectName ).Components.Get<ModelRenderer>( true );
 

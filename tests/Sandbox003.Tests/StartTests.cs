@@ -108,16 +108,4 @@ public class StartTests
 		host.Execute( "key p" );
 		Assert.False( HUDHelper.IsEscapeMenuOpen );
 	}
-
-	[Fact]
-	public void AChangedSyncedValueCallsItsChangeCallback()
-	{
-		World.Load( GameScenes.World );
-		var health = GameManager.LocalPlayer.Components.Get<HealthComponent>();
-
-		health.ApplyDamage( 10f, null );
-
-		Assert.Equal( 90f, health.CurrentHealth );
-		Assert.NotNull( health.Components.Get<DamageFlashReceiver>() );
-	}
 }

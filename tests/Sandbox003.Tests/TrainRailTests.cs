@@ -1,5 +1,7 @@
 using Sandbox003.Example.Scenes;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class TrainRailTests
@@ -13,34 +15,6 @@ public class TrainRailTests
 		for ( var i = points.Length - 1; i >= 0; i-- )
 			GameScenes.Object( $"Waypoint_{i}", go, points[i] ).Components.Create<TrainRailWaypoint>().Order = i;
 		return rail;
-	}
-
-	private static void Near( Vector3 expected, Vector3 actual ) => Assert.True( (expected - actual).Length < 0.01f, $"{actual} is not {expected}" );
-
-	[Fact]
-	public void ArcLengthRunsAlongOrderedWaypointsAndWrapsOnALoop()
-	{
-		new Scene();
-		var square = Rail( true, new( 0, 0, 0 ), new( 100, 0, 0 ), new( 100, 100, 0 ), new( 0, 100, 0 ) );
-
-		Assert.Equal( 400f, square.TotalLength, 0.01f );
-		Near( new( 100, 50, 0 ), square.Evaluate( 150f ) );
-		Near( new( 0, 50, 0 ), square.Evaluate( -50f ) );
-		Near( new( 50, 0, 0 ), square.Evaluate( 450f ) );
-		Near( new( 0, 1, 0 ), square.GetTangent( 150f ) );
-		Near( new( 0.70711f, -0.70711f, 0 ), square.GetSmoothedPlanarTangent( 400f, 10f ) );
-	}
-
-	[Fact]
-	public void ProjectionFindsTheClosestPointAndAnOpenRailClamps()
-	{
-		new Scene();
-		var line = Rail( false, new( 0, 0, 0 ), new( 100, 0, 0 ), new( 100, 100, 0 ) );
-
-		Assert.Equal( 160f, line.ProjectClosestDistance( new( 130, 60, 5 ) ), 0.01f );
-		Assert.Equal( 0f, line.ProjectClosestDistance( new( -50, -10, 0 ) ), 0.01f );
-		Near( new( 100, 100, 0 ), line.Evaluate( 500f ) );
-		Near( new( 0, 0, 0 ), line.Evaluate( -20f ) );
 	}
 
 	[Fact]

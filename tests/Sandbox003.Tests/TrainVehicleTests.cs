@@ -2,15 +2,12 @@ using Sandbox003.Example.Prefabs;
 using Sandbox003.Example.Scenes;
 using Sandbox.UI;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class TrainVehicleTests
 {
-	private static void Near( Vector3 expected, Vector3 actual, float tolerance = 0.01f ) =>
-		Assert.True( (expected - actual).Length < tolerance, $"{actual} is not {expected}" );
-
-	private static GameObject Named( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name );
-
 	/// <summary>Puts the mouse where the main camera sees <paramref name="world"/>.</summary>
 	private static void MouseAt( ConsoleHost host, Vector3 world )
 	{

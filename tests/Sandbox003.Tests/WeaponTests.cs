@@ -1,5 +1,7 @@
 using Sandbox003.Example.Scenes;
 
+using static Sandbox003.Tests.World;
+
 namespace Sandbox003.Tests;
 
 public class WeaponTests
@@ -14,8 +16,6 @@ public class WeaponTests
 		host.Tick( 60 );
 		return (host, player.Components.Get<PlayerInventory>(), player.Components.Get<PlayerWeaponController>());
 	}
-
-	private static GameObject Named( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name );
 
 	/// <summary>Puts the mouse where the main camera sees <paramref name="world"/>.</summary>
 	private static void Aim( ConsoleHost host, Vector3 world )

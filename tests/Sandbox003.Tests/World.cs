@@ -30,4 +30,7 @@ internal static class World
 	public static GameObject Named( string name ) => Game.ActiveScene.GetAllObjects( true ).First( go => go.Name == name );
 
 	public static T Named<T>( string name ) => Named( name ).Components.Get<T>();
+
+	public static void Near( Vector3 expected, Vector3 actual, float tolerance = 0.01f ) =>
+		Assert.True( (expected - actual).Length < tolerance, $"{actual} is not {expected}" );
 }
