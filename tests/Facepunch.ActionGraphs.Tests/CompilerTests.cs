@@ -125,6 +125,32 @@ public class CompilerTests
 	}
 
 	[Theory]
+	[InlineData( 1 )]
+	[InlineData( 2 )]
+	public void NodesReachedThroughNoOpsReadTheValuesBeforeThem( int noOps )
+	{
+		var (graph, input, output) = Graph( Library, [In( "x", typeof( int ) )], Out( "_result", typeof( int ) ) );
+		var copy = graph.AddVariable( "copy", typeof( int ) );
+
+		var signal = input.Outputs.Signal;
+		for ( var i = 0; i < noOps; i++ )
+		{
+			var nop = graph.AddNode( "nop" );
+			nop.Inputs["in"].SetLink( signal );
+			signal = nop.Outputs["out"];
+		}
+
+		var set = graph.AddVariableNode( copy, AssignmentKind.Set );
+		set.Inputs.Signal.SetLink( signal );
+		set.Inputs.Value.SetLink( input.Outputs["x"] );
+		Then( set, output ).Inputs.Result.SetLink( copy );
+
+		var fn = graph.CreateDelegate<AbsFn>().Delegate;
+
+		Assert.Equal( (3, -8), (fn( 3 ), fn( -8 )) );
+	}
+
+	[Theory]
 	[InlineData( typeof( int ), new[] { 1, 2 }, new object[] { 2, 7 }, new[] { "i:2", "default" } )]
 	[InlineData( typeof( Size ), null, new object[] { Size.Large, Size.Small }, new[] { "e:Large", "e:Small" } )]
 	[InlineData( typeof( string ), new[] { "a", "b" }, new object[] { "a", "z" }, new[] { "s:a", "default" } )]

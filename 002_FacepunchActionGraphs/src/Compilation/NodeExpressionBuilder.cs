@@ -165,12 +165,12 @@ internal sealed class NodeExpressionBuilder : INodeExpressionBuilder
 			.Where( x => x is { IsSignal: true, Node.SortedIndex: not null } )
 			.OrderBy( x => x.Node.SortedIndex ) )
 		{
-			// Through no-op nodes, the target runs in the scope of the last one, which has no parent.
+			// Through no-op nodes, the target runs in the scope of the last one, made a child of this signal's scope.
 			var targetScope = Compiler.ValueScopes.FromSignalOutput.GetValueOrDefault( target.Link!.Source ) ?? scope;
-			var next = Compiler.RunActionNode( target.Node, targetScope );
+			if ( targetScope != scope )
+				targetScope.Parent = scope;
 
-			if ( targetScope != scope && targetScope.Parent is null )
-				next = targetScope.DeclareLocals( next );
+			var next = Compiler.RunActionNode( target.Node, targetScope );
 
 			result = result?.ContinueWith( next, target.Node.GetLambdaName() ) ?? next;
 		}

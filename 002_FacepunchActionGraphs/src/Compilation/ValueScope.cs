@@ -26,7 +26,11 @@ internal sealed class ValueScope
 	}
 
 	public ActionGraphCompiler Compiler { get; }
-	public ValueScope? Parent { get; }
+
+	/// <summary>
+	/// The enclosing scope. A no-op node's output signal gets the scope of the signal that reaches it when that runs.
+	/// </summary>
+	public ValueScope? Parent { get; set; }
 
 	/// <summary>
 	/// The output signal whose nodes run in this scope, if it's a signal scope.
