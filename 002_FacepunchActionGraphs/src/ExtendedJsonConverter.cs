@@ -56,7 +56,6 @@ internal abstract class ExtendedJsonConverter<T> : JsonConverter<T>
 
     public override void Write( Utf8JsonWriter writer, T value, JsonSerializerOptions options )
     {
-        var oldValue = _sNodeLibrary;
         _sNodeLibrary = GetNodeLibrary();
         try
         {
@@ -64,7 +63,7 @@ internal abstract class ExtendedJsonConverter<T> : JsonConverter<T>
         }
         finally
         {
-            _sNodeLibrary = oldValue;
+            _sNodeLibrary = null;
         }
     }
 }

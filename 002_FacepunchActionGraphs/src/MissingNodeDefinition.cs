@@ -13,7 +13,7 @@ internal class MissingNodeDefinition : NodeDefinition
 	}
 
 	/// <inheritdoc/>
-	public override DisplayInfo DisplayInfo => Binding.DisplayInfo;
+	public override DisplayInfo DisplayInfo => throw new NotImplementedException();
 
 	/// <inheritdoc/>
 	protected override NodeBinding OnBind( BindingSurface surface )
