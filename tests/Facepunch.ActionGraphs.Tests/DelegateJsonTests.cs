@@ -57,10 +57,12 @@ public class DelegateJsonTests
 		Assert.Equal( (15, 10, graph.Guid), (loaded( 5 ), instance.Defaults["offset"], instance.Graph.Guid) );
 		Assert.NotSame( graph, instance.Graph );
 
+		// A multicast delegate is an array, here read inside an object with a member after it.
 		var both = (AddFn)Delegate.Combine( fn, graph.CreateDelegate<AddFn>( new Dictionary<string, object> { ["offset"] = 100 } ).Delegate );
-		var loadedBoth = JsonSerializer.Deserialize<AddFn>( JsonSerializer.Serialize( both, Options ), Options )!;
+		var members = new Dictionary<string, AddFn> { ["both"] = both, ["one"] = fn };
+		var loadedMembers = JsonSerializer.Deserialize<Dictionary<string, AddFn>>( JsonSerializer.Serialize( members, Options ), Options )!;
 
-		Assert.Equal( [15, 105], loadedBoth.GetInvocationList().Cast<AddFn>().Select( x => x( 5 ) ) );
+		Assert.Equal( [15, 105, 15], loadedMembers.Values.SelectMany( x => x.GetInvocationList() ).Cast<AddFn>().Select( x => x( 5 ) ) );
 	}
 
 	[Fact]
