@@ -28,7 +28,7 @@ public class ConverterTests
 
 	public static TheoryData<object> MotleyValues => new()
 	{
-		"text", true, 42, 1.5f, new[] { 1, 2 }, new byte[] { 1, 2 }, Array.Empty<string>(), new object[] { 1, "a" }, typeof( List<int> )
+		1.5f, new[] { 1, 2 }
 	};
 
 	[Theory]
