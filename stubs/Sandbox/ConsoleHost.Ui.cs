@@ -2,10 +2,10 @@
 // the first visible panel (of an enabled PanelComponent) whose class or text holds TEXT and fires onmousedown,
 // onmouseup and onclick on it, `click` alone on the panel under the mouse, then runs a frame. `down [TEXT]`
 // presses the same way (onmousedown) and runs a frame; `mouse X Y` and `tick` then move it while it is held;
-// `up` fires onmouseup on the panel under the mouse in the component that was pressed, or on that component's
-// root (a release over the world or another component), then runs a frame. The panel under the mouse is the
-// last visible panel, in draw order, whose rect (Panel.Layout) holds the mouse and that handles a mouse event.
-// `ui` prints the panel tree of every enabled PanelComponent, with each panel's rect.
+// `up` runs a frame (the game sees the last move), fires onmouseup on the panel under the mouse in the component
+// that was pressed, or on that component's root (a release over the world or another component), and runs a
+// frame. The panel under the mouse is the last visible panel, in draw order, whose rect (Panel.Layout) holds the
+// mouse and that handles a mouse event. `ui` prints the panel tree of every enabled PanelComponent, with rects.
 using Sandbox.UI;
 
 namespace Sandbox;
@@ -43,6 +43,7 @@ public partial class ConsoleHost
 				break;
 			case "up":
 				handled = true;
+				Tick( 1 );
 				if ( pressed?.Owner is { } owner )
 					(PanelUnderMouse( new[] { owner } ) ?? pressed).Fire( "onmouseup" );
 				pressed = null;

@@ -14,6 +14,18 @@ public class CraftingTests
 		return go;
 	}
 
+	/// <summary>
+	/// Puts <paramref name="count"/> x <paramref name="resourceId"/> in the open bag and drags it out over the world: it falls
+	/// 55 units in front of the player.
+	/// </summary>
+	private static void DropFromBag( ConsoleHost host, string resourceId, int count )
+	{
+		GameManager.LocalPlayer.Components.Get<PlayerInventory>().TryAddItem( InventoryItem.FromResource( resourceId, count ) );
+		host.Tick( 1 );
+		host.Drag( $"{GameItemCatalog.GetDisplayName( resourceId )} x{count}", 1500, 300 );
+		host.Tick( 2 );
+	}
+
 	private static List<InventoryItem> PickupsNear( Vector3 position, float radius = 150f ) =>
 		Game.ActiveScene.GetAllComponents<WorldPickup>().Where( p => (p.WorldPosition - position).WithZ( 0f ).Length < radius ).Select( p => p.BuildItem() ).ToList();
 
@@ -27,14 +39,14 @@ public class CraftingTests
 	[Fact]
 	public void PickupsDroppedOnTheWorkbenchFillItsSlotsARecipeWithItsInputsIsCraftedFromThemAndOneWithoutIsRefused()
 	{
-		var (host, player) = Stand( WorldScene.WorkshopPosition + new Vector3( 0f, -100f, 0f ), 90f );
+		var (host, player) = Stand( WorldScene.WorkshopPosition + new Vector3( 0f, -55f, 0f ), 90f );
 		var bench = Named<WorkbenchBuildable>( "Workbench" );
 		host.Execute( "press Use" );
 		Assert.Same( bench, HUDHelper.ActiveWorkbenchForUi );
 
-		var fibres = Drop( bench, "fiber", 12, host );
+		DropFromBag( host, "fiber", 10 );
+		Drop( bench, "fiber", 2, host );
 		Drop( bench, "stick", 2, host );
-		Assert.False( fibres.IsValid );
 		Assert.Equal( ["fiber10", "fiber2", "stick2", null], Enumerable.Range( 0, 4 ).Select( i => bench.GetSlotForUi( i ) is { } it ? it.ResourceId + it.ResourceCount : null ) );
 		Assert.True( bench.IsRecipeCraftable( WorkbenchBuildable.CraftRecipeId.Trame ) );
 		Assert.False( bench.IsRecipeCraftable( WorkbenchBuildable.CraftRecipeId.Plan ) );
@@ -53,9 +65,11 @@ public class CraftingTests
 	[Fact]
 	public void TheCampfireCooksADepositedIngredientIntoItsDishAndWithThePotAWrongMixIntoTheBadDish()
 	{
-		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( 300f, -100f, 0f ), 90f );
+		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( 300f, -55f, 0f ), 90f );
 		var fire = Named<CampfireBuildable>( "Campfire" );
-		Drop( fire, "rabbit_meat", 1, host );
+		host.Execute( "press Inventory" );
+		DropFromBag( host, "rabbit_meat", 1 );
+		host.Execute( "press Inventory" );
 		Assert.Equal( (int)CampfireBuildable.CampfireCookPhase.Cooking, fire.CookPhaseSync );
 		host.Tick( 3 * 60 + 5 );
 		Assert.Equal( ("cooked_rabbit_meat", (int)CampfireBuildable.CampfireCookPhase.SmokedDone), (fire.ReadyResourceId, fire.CookPhaseSync) );
@@ -78,10 +92,12 @@ public class CraftingTests
 	[Fact]
 	public void TheFurnaceTakesOnlyRecipeIngredientsAndESmeltsThemIntoItsOutput()
 	{
-		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( 600f, -100f, 0f ), 90f );
+		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( 600f, -55f, 0f ), 90f );
 		var furnace = Named<MetalFurnaceBuildable>( "MetalFurnace" );
 		var berries = Drop( furnace, "berry", 2, host );
-		Drop( furnace, "metal_piece", 3, host );
+		host.Execute( "press Inventory" );
+		DropFromBag( host, "metal_piece", 3 );
+		host.Execute( "press Inventory" );
 		Assert.Equal( ["metal_piece"], furnace.GetStagingForUi().Keys );
 		berries.Destroy();
 
@@ -105,7 +121,7 @@ public class CraftingTests
 		host.Execute( "press Use" );
 		Assert.True( GameManager.LocalPlayer.Components.Get<PlayerFocusController>().IsFocused );
 
-		int Planks() => Game.ActiveScene.GetAllComponents<CarryableProp>().Count( p => p.ResourceKind == "plank" );
+		int Planks() => Game.ActiveScene.GetAllComponents<CarryableProp>().Count( p => p.ResourceKind == "plank" && (p.WorldPosition - sawmill.WorldPosition).Length < 300f );
 		for ( var i = 0; i < 200 && PickupsNear( sawmill.WorldPosition ).All( item => item.ResourceId != "stick" ); i++ )
 		{
 			host.Execute( $"mouse 400 {300 + i % 2 * 40}" );
@@ -149,9 +165,13 @@ public class CraftingTests
 		host.Execute( "press Attack1" );
 		site = flatcar.Components.GetAll<WagonConstructionSite>( FindMode.InDescendants ).Single();
 		Assert.Equal( BuildableType.Workbench, site.Kind );
+		host.Execute( "press Inventory" );
 		foreach ( var need in BuildableRecipes.GetMaterials( BuildableType.Workbench ) )
-			WorldPickupSpawner.SpawnAt( Game.ActiveScene, site.WorldPosition, Rotation.Identity, InventoryItem.FromResource( need.ResourceId, need.Count ) );
+			DropFromBag( host, need.ResourceId, need.Count );
+		host.Execute( "press Inventory" );
 		host.Tick( 200 );
+		// The bag took the player out of build mode.
+		host.Execute( "press WagonBuild" );
 		Assert.False( site.IsValid );
 		var bench = flatcar.Components.GetAll<WorkbenchBuildable>( FindMode.InDescendants ).Single();
 
@@ -166,6 +186,6 @@ public class CraftingTests
 		host.Tick( 1 );
 		Assert.False( bench.IsValid );
 		Assert.Equal( ["fiber8", "pierre3", "stick4"], PickupsNear( position ).Select( item => item.ResourceId + item.ResourceCount ).Order() );
-		Assert.Single( Game.ActiveScene.GetAllComponents<CarryableProp>(), p => p.ResourceKind == "plank" );
+		Assert.Single( Game.ActiveScene.GetAllComponents<CarryableProp>(), p => p.ResourceKind == "plank" && (p.WorldPosition - position).Length < 150f );
 	}
 }

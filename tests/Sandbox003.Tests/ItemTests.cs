@@ -48,23 +48,30 @@ public class ItemTests
 	[Fact]
 	public void MovingABagStackFillsAnEmptySlotStacksUpToTheLimitAndOtherwiseSwapsAndAWeaponIsNotUnequippedOntoAResource()
 	{
-		var (_, player) = Stand( WorldScene.GrovePosition, 0f );
+		var (host, player) = Stand( WorldScene.GrovePosition, 0f );
 		var inventory = player.Components.Get<PlayerInventory>();
 		var slots = inventory.InventorySlots;
 		slots[5] = InventoryItem.FromResource( "berry", 15 );
 		slots[6] = InventoryItem.FromResource( "berry", 10 );
 		slots[7] = InventoryItem.FromResource( "pierre", 2 );
 
-		inventory.MoveItem( 6, 5 );
+		// The bag's slots are 96 x 108 pixels, five to a row from (0, 540): slot 5's centre is (48, 702).
+		host.Execute( "press Inventory" );
+		host.Drag( "Baie x10", 48, 702 );
 		Assert.Equal( (20, 5), (slots[5].ResourceCount, slots[6].ResourceCount) );
 		inventory.MoveItem( 6, 8 );
 		Assert.Equal( (null, 5), (slots[6], slots[8].ResourceCount) );
 		inventory.MoveItem( 7, 8 );
 		Assert.Equal( ("berry", "pierre"), (slots[7].ResourceId, slots[8].ResourceId) );
 
+		// The pistol's slot, the first of the weapon column at (480, 540), dragged onto slot 7.
 		var pistol = inventory.EquippedWeapons[0];
-		inventory.MoveToInventorySlot( 0, 7 );
+		host.Execute( "mouse 720 675" );
+		host.Execute( "down" );
+		host.Execute( "mouse 240 702" );
+		host.Execute( "up" );
 		Assert.Equal( (pistol, "berry"), (inventory.EquippedWeapons[0], slots[7].ResourceId) );
+		host.Execute( "escape" );
 	}
 
 	[Fact]
@@ -139,6 +146,10 @@ public class ItemTests
 		var bag = player.Components.Get<PlayerInventory>().InventorySlots;
 		host.Execute( "press Use" );
 		Assert.Same( chest, HUDHelper.ActiveChestForUi );
+		// The chest's arrows dragged into the bag's first slot (the chest's dock takes the screen's left third).
+		host.Tick( 1 );
+		host.Drag( "Flèches x", 672, 594 );
+		Assert.Equal( (null, AmmoType.Fleche), (chest.GetSlotForUi( 2 ), bag[0].AmmoType) );
 
 		bag[0] = InventoryItem.FromResource( "stick", 5 );
 		chest.RpcHostPlayerInvToChest( 0, 0 );
@@ -154,7 +165,7 @@ public class ItemTests
 		var contents = Enumerable.Range( 0, WagonChestBuildable.SlotCount ).Select( chest.GetSlotForUi ).Where( item => item is not null ).Select( Key ).ToList();
 		WagonBuildDestructionDrops.HostSpawnEverythingBeforeDestroy( Game.ActiveScene, chest.GameObject );
 		Assert.Null( chest.GetSlotForUi( 0 ) );
-		Assert.Equal( 4, contents.Count );
+		Assert.Equal( 3, contents.Count );
 		Assert.Subset( PickupsNear( chest.WorldPosition ).Select( Key ).ToHashSet(), contents.ToHashSet() );
 	}
 

@@ -31,6 +31,14 @@ internal static class World
 
 	public static T Named<T>( string name ) => Named( name ).Components.Get<T>();
 
+	/// <summary>Presses the mouse on the panel holding <paramref name="from"/>, moves it to (<paramref name="x"/>, <paramref name="y"/>) and lets go there.</summary>
+	public static void Drag( this ConsoleHost host, string from, int x, int y )
+	{
+		host.Execute( $"down {from}" );
+		host.Execute( $"mouse {x} {y}" );
+		host.Execute( "up" );
+	}
+
 	public static void Near( Vector3 expected, Vector3 actual, float tolerance = 0.01f ) =>
 		Assert.True( (expected - actual).Length < tolerance, $"{actual} is not {expected}" );
 }
