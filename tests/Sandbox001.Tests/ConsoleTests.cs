@@ -55,7 +55,7 @@ public class ConsoleTests
 		Assert.True( ok( "crate spawn 300" ) );
 		Assert.Single( Game.ActiveScene.FindAllWithTag( "crate" ) );
 		Assert.True( ok( "player damage 10" ) );
-		Assert.Equal( 90f, hero.Components.Get<HeroHealth>().CurrentHealth );
+		Assert.Equal( 490f, hero.Components.Get<HeroHealth>().CurrentHealth );
 		Assert.Equal( DebugConsoleLineKind.Error, Assert.Single( run( "xyz" ) ).Kind );
 
 		host.Run( "key up", "key up" );

@@ -23,12 +23,12 @@ public class EventTests
 		EventSystem.subscribe<DeathAttribute>( hero, onDeath );
 
 		health.damage( 30f );
-		health.damage( 70f );
+		health.damage( 470f );
 		EventSystem.unsubscribe<DamageAttribute>( hero, onDamage );
 		EventSystem.unsubscribe<DeathAttribute>( hero, onDeath );
 
 		// The body runs first; a lethal hit's Death comes from inside its Damage.
-		Assert.Equal( ["damage 30 at 70", "death 0", "damage 70 at 0"], events );
+		Assert.Equal( ["damage 30 at 470", "death 0", "damage 470 at 0"], events );
 	}
 
 	[Fact]

@@ -60,6 +60,21 @@ public class HeroAndMobTests
 	}
 
 	[Fact]
+	public void AHeroMissingMoreThanACrateHealsWalksToTheCrateAndBreaksIt()
+	{
+		var host = MatchPlay.Load( out var hero );
+		var crate = MatchPlay.Spawn( "Crate", hero, new Vector3( 0f, 450f, 0f ) );
+		var health = hero.Components.Get<HeroHealth>();
+		health.damage( 300f );
+		hero.Components.Get<HeroMovement>().resumeWalk();
+
+		for ( var frame = 0; frame < 600 && crate.IsValid; frame++ )
+			host.Tick( 1 );
+		Assert.False( crate.IsValid );
+		Assert.True( health.CurrentHealth > 200f );
+	}
+
+	[Fact]
 	public void ACrateOnlyHitSparesTheMobBesideTheCrate()
 	{
 		var host = MatchPlay.Load( out var hero );

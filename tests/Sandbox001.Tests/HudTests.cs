@@ -16,7 +16,7 @@ public class HudTests
 		var hud = Start.Get<Hud>();
 		var hero = Game.ActiveScene.FindAllWithTag( "player" ).Single();
 		var enemy = Start.Get<EnemyState>();
-		hero.Components.Get<HeroHealth>().damage( 30f );
+		hero.Components.Get<HeroHealth>().damage( 150f );
 		hero.Components.Get<HeroProgression>().debugFillPointsBar();
 		enemy.debugFillPointsBar();
 		host.Tick( 1 );

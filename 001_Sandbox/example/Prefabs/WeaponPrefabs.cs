@@ -8,7 +8,8 @@ public static class WeaponPrefabs
 {
 	/// <summary>
 	/// One slash: a short-lived trigger box that hurts what its weapon's tags name. The box is a child, as the
-	/// slash ends by destroying its parent, the root that its weapon placed.
+	/// slash ends by destroying its parent, the root that its weapon placed 80 out; it reaches back to the
+	/// wielder, so it also hits what he stands on (bodies do not push each other apart in the stand-in).
 	/// </summary>
 	public static GameObject Slash()
 	{
@@ -16,7 +17,7 @@ public static class WeaponPrefabs
 		var hitbox = GameScenes.Object( "Hitbox", slash );
 		var trigger = hitbox.Components.Create<BoxCollider>();
 		trigger.IsTrigger = true;
-		trigger.Scale = new Vector3( 100f, 100f, 60f );
+		trigger.Scale = new Vector3( 160f, 100f, 60f );
 		hitbox.Components.Create<Slash>();
 		return slash;
 	}

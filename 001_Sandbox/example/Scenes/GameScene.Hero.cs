@@ -21,7 +21,8 @@ public sealed partial class GameScene
 		var body = Hero.Components.Create<BoxCollider>();
 		body.Center = new Vector3( 0f, 0f, 36f );
 		body.Scale = new Vector3( 40f, 40f, 72f );
-		Hero.Components.Create<HeroHealth>();
+		// The max health the crate rules reckon with: a crate heals up to 200, and below 300 the hero seeks one.
+		Hero.Components.Create<HeroHealth>().MaxHealth = 500f;
 		Hero.Components.Create<HeroPoints>();
 		Hero.Components.Create<HeroMovement>();
 		Hero.Components.Create<HeroAttack>();
