@@ -44,13 +44,19 @@ public class MatchEndTests
 		var host = Start.Load( GameScenes.Game );
 		var lose = Start.Get<LoseCutscene>();
 		var hero = Game.ActiveScene.FindAllWithTag( "player" ).Single();
+		var camera = Game.ActiveScene.Camera.GameObject;
+		var offset = camera.WorldPosition - hero.WorldPosition;
 		host.Tick( 90 ); // the hero's startup delay, after which the cutscene can stop his walk
+		hero.WorldPosition += new Vector3( 400f, 300f, 0f ); // away from where the camera was built
 		Start.Get<MatchTimer>().Duration = 2f;
 
 		var phases = new List<string>();
+		Vector3? heroAtStart = null;
 		for ( var frame = 0; frame < 900 && !lose.IsFinished; frame++ )
 		{
 			host.Tick( 1 );
+			if ( lose.IsActive )
+				heroAtStart ??= hero.WorldPosition;
 			var endScreen = ConsoleHost.FindPanel( "end-screen" ) is not null;
 			phases.Add( !lose.IsActive ? "match"
 				: lose.IsFinished ? "finished"
@@ -61,6 +67,7 @@ public class MatchEndTests
 
 		Assert.Equal( ["match", "rocket lands", "hero walks in", "waits", "takeoff", "end screen", "finished"],
 			phases.Where( ( phase, i ) => i == 0 || phase != phases[i - 1] ) );
+		Assert.True( (camera.WorldPosition - (heroAtStart.Value + offset)).Length < 1f ); // glided back to its pose under the hero
 		host.Tick( 2 );
 		Assert.Equal( MenuScreen.Credits, Start.Get<MainMenuLogic>().CurrentScreen );
 	}

@@ -32,12 +32,13 @@ public sealed partial class GameScene
 
 	private void build()
 	{
-		Camera = GameScenes.Object( "Camera" );
-		Camera.WorldPosition = new Vector3( -600f, 0f, 800f );
-		Camera.WorldRotation = Rotation.LookAt( -Camera.WorldPosition );
-		Camera.Components.Create<CameraComponent>();
-
 		buildHero();
+
+		// The camera sits under the hero: the lose cutscene glides it back to this pose under him.
+		Camera = GameScenes.Object( "Camera", Hero );
+		Camera.LocalPosition = new Vector3( -600f, 0f, 800f );
+		Camera.LocalRotation = Rotation.LookAt( -Camera.LocalPosition );
+		Camera.Components.Create<CameraComponent>();
 
 		Match = GameScenes.Object( "Match" );
 		var game = Match.Components.Create<Sandbox.Main.Prefabs.Game.Match.Flow.BusinessLogic.Game>();
