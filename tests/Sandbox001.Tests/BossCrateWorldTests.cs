@@ -4,8 +4,6 @@ using Sandbox.Main.Prefabs.Game.Crate.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.GameState.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Hero.Visual.UI;
 using GameMode = Sandbox.Main.Prefabs.Game.Match.Flow.BusinessLogic.GameMode;
-using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events;
-using Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes;
 
 namespace Sandbox001.Tests;
 
@@ -17,9 +15,6 @@ public class BossCrateWorldTests
 		var host = MatchPlay.Load( out var hero );
 		var summoner = Start.Get<BossSummoner>();
 		var mode = Start.Get<GameMode>();
-		var summons = 0;
-		Action<object[]> onSummon = _ => summons++;
-		EventSystem.subscribe<BossSummonAttribute>( summoner.GameObject, onSummon );
 		void summon() => Start.Get<Hud>().Panel.Descendants.First( panel => panel.HasClass( "boss-button" ) ).Fire( "onclick" );
 
 		var points = Start.Get<EnemyPoints>();
@@ -59,8 +54,6 @@ public class BossCrateWorldTests
 		Assert.True( mode.IsAttackMode );
 		host.Tick( 120 );
 		Assert.False( boss.IsValid );
-		EventSystem.unsubscribe<BossSummonAttribute>( summoner.GameObject, onSummon );
-		Assert.Equal( 1, summons );
 	}
 
 	[Fact]

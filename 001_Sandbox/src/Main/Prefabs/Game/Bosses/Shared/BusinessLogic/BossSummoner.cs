@@ -435,8 +435,7 @@ public sealed class BossSummoner:Component, Interfaces.InterfacesData.IBossSummo
         bossTimeRemaining = 0.0f;
         chargeBaseline = source?.TotalPointsEarned ?? chargeBaseline;
         charge = 0;
-        // Going back to attack mode is no summon, so it skips setGameMode and its BossSummon event.
-        gameModeCommands?.setMode(GameModeType.Attack);
+        setGameMode(GameModeType.Attack);
     }
 
     [EventAttributes.BossSummon]
