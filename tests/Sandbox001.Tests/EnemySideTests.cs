@@ -113,8 +113,8 @@ public class EnemySideTests
 		var probes = new Dictionary<string, Func<float>>
 		{
 			["UnlockEnemy"] = () => spawner.MobPrefabs.Count( spawner.isUnlocked ),
-			["ChildUpgrade"] = () => child.Components.Get<MobTouchAttack>().AttackInterval,
-			["EnemyDamage"] = () => child.Components.Get<MobTouchAttack>().AttackPower,
+			["ChildUpgrade"] = () => child.Components.Get<MobTouchAttack>( FindMode.EverythingInSelfAndDescendants ).AttackInterval,
+			["EnemyDamage"] = () => child.Components.Get<MobTouchAttack>( FindMode.EverythingInSelfAndDescendants ).AttackPower,
 			["EnemyHealth"] = () => child.Components.Get<HealthEnemy>().MaxHealth,
 			["SpawnRate"] = () => spawner.SpawnInterval,
 			["MaxEnemies"] = () => spawner.MaxAliveMobs,

@@ -76,13 +76,17 @@ public static class MobPrefabs
 		return mob;
 	}
 
-	/// <summary>A trigger box beside the mob's body box, whose touch attack hurts the hero.</summary>
+	/// <summary>
+	/// A child of the mob holding a trigger box and the touch attack that hurts the hero: the attack takes the
+	/// first box collider of its own object as its trigger, so the body box stays on the root.
+	/// </summary>
 	private static void touch<TAttack>( GameObject mob, Vector3 size ) where TAttack : MobTouchAttack, new()
 	{
-		var trigger = mob.Components.Create<BoxCollider>();
+		var touch = GameScenes.Object( "Touch", mob );
+		var trigger = touch.Components.Create<BoxCollider>();
 		trigger.IsTrigger = true;
 		trigger.Center = new Vector3( 0f, 0f, 24f );
 		trigger.Scale = size;
-		mob.Components.Create<TAttack>().TagAttack = ["player"];
+		touch.Components.Create<TAttack>().TagAttack = ["player"];
 	}
 }
