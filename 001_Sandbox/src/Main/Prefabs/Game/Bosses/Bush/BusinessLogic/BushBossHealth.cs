@@ -28,7 +28,7 @@ namespace Sandbox.Main.Prefabs.Game.Bosses.Bush.BusinessLogic
 		[EventAttributes.Death]
 		protected override void death()
 		{
-			EventSystem.onEventCall(new WrappedMethod
+			EventSystem.onEventCall( new WrappedMethod
 			{
 				Object = this,
 				Attributes = [new EventAttributes.DeathAttribute()],
@@ -50,7 +50,7 @@ namespace Sandbox.Main.Prefabs.Game.Bosses.Bush.BusinessLogic
 						destroyAfterDeath();
 					}
 				}
-			});
+			} );
 		}
 		
 		/// <summary>приватный метод, который проверяет, есть ли <see cref="BossDeathVisual"/> на объекте или его потомках (включая выключенные).</summary>
