@@ -151,6 +151,8 @@ public static class GameItemCatalog
 			"rgba(180,100,90,1)", null, new[] { "rabbit__meat" } ),
 		new ResourceItemDefinition( "rabbit_skin", "Peau de lapin", int.MaxValue, "ui/items/rabbit_skin.png",
 			"rgba(165,140,115,1)", null ),
+		new ResourceItemDefinition( "cooked_rabbit_meat", "Viande de lapin cuite", 10, null, "rgba(150,85,55,1)", null ),
+		new ResourceItemDefinition( "rabbit_stew", "Ragoût de lapin", 5, null, "rgba(170,110,60,1)", null ),
 	];
 
 	private static void RegisterKey( string key, string canonical )

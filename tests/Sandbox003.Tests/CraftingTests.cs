@@ -65,7 +65,7 @@ public class CraftingTests
 	[Fact]
 	public void TheCampfireCooksADepositedIngredientIntoItsDishAndWithThePotAWrongMixIntoTheBadDish()
 	{
-		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( 300f, -55f, 0f ), 90f );
+		var (host, player) = Stand( WorldScene.WorkshopPosition + new Vector3( 300f, -55f, 0f ), 90f );
 		var fire = Named<CampfireBuildable>( "Campfire" );
 		host.Execute( "press Inventory" );
 		DropFromBag( host, "rabbit_meat", 1 );
@@ -75,6 +75,15 @@ public class CraftingTests
 		Assert.Equal( ("cooked_rabbit_meat", (int)CampfireBuildable.CampfireCookPhase.SmokedDone), (fire.ReadyResourceId, fire.CookPhaseSync) );
 		host.Execute( "press Use" );
 		Assert.Contains( PickupsNear( fire.WorldPosition ), item => item.ResourceId == "cooked_rabbit_meat" );
+		var dish = Game.ActiveScene.GetAllComponents<WorldPickup>().Single( pickup => pickup.ResourceId == "cooked_rabbit_meat" );
+		player.WorldPosition = dish.WorldPosition.WithZ( 0f ) + new Vector3( 50f, 0f, 0f );
+		player.WorldRotation = Rotation.FromYaw( 180f );
+		host.Tick( 1 );
+		host.Execute( "press Use" );
+		Assert.False( dish.IsValid );
+		host.Execute( "press Inventory" );
+		Assert.NotNull( ConsoleHost.FindPanel( "Viande de lapin cuite x1" ) );
+		host.Execute( "press Inventory" );
 
 		// Level 1 takes no berries; the pot (metal) raises the fire to level 2, where any mix cooks on E.
 		var refused = Drop( fire, "berry", 2, host );

@@ -51,10 +51,13 @@ public class WeaponTests
 		Assert.False( target.IsValid );
 		host.Execute( "press Reload" );
 		Assert.Equal( 0, pistol.MagazineAmmo );
-		inventory.TryAddItem( InventoryItem.FromResource( "ammo_light", 20 ) );
+		var reserve = Named( "Pickup_ammo_light" );
+		GameManager.LocalPlayer.WorldPosition = reserve.WorldPosition + new Vector3( -50f, 0f, 0f );
 		host.Tick( 1 );
+		host.Execute( "press Use" );
+		Assert.False( reserve.IsValid );
 		host.Execute( "press Reload" );
-		Assert.Equal( (12, 8), (pistol.MagazineAmmo, inventory.GetAmmoCount( AmmoType.Legere )) );
+		Assert.Equal( (12, 12), (pistol.MagazineAmmo, inventory.GetAmmoCount( AmmoType.Legere )) );
 
 		var holder = weapons.WeaponHolder;
 		host.Execute( "press Slot2" );

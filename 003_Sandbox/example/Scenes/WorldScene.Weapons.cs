@@ -9,7 +9,7 @@ public static partial class WorldScene
 
 	/// <summary>
 	/// The weapon registry, and at the range two targets with health before a wall that stops arrows, and on the ground an
-	/// axe (for the grove's oak), a bow and a bundle of arrows.
+	/// axe (for the grove's oak), a bow, a bundle of arrows and boxes of pistol and shotgun ammunition.
 	/// </summary>
 	private static void BuildWeapons()
 	{
@@ -23,6 +23,8 @@ public static partial class WorldScene
 		WeaponPickup( "Axe", RangePosition + new Vector3( -200f, -200f, 0f ) );
 		WeaponPickup( "Bow", RangePosition + new Vector3( 0f, -200f, 0f ) );
 		Pickup( "ammo_arrow", 10, RangePosition + new Vector3( 100f, -200f, 0f ) );
+		Pickup( "ammo_light", 24, RangePosition + new Vector3( 200f, -200f, 0f ) );
+		Pickup( "ammo_shotgun", 16, RangePosition + new Vector3( 300f, -200f, 0f ) );
 	}
 
 	/// <summary>A practice target: a board with health that breaks when it runs out.</summary>
