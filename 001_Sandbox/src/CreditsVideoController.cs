@@ -118,7 +118,11 @@ public sealed class CreditsVideoController : Component
         if ( MainMenuLogic?.CurrentScreen != MenuScreen.Credits )
         {
             if ( started )
+            {
+                if ( visual != null && visual.IsVisible )
+                    visual.hide();
                 resetPlayback();
+            }
             else
                 restoreInput();
             return;
