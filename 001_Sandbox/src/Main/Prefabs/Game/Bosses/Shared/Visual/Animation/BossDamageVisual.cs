@@ -82,6 +82,17 @@ public sealed class BossDamageVisual : Component
 		EventSystem.unsubscribe<Sandbox.Main.Prefabs.Game.Shared.BusinessLogic.Events.EventAttributes.DamageAttribute>( bossRoot, damageAnimate );
 	}
 
+	protected override void OnDestroy()
+	{
+		foreach ( DamageParticle particle in particles )
+		{
+			if ( particle.GameObject != null && particle.GameObject.IsValid() )
+				particle.GameObject.Destroy();
+		}
+
+		particles.Clear();
+	}
+
 	protected override void OnUpdate()
 	{
 		updateParticles();
