@@ -568,7 +568,8 @@ public class EnemyBoardHud : PanelComponent
             return;
         }
 
-        GameObject.WorldPosition = heroObject.WorldPosition + WorldOffset + localOffset;
+        if ( heroObject != null && heroObject.IsValid() )
+            GameObject.WorldPosition = heroObject.WorldPosition + WorldOffset + localOffset;
         GameObject.LocalScale = Vector3.One * scale;
     }
 
