@@ -34,9 +34,26 @@ public class HeroAndMobTests
 
 		movement.DashCooldown = 0f;
 		movement.DashChance = 1f;
-		host.Tick( 10 );
+		host.Tick( 20 );
 		Assert.True( movement.IsDashing );
 		Assert.True( state.PlanarVelocity.Length > movement.WalkSpeed * 1.5f );
+	}
+
+	[Fact]
+	public void TheHeroDashesAlongXWhenEnemiesCloseEveryOtherWay()
+	{
+		var host = MatchPlay.Load( out var hero );
+		var movement = hero.Components.Get<HeroMovement>();
+		var state = hero.Components.Get<HeroVisualState>( FindMode.EverythingInSelfAndDescendants );
+		movement.resumeWalk();
+		foreach ( var (x, y) in new[] { (0f, 150f), (0f, -150f), (150f, 150f), (150f, -150f), (-150f, 150f), (-150f, -150f) } )
+			MatchPlay.Spawn( "ChildMob", hero, new Vector3( x, y, 0f ) );
+		movement.DashCooldown = 0f;
+		movement.DashChance = 1f;
+
+		host.Tick( 1 );
+		Assert.True( movement.IsDashing );
+		Assert.True( MathF.Abs( state.PlanarVelocity.Normal.x ) > 0.9f );
 	}
 
 	[Fact]

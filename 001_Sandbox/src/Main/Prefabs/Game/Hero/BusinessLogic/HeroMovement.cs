@@ -80,16 +80,16 @@ public partial class HeroMovement : RigidbodyMovement, IHeroMovementCommands
 
 	private static readonly Vector3[] cardinalDirections =
 	[
-		Vector3.Right,
-		Vector3.Left,
+		new Vector3( 1f, 0f, 0f ),
+		new Vector3( -1f, 0f, 0f ),
 		new Vector3( 0f, 1f, 0f ),
 		new Vector3( 0f, -1f, 0f )
 	];
 
 	private static readonly Vector3[] fleeDirections =
 	[
-		Vector3.Right,
-		Vector3.Left,
+		new Vector3( 1f, 0f, 0f ),
+		new Vector3( -1f, 0f, 0f ),
 		new Vector3( 0f, 1f, 0f ),
 		new Vector3( 0f, -1f, 0f ),
 		new Vector3( 1f, 1f, 0f ).Normal,
