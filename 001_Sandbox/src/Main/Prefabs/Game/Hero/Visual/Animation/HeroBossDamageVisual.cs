@@ -79,6 +79,17 @@ public sealed class HeroBossDamageVisual : Component
 		EventSystem.unsubscribe<DamageAttribute>( heroRoot, damageAnimate );
 	}
 
+	protected override void OnDestroy()
+	{
+		foreach ( var particle in particles )
+		{
+			if ( particle.GameObject != null && particle.GameObject.IsValid() )
+				particle.GameObject.Destroy();
+		}
+
+		particles.Clear();
+	}
+
 	protected override void OnUpdate()
 	{
 		updateParticles();
@@ -129,7 +140,7 @@ public sealed class HeroBossDamageVisual : Component
 			).Normal;
 
 			// Each particle is its own scene object, not a child of the hero. It is destroyed only
-			// through this list, when its lifetime ends.
+			// through this list, when its lifetime ends or this component is destroyed.
 			var particleObject = new GameObject( true, "HeroBossDamageParticle" );
 			particleObject.WorldPosition = center + localOffset;
 
