@@ -319,7 +319,7 @@ public sealed class HeroSpriteVisual : Component, Component.ExecuteInEditor
 		// The comparison assumes DashSequence only grows; an unchanged or lower value means no new
 		// dash. Marking the sequence seen before the sprite check keeps one dash from starting
 		// twice.
-		if ( dashActionTimer ) return;
+		if ( !dashActionTimer ) return;
 
 		isPlayingDash = false;
 	}
