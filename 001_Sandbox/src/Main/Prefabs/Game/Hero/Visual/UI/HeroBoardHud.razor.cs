@@ -112,6 +112,8 @@ public class HeroBoardHud : PanelComponent, Sandbox.Internal.IUpdateSubscriber
 
     private bool isHidingAnim;
 
+    private bool hideCompleted;
+
     /// <summary>
     /// A value of 1 means no show animation is pending.
     /// </summary>
@@ -389,7 +391,7 @@ public class HeroBoardHud : PanelComponent, Sandbox.Internal.IUpdateSubscriber
         options = boardData.Options;
         chosenIndex = boardData.ChosenIndex;
         // An active board with no options renders nothing and disables the world panel.
-        showBoard = options.Count > 0;
+        showBoard = options.Count > 0 && !hideCompleted;
         setWorldPanelInteractive( showBoard || isHidingAnim );
 
         // The show animation starts only on the frame HasBoard turns true, not on every active
@@ -399,13 +401,14 @@ public class HeroBoardHud : PanelComponent, Sandbox.Internal.IUpdateSubscriber
 
         // The isHidingAnim guard stops progress from being reset to 0 on every frame while
         // IsClosing stays true.
-        if ( boardData.IsClosing && !isHidingAnim )
+        if ( boardData.IsClosing && !isHidingAnim && !hideCompleted )
             beginHideAnimation();
     }
 
     private void beginShowAnimation()
     {
         isHidingAnim = false;
+        hideCompleted = false;
         animProgress = 0f;
         setWorldPanelInteractive( true );
         applyShowPose( 0f );
@@ -462,6 +465,7 @@ public class HeroBoardHud : PanelComponent, Sandbox.Internal.IUpdateSubscriber
             if ( animProgress >= 1f )
             {
                 isHidingAnim = false;
+                hideCompleted = true;
                 showBoard = false;
                 setWorldPanelInteractive( false );
                 applyHiddenPose();
@@ -527,7 +531,8 @@ public class HeroBoardHud : PanelComponent, Sandbox.Internal.IUpdateSubscriber
             return;
         }
 
-        GameObject.WorldPosition = heroObject.WorldPosition + WorldOffset + localOffset;
+        if ( heroObject is not null && heroObject.IsValid() )
+            GameObject.WorldPosition = heroObject.WorldPosition + WorldOffset + localOffset;
         GameObject.LocalScale = Vector3.One * scale;
     }
 
