@@ -89,6 +89,9 @@ public partial class HeroBossDamageNumbersHud : PanelComponent
 			return;
 		}
 
+		unsubscribeFromHero();
+		isSubscribed = false;
+
 		foreach ( var candidate in Scene.FindAllWithTag( HeroTag ) )
 		{
 			if ( candidate is null || !candidate.IsValid() ) continue;
@@ -157,7 +160,8 @@ public partial class HeroBossDamageNumbersHud : PanelComponent
 			Opacity = 1f,
 			Elapsed = 0f,
 			FallElapsed = 0f,
-			IsFalling = false
+			IsFalling = false,
+			Jitter = worldPos - heroObject.WorldPosition - WorldOffset
 		};
 
 		entry.RefreshStyle();
@@ -224,7 +228,7 @@ public partial class HeroBossDamageNumbersHud : PanelComponent
 			// camera or hero is missing, the last anchor is kept.
 			if ( camera is not null && heroObject is not null && heroObject.IsValid() )
 			{
-				var worldPos = heroObject.WorldPosition + WorldOffset;
+				var worldPos = heroObject.WorldPosition + WorldOffset + entry.Jitter;
 				var screenPos = camera.PointToScreenNormal( worldPos );
 				entry.AnchorX = screenPos.x * 100f;
 				entry.AnchorY = screenPos.y * 100f;
@@ -270,6 +274,7 @@ public partial class HeroBossDamageNumbersHud : PanelComponent
 		public float Elapsed { get; set; }
 		public float FallElapsed { get; set; }
 		public bool IsFalling { get; set; }
+		public Vector3 Jitter { get; set; }
 		public string Style { get; private set; }
 
 		/// <summary>
