@@ -162,6 +162,7 @@ public sealed class LoseCutscene : Component, ILoseCutsceneCommands, ILoseCutsce
 		if ( hero is null || Rocket is null || !Rocket.IsValid() )
 		{
 			Log.Warning( "LoseCutscene: hero or rocket is missing, cutscene skipped." );
+			elapsedTotal = UiFadeDuration;
 			finish();
 
 			return true;
