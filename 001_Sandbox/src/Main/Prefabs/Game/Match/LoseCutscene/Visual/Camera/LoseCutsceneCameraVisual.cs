@@ -261,11 +261,11 @@ public sealed class LoseCutsceneCameraVisual : Component, Component.IUpdateSubsc
 		var directional = hero.Components.Get<DirectionalLight>( FindMode.EverythingInSelfAndDescendants );
 		// The parent is taken so the light's surrounding object moves with it.
 		if ( directional != null && directional.IsValid() )
-			return directional.GameObject.Parent ?? directional.GameObject;
+			return directional.GameObject == hero ? null : directional.GameObject.Parent ?? directional.GameObject;
 
 		var point = hero.Components.Get<PointLight>( FindMode.EverythingInSelfAndDescendants );
 		if ( point != null && point.IsValid() )
-			return point.GameObject.Parent ?? point.GameObject;
+			return point.GameObject == hero ? null : point.GameObject.Parent ?? point.GameObject;
 
 		return null;
 	}
