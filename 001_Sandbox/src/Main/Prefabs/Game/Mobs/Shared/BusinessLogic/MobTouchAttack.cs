@@ -11,7 +11,7 @@ public class MobTouchAttack : CooldownAttack, Component.ITriggerListener, IFixed
     /// While the lookup returns null it is repeated on each access; after the first hit it is
     /// cached.
     /// </summary>
-    [RequireComponent] public BoxCollider? BoxColliderTrigger => boxCollider ??= Components.Get<BoxCollider>(false);
+    [RequireComponent] public BoxCollider? BoxColliderTrigger => boxCollider ??= findAttackTrigger();
 
     /// <summary>
     /// Entering the trigger tries a hit at once; the cooldown still gates it.
