@@ -108,6 +108,25 @@ public class HeroAndMobTests
 	}
 
 	[Fact]
+	public void AMobHitAgainMidTwitchComesBackToItsPose()
+	{
+		var host = MatchPlay.Load( out var hero );
+		hero.Components.Get<HeroAttack>().Enabled = false;
+		var mob = MatchPlay.Spawn( "ChildMob", hero, new Vector3( 900f, 0f, 0f ) );
+		mob.Components.Get<MobMovement>( true ).Enabled = false;
+		var visual = mob.Children.Single( child => child.Name == "Visual" );
+		host.Tick( 1 );
+		var pose = visual.LocalPosition;
+
+		mob.Components.Get<HealthEnemy>().damage( 1f );
+		host.Tick( 3 );
+		mob.Components.Get<HealthEnemy>().damage( 1f );
+		host.Tick( 90 );
+		Assert.True( MathF.Abs( visual.LocalRotation.Angles().roll ) < 0.01f );
+		Assert.True( (visual.LocalPosition - pose).Length < 0.01f );
+	}
+
+	[Fact]
 	public void MobsSpawnAroundTheHeroAfterTheFirstDelayUpToTheCap()
 	{
 		var host = Start.Load( GameScenes.Game );

@@ -36,6 +36,7 @@ public sealed class MobDamageVisual : Component
 	Rotation baseVisualRotation;
 	Vector3 twitchDirection;
 	Vector3 twitchPositionOffset;
+	Vector3 appliedTwitchOffset;
 	float twitchRotationAngle;
 	float damageElapsed;
 	bool isAnimatingDamage = false;
@@ -85,9 +86,10 @@ public sealed class MobDamageVisual : Component
 
 	void startDamageAnimation()
 	{
+		if ( !isAnimatingDamage )
+			baseVisualRotation = visualObject.LocalRotation;
 		isAnimatingDamage = true;
 		damageElapsed = 0.0f;
-		baseVisualRotation = visualObject.LocalRotation;
 
 		float randomAngle = Sandbox.Game.Random.Float( 0.0f, MathF.PI * 2.0f );
 		// Unit direction in the XY plane.
@@ -176,7 +178,8 @@ public sealed class MobDamageVisual : Component
 		// The tilt is rebuilt from the stored base each frame rather than stacked on the previous
 		// frame.
 		visualObject.LocalRotation = baseVisualRotation * Rotation.From( new Angles( 0.0f, 0.0f, twitchRotationAngle ) );
-		visualObject.LocalPosition += twitchPositionOffset;
+		visualObject.LocalPosition += twitchPositionOffset - appliedTwitchOffset;
+		appliedTwitchOffset = twitchPositionOffset;
 	}
 
 	void stopDamageAnimation()
@@ -187,7 +190,11 @@ public sealed class MobDamageVisual : Component
 		twitchRotationAngle = 0.0f;
 
 		if ( visualObject != null && visualObject.IsValid() )
+		{
 			visualObject.LocalRotation = baseVisualRotation;
+			visualObject.LocalPosition -= appliedTwitchOffset;
+		}
+		appliedTwitchOffset = Vector3.Zero;
 
 		if ( spriteRenderer != null )
 			spriteRenderer.OverlayColor = Color.White.WithAlpha( 0.0f );
