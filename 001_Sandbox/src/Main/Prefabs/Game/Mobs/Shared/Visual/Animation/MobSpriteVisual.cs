@@ -77,6 +77,7 @@ public sealed class MobSpriteVisual : Component, Component.ExecuteInEditor
 
 	private Sprite currentSprite;
 	private Vector3 baseLocalPosition;
+	private Vector3 appliedSpriteOffset;
 
 	private MobVisualActionState currentAction = MobVisualActionState.None;
 	private int lastSeenAttackSequence;
@@ -207,8 +208,8 @@ public sealed class MobSpriteVisual : Component, Component.ExecuteInEditor
 
 	private void captureBaseLocalPosition()
 	{
-		// Captured once, so placement always adds the offset to the original position instead of
-		// stacking it. With base z 10 and height 4 the sprite sits at z 14 every frame.
+		// Captured once and then kept in step with movement, so placement always adds the offset to
+		// the base position instead of stacking it. With base z 10 and height 4 the sprite sits at z 14 every frame.
 		if ( hasCapturedBasePosition ) return;
 
 		baseLocalPosition = LocalPosition;
@@ -246,7 +247,9 @@ public sealed class MobSpriteVisual : Component, Component.ExecuteInEditor
 	{
 		if ( !hasCapturedBasePosition ) return;
 
-		LocalPosition = baseLocalPosition + getSpriteLocalPosition();
+		baseLocalPosition = LocalPosition - appliedSpriteOffset;
+		appliedSpriteOffset = getSpriteLocalPosition();
+		LocalPosition = baseLocalPosition + appliedSpriteOffset;
 	}
 
 	private Vector3 getSpriteLocalPosition()
