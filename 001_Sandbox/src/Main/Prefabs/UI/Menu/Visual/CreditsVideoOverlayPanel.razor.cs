@@ -63,9 +63,9 @@ public class CreditsVideoOverlayPanel : PanelComponent
 
 		EnsureVideoSurface();
 
-		// This runs every frame while no player exists, so an unresolved path logs its warning on
-		// each attempt.
-		if ( player is null )
+		// This runs every frame while no player exists or the path has changed, so an unresolved
+		// path logs its warning on each attempt.
+		if ( player is null || loadedPath != VideoPath )
 		{
 			StartPlaybackIfNeeded();
 		}
@@ -74,6 +74,8 @@ public class CreditsVideoOverlayPanel : PanelComponent
 		{
 			return;
 		}
+
+		player.Muted = Muted;
 
 		// The texture is read and reapplied after every Present call.
 		player.Present();
