@@ -290,15 +290,13 @@ public sealed class InfiniteWorldGenerator : Component
 		if ( NoiseSampleStep <= 0.0f )
 			return;
 
-		var origin = getChunkWorldPosition( chunkCoord );
-		var step = NoiseSampleStep;
+		if ( !loadedChunks.TryGetValue( chunkCoord, out var chunk ) )
+			return;
 
-		for ( var x = origin.x; x < origin.x + ChunkSize; x += step )
+		// Cells are recorded on the chunk their jittered position falls in.
+		foreach ( var gridKey in chunk.NoiseGridKeys )
 		{
-			for ( var y = origin.y; y < origin.y + ChunkSize; y += step )
-			{
-				processedNoiseGridCells.Remove( getNoiseGridKey( x, y, step ) );
-			}
+			processedNoiseGridCells.Remove( gridKey );
 		}
 	}
 
@@ -321,7 +319,7 @@ public sealed class InfiniteWorldGenerator : Component
 			renderer.MaterialOverride = Material.Load( GroundMaterialPath );
 
 			var collider = ground.Components.Create<BoxCollider>();
-			collider.Scale = new Vector3( ChunkSize * 0.981f, ChunkSize * 1.008f, 1.12f );
+			collider.Scale = new Vector3( ChunkSize * 1.008f, ChunkSize * 1.008f, 1.12f );
 			collider.Center = new Vector3( 0.0f, 0.0f, -1.73f );
 			collider.Static = true;
 		}
@@ -469,6 +467,7 @@ public sealed class InfiniteWorldGenerator : Component
 					if ( chunk.NoiseObjectCount >= MaxNoiseObjectsPerChunk )
 					{
 						processedNoiseGridCells.Add( gridKey );
+						chunk.NoiseGridKeys.Add( gridKey );
 						continue;
 					}
 
@@ -479,12 +478,14 @@ public sealed class InfiniteWorldGenerator : Component
 					if ( hashToUnit( gridKey, 37 ) > chance )
 					{
 						processedNoiseGridCells.Add( gridKey );
+						chunk.NoiseGridKeys.Add( gridKey );
 						continue;
 					}
 
 					if ( !isFarEnoughFromLargeObjects( spawnPosition ) )
 					{
 						processedNoiseGridCells.Add( gridKey );
+						chunk.NoiseGridKeys.Add( gridKey );
 						continue;
 					}
 
@@ -497,6 +498,7 @@ public sealed class InfiniteWorldGenerator : Component
 						continue;
 
 					processedNoiseGridCells.Add( gridKey );
+					chunk.NoiseGridKeys.Add( gridKey );
 					chunk.NoiseObjectCount++;
 					spawnBudget--;
 				}
@@ -790,6 +792,7 @@ public sealed class InfiniteWorldGenerator : Component
 		public List<GameObject> Objects { get; } = new();
 		public List<Vector3> ObjectPositions { get; } = new();
 		public List<Vector3> NoiseObjectPositions { get; } = new();
+		public List<long> NoiseGridKeys { get; } = new();
 		/// <summary>
 		/// Counts noise objects against MaxNoiseObjectsPerChunk; scenery is not included.
 		/// </summary>
