@@ -56,6 +56,7 @@ internal abstract class ExtendedJsonConverter<T> : JsonConverter<T>
 
     public override void Write( Utf8JsonWriter writer, T value, JsonSerializerOptions options )
     {
+        var oldValue = _sNodeLibrary;
         _sNodeLibrary = GetNodeLibrary();
         try
         {
@@ -63,7 +64,7 @@ internal abstract class ExtendedJsonConverter<T> : JsonConverter<T>
         }
         finally
         {
-            _sNodeLibrary = null;
+            _sNodeLibrary = oldValue;
         }
     }
 }
