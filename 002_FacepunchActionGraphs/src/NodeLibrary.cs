@@ -413,12 +413,14 @@ namespace Facepunch.ActionGraphs
 		{
 			var name = assembly.GetName().Name;
 
-			if ( !_addedAssemblies.Remove( name, out var added ) )
+			if ( !_addedAssemblies.TryGetValue( name, out var added ) )
 				return false;
 
 			if ( added != assembly )
 				throw new ArgumentException(
 					$"Assembly mismatch: expected '{added.GetName().Version}', found '{assembly.GetName().Version}'." );
+
+			_addedAssemblies.Remove( name );
 
 			foreach ( var node in _all.Values.OfType<MethodNodeDefinition>() )
 			{
