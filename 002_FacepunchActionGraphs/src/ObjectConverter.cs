@@ -113,7 +113,7 @@ public sealed class ObjectConverter : JsonConverter<object>
              type == typeof( int ) ||
              type == typeof( object[] ) )
         {
-            JsonSerializer.Serialize( writer, value, type );
+            JsonSerializer.Serialize( writer, value, type, options );
 
             return;
         }

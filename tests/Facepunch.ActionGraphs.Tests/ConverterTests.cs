@@ -28,7 +28,7 @@ public class ConverterTests
 
 	public static TheoryData<object> MotleyValues => new()
 	{
-		1.5f, new[] { 1, 2 }
+		1.5f, new[] { 1, 2 }, new object[] { 1.5f, typeof( int ) }
 	};
 
 	[Theory]
