@@ -233,8 +233,18 @@ public sealed partial class BaseVehicle : Component, IScenePhysicsEvents
     [Description("Broadcast driver inputs to all clients so the owner can simulate them. Called by VehicleDriverSeat on the driver's client whenever inputs change.")]
     public void SetDriveInputs(float throttle, float steer)
     {
+        if (!IsCallerSeatedDriver(Rpc.Caller)) return;
         ThrottleInput = ClampDriveInput(throttle);
         SteerInput = ClampDriveInput(steer);
+    }
+
+    private bool IsCallerSeatedDriver(Connection caller)
+    {
+        if (caller == null || caller.IsHost) return true;
+        var player = ScenePlayerRegistry.FindByOwner(GameObject.Scene, caller);
+        if (player == null || player.SyncedSeat == null) return false;
+        var seat = player.SyncedSeat.Components.Get<VehicleDriverSeat>();
+        return seat != null && seat.Components.Get<BaseVehicle>(Sandbox.FindMode.InParent) == this;
     }
 
     private static float ClampDriveInput(float value)
@@ -360,11 +370,15 @@ public sealed partial class BaseVehicle : Component, IScenePhysicsEvents
                 if (_rb != null) _rb.Velocity = NetworkVelocity;
             }
 
-            _lastPos = NetworkPosition;
-            _lastRot = NetworkRotation;
-            _lastVel = NetworkVelocity;
-            _lastAngVel = NetworkAngularVelocity;
-            _lastSnapshotTime = 0;
+            if (NetworkPosition != _lastPos || !NetworkRotation.Equals(_lastRot)
+                || NetworkVelocity != _lastVel || NetworkAngularVelocity != _lastAngVel)
+            {
+                _lastPos = NetworkPosition;
+                _lastRot = NetworkRotation;
+                _lastVel = NetworkVelocity;
+                _lastAngVel = NetworkAngularVelocity;
+                _lastSnapshotTime = 0;
+            }
             return;
         }
 

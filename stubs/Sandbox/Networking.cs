@@ -38,6 +38,9 @@ public sealed class Connection
 
 	public string DisplayName => "Host";
 
+	/// <summary>True for the host's connection, the only one here.</summary>
+	public bool IsHost => this == Local;
+
 	public override string ToString() => DisplayName;
 }
 
