@@ -294,7 +294,13 @@ public sealed class CampfireBuildable : InteractableBase
 
 		if ( CampfireLevel < 2 && string.Equals( norm, CampfireCookingCatalog.GetUpgradePotResourceId(), System.StringComparison.Ordinal ) )
 		{
-			wp.GameObject.Destroy();
+			if ( wp.ResourceCount > 1 )
+			{
+				wp.ResourceCount -= 1;
+				wp.HostRefreshResourceVisual();
+			}
+			else
+				wp.GameObject.Destroy();
 			CampfireLevel = 2;
 			ApplyUpgradeVisualEnabled();
 			return;

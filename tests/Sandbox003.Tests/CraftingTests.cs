@@ -89,8 +89,10 @@ public class CraftingTests
 		var refused = Drop( fire, "berry", 2, host );
 		Assert.Empty( fire.GetStagingForUi() );
 		refused.Destroy();
-		Drop( fire, "metal", 1, host );
+		var pots = Drop( fire, "metal", 3, host );
 		Assert.Equal( 2, fire.CampfireLevel );
+		Assert.Equal( 2, pots.Components.Get<WorldPickup>().ResourceCount );
+		pots.Destroy();
 		Drop( fire, "berry", 2, host );
 		Assert.Equal( 2, fire.GetStagingForUi()["berry"] );
 		host.Execute( "press Use" );
