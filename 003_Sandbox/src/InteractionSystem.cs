@@ -130,7 +130,7 @@ public sealed class InteractionSystem : Component
                     {
                         string who = Connection.Local?.DisplayName ?? GameObject.Name;
                         Log.Info( $"[Interaction] {who} → {CurrentInteractable.GameObject.Name} ({CurrentInteractable.InteractLabel}) isHost={Networking.IsHost}" );
-                        var pC = GameObject.Components.Get<PlayerController>();
+                        var pC = GameObject.Components.Get<PlayerController>( FindMode.InSelf | FindMode.InAncestors );
                         if ( !Networking.IsHost && pC != null )
                             pC.HostLogFromClient( $"[Interaction] → {CurrentInteractable.GameObject.Name} ({CurrentInteractable.InteractLabel})" );
                     }
@@ -154,7 +154,7 @@ public sealed class InteractionSystem : Component
         {
             string who = Connection.Local?.DisplayName ?? GameObject.Name;
             Log.Info( $"[Interaction] {who} → {CurrentInteractable.GameObject.Name} ({CurrentInteractable.InteractLabel}) isHost={Networking.IsHost}" );
-            var pC = GameObject.Components.Get<PlayerController>();
+            var pC = GameObject.Components.Get<PlayerController>( FindMode.InSelf | FindMode.InAncestors );
             if ( !Networking.IsHost && pC != null )
                 pC.HostLogFromClient( $"[Interaction] → {CurrentInteractable.GameObject.Name} ({CurrentInteractable.InteractLabel})" );
         }
@@ -164,7 +164,7 @@ public sealed class InteractionSystem : Component
 
     InteractableBase FindBestInteractable()
     {
-        var playerController = GameObject.Components.Get<PlayerController>();
+        var playerController = GameObject.Components.Get<PlayerController>( FindMode.InSelf | FindMode.InAncestors );
         var carried = playerController?.CarriedProp;
 
         float cosThreshold = MathF.Cos( FacingAngle * MathF.PI / 180f );
@@ -203,7 +203,7 @@ public sealed class InteractionSystem : Component
                 }
             }
 
-            if ( !interactable.CanInteract( GameObject ) )
+            if ( !interactable.CanInteract( playerController?.GameObject ?? GameObject ) )
                 return;
 
             if ( carried != null && interactable is WagonConstructionSite siteDepo && siteDepo.CanAcceptHeld( carried ) )
