@@ -535,6 +535,8 @@ public sealed partial class PlayerWeaponController : Component, Sandbox.Internal
     [Rpc.Host]
     private void SendMeleeHitToHost(int[] hitDummyIndices, int[] hitHealthSyncIds, float damagePerPellet)
     {
+        if (Rpc.Caller != GameObject.Network?.Owner)
+            return;
         ApplyDummyHits(hitDummyIndices);
         BroadcastDummyHits(hitDummyIndices);
         var attackerGo = Components.Get<PlayerController>(FindMode.InSelf | FindMode.InParent)?.GameObject ?? GameObject;
@@ -545,6 +547,8 @@ public sealed partial class PlayerWeaponController : Component, Sandbox.Internal
     [Rpc.Host]
     private void SendTracersToHost(Vector3[] starts, Vector3[] ends, int[] hitDummyIndices, int[] hitHealthSyncIds, float damagePerPellet)
     {
+        if (Rpc.Caller != GameObject.Network?.Owner)
+            return;
         HitscanTracerVisual.ReplicateOrAppendLocal(starts, ends);
         ApplyDummyHits(hitDummyIndices);
         BroadcastDummyHits(hitDummyIndices);
