@@ -151,6 +151,9 @@ public sealed class RailTerrainPainter : Component
 			}
 		}
 
+		// apply the modified control map to the terrain
+		terrain.SyncGPUTexture();
+
 		Log.Info( $"[RailTerrainPainter] Painted {painted.Count} terrain pixels with '{GravelContains}' (mat index {gravelIndex})." );
 	}
 

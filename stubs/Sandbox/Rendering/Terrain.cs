@@ -5,6 +5,11 @@ namespace Sandbox;
 public class Terrain : Component
 {
 	[Property] public TerrainStorage Storage { get; set; }
+
+	/// <summary>Sends the changed maps to the GPU; there is none here, and readers use Storage directly.</summary>
+	public void SyncGPUTexture()
+	{
+	}
 }
 
 public class TerrainStorage
