@@ -574,12 +574,18 @@ public class HUDEscapeMenu : Sandbox.PanelComponent
 
 	/// <summary>
 	/// The first pressed key in KeyChoices order wins if several are pressed on the same frame.
-	/// Keys not in the list are ignored, so they can never become binds here.
+	/// Keys not in the list are ignored, so they can never become binds here. A left click on the
+	/// Cancel or Default button is left to the UI.
 	/// </summary>
 	private void TryCaptureRebindKey()
 	{
 		foreach ( var keyName in KeyChoices )
 		{
+			if ( keyName == "mouse1" && Panel.Descendants.Any( p => p.HasClass( "hud-escape-rebind-actions" )
+				&& Panel.MousePosition.x >= p.Box.Rect.Left && Panel.MousePosition.x <= p.Box.Rect.Right
+				&& Panel.MousePosition.y >= p.Box.Rect.Top && Panel.MousePosition.y <= p.Box.Rect.Bottom ) )
+				continue;
+
 			if ( Sandbox.Input.Keyboard.Pressed( keyName ) )
 			{
 				ApplyBindChoice( keyName );
