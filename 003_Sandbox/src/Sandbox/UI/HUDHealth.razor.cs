@@ -22,7 +22,7 @@ public class HUDHealth : PanelComponent
 		builder.AddAttribute( 4, "class", "health-bg" );
 		builder.OpenElement( 5, "div" );
 		builder.AddAttribute( 6, "class", "health-fill" );
-		builder.AddAttribute( 7, "style", "width: " + _healthPercent.ToString() + "%" );
+		builder.AddAttribute( 7, "style", "width: " + _healthPercent.ToString( System.Globalization.CultureInfo.InvariantCulture ) + "%" );
 		builder.CloseElement();
 		builder.CloseElement();
 		builder.CloseElement();
