@@ -22,7 +22,7 @@ public class HUDHunger : PanelComponent
 		builder.AddAttribute( 4, "class", "hunger-bg" );
 		builder.OpenElement( 5, "div" );
 		builder.AddAttribute( 6, "class", "hunger-fill" );
-		builder.AddAttribute( 7, "style", "width: " + _hungerPercent.ToString() + "%" );
+		builder.AddAttribute( 7, "style", "width: " + _hungerPercent.ToString( System.Globalization.CultureInfo.InvariantCulture ) + "%" );
 		builder.CloseElement();
 		builder.CloseElement();
 		builder.CloseElement();
