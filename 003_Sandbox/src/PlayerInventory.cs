@@ -274,7 +274,10 @@ public sealed class PlayerInventory : Component
 					}
 				}
 				if ( emptyIdx < 0 )
+				{
+					item.ResourceCount = remaining;
 					return false;
+				}
 				var chunk = max == int.MaxValue ? remaining : Math.Min( remaining, max );
 				InventorySlots[emptyIdx] = InventoryItem.FromResource( id, chunk );
 				remaining -= chunk;

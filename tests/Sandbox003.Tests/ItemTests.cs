@@ -29,6 +29,14 @@ public class ItemTests
 			ConsoleHost.FindPanel( "inventory-slot" ).Fire( "onmouseup" );
 		}
 
+		// A half held when the bag closes goes back to it.
+		host.Execute( "mouse 48 594" );
+		ConsoleHost.FindPanel( "inventory-slot" ).Fire( "onmousedown", new MousePanelEvent { Button = "mouseright" } );
+		host.Tick( 1 );
+		host.Execute( "escape" );
+		Assert.Equal( 7, inventory.InventorySlots[0].ResourceCount );
+		host.Execute( "press Inventory" );
+
 		DragOut( "mouseright" );
 		Assert.Equal( 3, inventory.InventorySlots[0].ResourceCount );
 		DragOut( "mouseleft" );

@@ -479,6 +479,7 @@ RefreshSlotData();
 // over from a previous session.
 if (HUDHelper.ConsumeHudInventoryOpenRequest())
 {
+ReturnOrphanDragItemToInventory();
 _inventoryVisible = true;
 HUDHelper.IsInventoryVisible = true;
 _activeTab = HudPanelTab.Inventory;
@@ -495,6 +496,7 @@ ClearVisitLists();
 
 if (HUDHelper.ConsumeHudInventoryCloseRequest())
 {
+	ReturnOrphanDragItemToInventory();
 	_inventoryVisible = false;
 	HUDHelper.IsInventoryVisible = false;
 	_dragging = false;
@@ -524,6 +526,7 @@ if (_inventoryVisible)
 				if (dist > chest.ChestUiAutoCloseDistance)
 				{
 					HUDHelper.CloseChestStorageUi();
+					ReturnOrphanDragItemToInventory();
 					EndDragSession();
 					StateHasChanged();
 					return;
@@ -539,6 +542,7 @@ if (_inventoryVisible)
 				if (dist > bench.BenchUiAutoCloseDistance)
 				{
 					HUDHelper.CloseWorkbenchStorageUi();
+					ReturnOrphanDragItemToInventory();
 					EndDragSession();
 					StateHasChanged();
 					return;
@@ -554,6 +558,7 @@ if (_inventoryVisible)
 		if (HUDHelper.IsChestStorageUiOpen)
 		{
 			HUDHelper.CloseChestStorageUi();
+			ReturnOrphanDragItemToInventory();
 			EndDragSession();
 			HUDHelper.NotifyEscapeConsumedByOtherUi();
 			StateHasChanged();
@@ -563,12 +568,14 @@ if (_inventoryVisible)
 		if (HUDHelper.IsWorkbenchStorageUiOpen)
 		{
 			HUDHelper.CloseWorkbenchStorageUi();
+			ReturnOrphanDragItemToInventory();
 			EndDragSession();
 			HUDHelper.NotifyEscapeConsumedByOtherUi();
 			StateHasChanged();
 			return;
 		}
 
+		ReturnOrphanDragItemToInventory();
 		_inventoryVisible = false;
 		HUDHelper.IsInventoryVisible = false;
 		_dragging = false;
@@ -608,6 +615,7 @@ if (Input.Pressed("Inventory") && !HUDHelper.IsAnyModalUiOpen)
 	if (_inventoryVisible && !wasVisible)
 	{
 		HUDHelper.InventoryEquipmentPanelMode = HUDHelper.HudInventoryEquipmentMode.Both;
+		ReturnOrphanDragItemToInventory();
 		_activeTab = HudPanelTab.Inventory;
 		_dragging = false;
 		_dragItem = null;
@@ -983,6 +991,7 @@ private void RefreshSlotData()
 	{
 		if (tab == HudPanelTab.Map && _dragging)
 		{
+			ReturnOrphanDragItemToInventory();
 			_dragging = false;
 			_dragItem = null;
 			_dropTargetSlot = -1;
@@ -1656,9 +1665,24 @@ private void RefreshSlotData()
 		if (target == null || !target.IsValid || !ReferenceEquals(target, tank))
 			return false;
 
-		// The deposit is made by source slot index, not from the dragged object. Once the tank is
-		// hit, this returns true and no world drop follows.
-		tank.TryDepositFromLocalPlayerInventorySlot(_dragSourceSlot);
+		// The deposit is made by slot index, not from the dragged object; a detached dragged stack is
+		// first placed in an empty bag slot. Once the tank is hit, this returns true and no world
+		// drop follows.
+		var depositSlot = _dragSourceSlot;
+		if (DragItemIsOrphan())
+		{
+			depositSlot = -1;
+			for (var i = 0; i < _inventory.InventorySlots.Count && depositSlot < 0; i++)
+			{
+				if (_inventory.InventorySlots[i] == null)
+					depositSlot = i;
+			}
+			if (depositSlot < 0)
+				return false;
+			_inventory.InventorySlots[depositSlot] = _dragItem;
+			_dragItem = null;
+		}
+		tank.TryDepositFromLocalPlayerInventorySlot(depositSlot);
 		return true;
 	}
 
@@ -1747,7 +1771,7 @@ private void RefreshSlotData()
 			return;
 		}
 
-		if (toChest && !fromChest && chestUi != null && chestUi.IsValid && targetSlot >= 0 && _dragItem != null)
+		if (toChest && !fromChest && chestUi != null && chestUi.IsValid && targetSlot >= 0 && _dragItem != null && !_dragSourceIsWeapon && !DragItemIsOrphan())
 		{
 			var manifest = chestUi.GetSlotForUi(targetSlot);
 			if (manifest == null)
@@ -1763,7 +1787,7 @@ private void RefreshSlotData()
 		if (toBench && benchUi != null && benchUi.IsValid && targetSlot >= 0)
 		{
 			var it = _dragItem;
-			if (it != null && !it.IsWeapon)
+			if (it != null && !it.IsWeapon && !DragItemIsOrphan())
 			{
 				if (benchUi.GetSlotForUi(targetSlot) == null)
 					benchUi.RpcHostPlayerInvToBench(_dragSourceSlot, targetSlot);
@@ -1779,6 +1803,7 @@ private void RefreshSlotData()
 			// Reached when the container is gone or the item was refused; the drag simply ends.
 			if (toChest || toBench)
 			{
+				ReturnOrphanDragItemToInventory();
 				EndDragSession();
 				return;
 			}
@@ -1802,7 +1827,7 @@ private void RefreshSlotData()
 				_inventory.MoveToInventorySlot(_dragSourceSlot, targetSlot);
 				NotifyHostWeaponChange(_dragSourceSlot);
 			}
-			else if (!_dragSourceIsWeapon && targetIsWeapon && (_dragItem?.IsWeapon ?? false))
+			else if (!_dragSourceIsWeapon && targetIsWeapon && (_dragItem?.IsWeapon ?? false) && !DragItemIsOrphan())
 			{
 				var weaponName = _dragItem.Weapon?.DisplayName ?? "?";
 				Log.Info($"[HUDInventory] MoveToWeaponSlot inv={_dragSourceSlot} weapon={targetSlot} ({weaponName})");
@@ -1835,6 +1860,11 @@ private void RefreshSlotData()
 				{
 					_inventory.MoveItem(_dragSourceSlot, targetSlot);
 				}
+			}
+			else
+			{
+				// A detached stack dropped on an equipment slot goes back to the bag.
+				ReturnOrphanDragItemToInventory();
 			}
 		}
 		else
@@ -1933,6 +1963,23 @@ private void RefreshSlotData()
 		_dragSourceIsChest = false;
 		ClearPendingLeftPress();
 		ClearVisitLists();
+	}
+
+	/// <summary>
+	/// A bag-sourced dragged item held by no slot is put back into the inventory, or dropped into the
+	/// world when there is no room.
+	/// </summary>
+	private void ReturnOrphanDragItemToInventory()
+	{
+		if (!_dragging || _dragItem == null || _inventory == null || !_inventory.IsValid)
+			return;
+		if (_dragSourceIsBench || _dragSourceIsChest || !DragItemIsOrphan())
+			return;
+		if (!_dragItem.IsWeapon && StackDepleted(_dragItem))
+			return;
+		if (!_inventory.TryAddItem(_dragItem))
+			TryDropToWorld();
+		_dragItem = null;
 	}
 
 	/// <summary>Répartition équitable sur les slots vides visités ; le reste retourne à la source.</summary>
