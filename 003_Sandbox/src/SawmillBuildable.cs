@@ -436,7 +436,13 @@ public sealed class SawmillBuildable : InteractableFocused
         }
 
         _outputsRemaining--;
-        if (_outputsRemaining <= 0)
+        if (_outputsRemaining <= 0 && _boundWorldPickup != null && _boundWorldPickup.IsValid && _boundWorldPickup.ResourceCount > 1)
+        {
+            _boundWorldPickup.ResourceCount--;
+            _boundWorldPickup.HostRefreshResourceVisual();
+            _outputsRemaining = _processingResourceId == ResourceLog ? 3 : 8;
+        }
+        else if (_outputsRemaining <= 0)
             ClearDepletedInput();
     }
 

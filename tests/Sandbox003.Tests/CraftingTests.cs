@@ -123,11 +123,11 @@ public class CraftingTests
 	}
 
 	[Fact]
-	public void TheSawmillSawsItsLogIntoThreePlanksWithMouseStrokesThenAPlankIntoSticks()
+	public void TheSawmillSawsEachLogOfItsStackIntoThreePlanksWithMouseStrokesThenAPlankIntoSticks()
 	{
 		var (host, _) = Stand( WorldScene.WorkshopPosition + new Vector3( -300f, -100f, 0f ), 90f );
 		var sawmill = Game.ActiveScene.GetAllComponents<SawmillBuildable>().Single();
-		var log = WorldPickupSpawner.SpawnAt( Game.ActiveScene, sawmill.WorldPosition + new Vector3( -30f, -60f, 0f ), Rotation.Identity, InventoryItem.FromResource( "log", 1 ) );
+		var log = WorldPickupSpawner.SpawnAt( Game.ActiveScene, sawmill.WorldPosition + new Vector3( -30f, -60f, 0f ), Rotation.Identity, InventoryItem.FromResource( "log", 2 ) );
 		host.Tick( 2 );
 		host.Execute( "press Use" );
 		Assert.True( GameManager.LocalPlayer.Components.Get<PlayerFocusController>().IsFocused );
@@ -137,11 +137,11 @@ public class CraftingTests
 		{
 			host.Execute( $"mouse 400 {300 + i % 2 * 40}" );
 			host.Tick( 1 );
-			if ( Planks() < 3 )
+			if ( Planks() < 6 )
 				Assert.True( log.IsValid );
 		}
 		Assert.False( log.IsValid );
-		Assert.Equal( 3, Planks() );
+		Assert.Equal( 6, Planks() );
 		Assert.Equal( ["stick1"], PickupsNear( sawmill.WorldPosition ).Select( item => item.ResourceId + item.ResourceCount ) );
 	}
 
