@@ -40,7 +40,7 @@ public sealed class VehicleDriverSeat : VehicleSeat
 		if ( !base.TryOccupy( passenger ) )
 			return false;
 
-		string who = Connection.Local?.DisplayName ?? passenger.Name;
+		string who = passenger.Network.Owner?.DisplayName ?? passenger.Name;
 		Log.Info( $"[Vehicle] {who} conduit {Vehicle?.GameObject.Name ?? "un véhicule"} — ZQSD pour conduire, Saut pour sortir." );
 		return true;
 	}
@@ -99,9 +99,10 @@ public sealed class VehicleDriverSeat : VehicleSeat
 			return new Vector2( sx, sy );
 
 		Vector3 a = Input.AnalogMove;
-		if ( a.LengthSquared <= 0.0001f )
+		Vector2 v = new Vector2( -a.y, a.x );
+		if ( v.LengthSquared <= 0.0001f )
 			return Vector2.Zero;
-		return a.LengthSquared > 1.01f ? a.Normal : a;
+		return v.LengthSquared > 1.01f ? v.Normal : v;
 	}
 
 	/// <summary><see cref="VehicleSeat.OccupiedBy"/> is host-only; local driver is detected via replicated <see cref="PlayerController.SyncedSeat"/>.</summary>
