@@ -93,7 +93,7 @@ public sealed class WagonBuildGrid : Component
 		{
 			BuildableType.Sawmill => BuildFloorTopLocalZ + SawmillPlacementHalfHeightLocalZ,
 			BuildableType.WoodenChest => BuildFloorTopLocalZ + GridCellSize * 0.5f + WoodenChestFootprintLocal.x * 0.5f,
-			BuildableType.Workbench => BuildFloorTopLocalZ + GridCellSize * 0.5f + MathF.Max( WorkbenchFootprintLocal.x, WorkbenchFootprintLocal.y ) * 0.5f,
+			BuildableType.Workbench => BuildFloorTopLocalZ + GridCellSize * 0.5f + MathF.Min( WorkbenchFootprintLocal.x, WorkbenchFootprintLocal.y ) * 0.5f,
 			BuildableType.Campfire => BuildFloorTopLocalZ + GridCellSize * 0.5f + CampfireFootprintLocal.x * 0.5f,
 			BuildableType.MetalFurnace => BuildFloorTopLocalZ + GridCellSize * 0.5f + WoodenChestFootprintLocal.x * 0.5f,
 			_ => BuildFloorTopLocalZ + GridCellSize * 0.5f
