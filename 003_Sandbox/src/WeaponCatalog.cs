@@ -161,6 +161,7 @@ public static class WeaponCatalog
 		if ( !Enum.TryParse<AmmoType>( d.AmmoType?.Trim() ?? "", true, out var ammo ) )
 			ammo = AmmoType.Legere;
 
+		var defaults = new WeaponData();
 		return new WeaponData
 		{
 			Id = d.Id.Trim(),
@@ -171,10 +172,10 @@ public static class WeaponCatalog
 			FireIntervalSeconds = d.FireIntervalSeconds ?? 0.2f,
 			PelletsPerShot = Math.Clamp( d.PelletsPerShot ?? 1, 1, 64 ),
 			PelletSpreadDegrees = d.PelletSpreadDegrees ?? 0f,
-			MagazineCapacity = Math.Max( 0, d.MagazineCapacity ?? 0 ),
-			ReloadDurationSeconds = Math.Max( 0f, d.ReloadDurationSeconds ?? 0f ),
+			MagazineCapacity = Math.Max( 0, d.MagazineCapacity ?? defaults.MagazineCapacity ),
+			ReloadDurationSeconds = Math.Max( 0f, d.ReloadDurationSeconds ?? defaults.ReloadDurationSeconds ),
 			AmmoType = ammo,
-			DamagePerPellet = Math.Max( 0f, d.DamagePerPellet ?? 0f ),
+			DamagePerPellet = Math.Max( 0f, d.DamagePerPellet ?? defaults.DamagePerPellet ),
 			MovementSpreadScale = d.MovementSpreadScale ?? 1f,
 			MaxMovementSpreadCap = d.MaxMovementSpreadCap ?? 0f,
 		};
