@@ -436,7 +436,7 @@ __builder.AddReferenceCapture(103, _ghostPanel, (__value) => {
 _ghostPanel = __value;
 }
 );
-__builder.AddAttribute(104, "style", "display: " + (_dragging ? "flex" : "none") + "; left: " + GhostLeft + "px; top: " + GhostTop + "px");
+__builder.AddAttribute(104, "style", "display: " + (_dragging ? "flex" : "none") + "; left: " + GhostLeft.ToString(System.Globalization.CultureInfo.InvariantCulture) + "px; top: " + GhostTop.ToString(System.Globalization.CultureInfo.InvariantCulture) + "px");
 {
 if (_dragging && _dragItem != null)
 {

@@ -29,14 +29,14 @@ namespace Sandbox.UI
             Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 7, "class", "speed-gauge-fill");
             // The fill height and the knob's bottom offset use the same percentage, so the knob
             // always sits at the top edge of the fill.
-            Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 8, "style", "height: " + (_leverPercent.ToString()) + "%");
+            Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 8, "style", "height: " + (_leverPercent.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "%");
             __builder.CloseElement();
             __builder.AddLocation("UI/HUDSpeedGauge.razor", 12, 72);
             __builder.AddMarkupContent(9, "\r\n\t\t");
             __builder.AddLocation("UI/HUDSpeedGauge.razor", 13, 2);
             __builder.OpenElement(10, "div");
             Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 11, "class", "speed-gauge-knob");
-            Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 12, "style", "bottom: " + (_leverPercent.ToString()) + "%");
+            Microsoft.AspNetCore.Components.RazorExtensions.AddAttribute(__builder, 12, "style", "bottom: " + (_leverPercent.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "%");
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddLocation("UI/HUDSpeedGauge.razor", 14, 7);

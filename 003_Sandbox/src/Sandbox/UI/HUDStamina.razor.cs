@@ -18,7 +18,7 @@ public class HUDStamina : PanelComponent, IUpdateSubscriber
 		__builder.AddAttribute(4, "class", "stamina-bg");
 		__builder.OpenElement(5, "div");
 		__builder.AddAttribute(6, "class", "stamina-fill");
-		__builder.AddAttribute(7, "style", "width: " + _staminaPercent.ToString() + "%");
+		__builder.AddAttribute(7, "style", "width: " + _staminaPercent.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%");
 		__builder.CloseElement();
 		__builder.CloseElement();
 		__builder.CloseElement();
