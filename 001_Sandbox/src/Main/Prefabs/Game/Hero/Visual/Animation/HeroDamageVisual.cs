@@ -89,6 +89,17 @@ public sealed class HeroDamageVisual : Component
 		EventSystem.unsubscribe<DamageAttribute>( heroRoot, damageAnimate );
 	}
 
+	protected override void OnDestroy()
+	{
+		foreach ( DamageParticle particle in particles )
+		{
+			if ( particle.GameObject != null && particle.GameObject.IsValid() )
+				particle.GameObject.Destroy();
+		}
+
+		particles.Clear();
+	}
+
 	protected override void OnUpdate()
 	{
 		updateParticles();
