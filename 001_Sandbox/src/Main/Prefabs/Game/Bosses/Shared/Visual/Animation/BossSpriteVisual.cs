@@ -474,7 +474,7 @@ public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
 			ApplySprite( DashSprite, forceReplay: true );
 		}
 
-		if ( isPlayingDash && !dashActionTimer )
+		if ( isPlayingDash && dashActionTimer )
 		{
 			isPlayingDash = false;
 		}
