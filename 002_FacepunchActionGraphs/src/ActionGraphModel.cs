@@ -64,17 +64,17 @@ internal record ActionGraphModel(
 
         // Every exposed property gets an entry, falling back to its own Value when the defaults
         // have none. These entries can overwrite input defaults with the same name.
-        foreach ( var uncachable in graph.ExposedProperties )
+        foreach ( var property in graph.ExposedProperties )
         {
-            var property = defaults is not null && defaults.TryGetValue( uncachable.GraphInputName, out var value )
+            var propertyValue = defaults is not null && defaults.TryGetValue( property.GraphInputName, out var value )
                 ? value
-                : uncachable.Value;
+                : property.Value;
 
             // Generated values might need to be optimized out.
-            (inputDefaults ??= new())[uncachable.GraphInputName] = property?.SerializeExpected( uncachable.DeserializationSafeType, options );
+            (inputDefaults ??= new())[property.GraphInputName] = propertyValue?.SerializeExpected( property.DeserializationSafeType, options );
 
             // Constant links are straightforward.
-            if ( uncachable.IsConstantLinkSource )
+            if ( property.IsConstantLinkSource )
             {
                 if ( Links is null )
                     continue;
@@ -82,7 +82,7 @@ internal record ActionGraphModel(
                 // The copy replaces Links only if a constant value is actually cleared.
                 modifiedLinks ??= Links.ToList();
 
-                var linkModelIndex = modifiedLinks.FindIndex( x => x is ConstantLinkModel { Id: { } id } && id == uncachable.Node.Id );
+                var linkModelIndex = modifiedLinks.FindIndex( x => x is ConstantLinkModel { Id: { } id } && id == property.Node.Id );
                 if ( linkModelIndex == -1 )
                     continue;
 
@@ -99,19 +99,19 @@ internal record ActionGraphModel(
 
                 modifiedNodes ??= Nodes.ToDictionary( x => x.Id );
 
-                if ( !modifiedNodes.TryGetValue( uncachable.Node.Id, out var nodeModel ) )
+                if ( !modifiedNodes.TryGetValue( property.Node.Id, out var nodeModel ) )
                     continue;
 
                 // Skips nodes with no properties or without this property. Remove changes the node
                 // model's own collection.
-                if ( !(nodeModel.Properties?.Remove( uncachable.Name ) ?? false) )
+                if ( !(nodeModel.Properties?.Remove( property.Name ) ?? false) )
                     continue;
 
                 modifiedProperties = true;
 
                 // An emptied property collection is stored as null.
                 if ( nodeModel.Properties.Count == 0 )
-                    modifiedNodes[uncachable.Node.Id] = nodeModel with { Properties = null };
+                    modifiedNodes[property.Node.Id] = nodeModel with { Properties = null };
             }
         }
 

@@ -116,7 +116,7 @@ internal class ExpressionNodeDefinition : NodeDefinition
 			InputFlags.Required | (x.NotAlwaysAccessed ? InputFlags.NotAlwaysAccessed : 0),
 			new DisplayInfo( x.Name ) ) );
 
-		var outputs = new OutputDefinition(
+		var output = new OutputDefinition(
 			"_result",
 			result.Type,
 			OutputFlags.None,
@@ -126,7 +126,7 @@ internal class ExpressionNodeDefinition : NodeDefinition
 			DisplayInfo,
 			null,
 			inputSockets,
-			[outputs],
+			[output],
 			target: new ExpressionNodeTarget( operands )
 		);
 	}

@@ -143,9 +143,9 @@ public record InputDefinition( string Name, Type Type,
 
 		// Serialized against the declared Type rather than the runtime type of Default. A null
 		// Default gives a null node, so hasDefault can be true with no stored value.
-		var defaultOptions = IsRequired || IsSignal ? null : JsonSerializer.SerializeToNode( Default, Type, options );
+		var defaultValue = IsRequired || IsSignal ? null : JsonSerializer.SerializeToNode( Default, Type, options );
 
-		return new ActionGraphInputModel( Name, type, hasDefault, isTarget, Display, defaultOptions, usedBy );
+		return new ActionGraphInputModel( Name, type, hasDefault, isTarget, Display, defaultValue, usedBy );
 	}
 
 	/// <summary>

@@ -135,8 +135,8 @@ public class MethodBinder
 		{
 			MethodInfo? method = null;
 
-			var (missingTypeArgs, declaredTypeArgs) = Method is MethodInfo { IsGenericMethodDefinition: true } concreteMethod
-				? MethodBinder.TryResolveTypeArguments( concreteMethod, surface, out method )
+			var (missingTypeArgs, declaredTypeArgs) = Method is MethodInfo { IsGenericMethodDefinition: true } genericMethod
+				? MethodBinder.TryResolveTypeArguments( genericMethod, surface, out method )
 				: default;
 
 			var resolved = new ResolvedMethod( method ?? Method, missingTypeArgs, 0, 0, declaredTypeArgs, 0 );
@@ -395,8 +395,8 @@ public class MethodBinder
 
 		if ( parameterType.IsGenericType )
 		{
-			var params2 = parameterType.GetGenericArguments();
-			var knownArgs = GetKnownArguments( params2, genericToSpecific );
+			var parameterTypeArgs = parameterType.GetGenericArguments();
+			var knownArgs = GetKnownArguments( parameterTypeArgs, genericToSpecific );
 			var genericDef = parameterType.GetGenericTypeDefinition();
 
 			var constructedType = FindMatchingConstructedGenericTypes( argumentType, genericDef, knownArgs )
@@ -420,21 +420,21 @@ public class MethodBinder
 			return;
 		}
 
-		var defA = parameterType.GetGenericTypeDefinition();
-		var defB = argumentType.GetGenericTypeDefinition();
+		var paramGenericDef = parameterType.GetGenericTypeDefinition();
+		var argGenericDef = argumentType.GetGenericTypeDefinition();
 
-		if ( defA != defB )
+		if ( paramGenericDef != argGenericDef )
 		{
 			return;
 		}
 
-		var params1 = parameterType.GetGenericArguments();
-		var params3 = argumentType.GetGenericArguments();
+		var paramComponents = parameterType.GetGenericArguments();
+		var argComponents = argumentType.GetGenericArguments();
 
-		for ( var i = 0; i < params1.Length; ++i )
+		for ( var i = 0; i < paramComponents.Length; ++i )
 		{
-			var paramComponent = params1[i];
-			var argComponent = params3[i];
+			var paramComponent = paramComponents[i];
+			var argComponent = argComponents[i];
 
 			TraverseTypes( genericToSpecific, paramComponent, argComponent );
 		}

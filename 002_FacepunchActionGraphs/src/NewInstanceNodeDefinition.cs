@@ -96,14 +96,14 @@ public class NewInstanceNodeDefinition : NodeDefinition
 				.ToDictionary( x => x.Key, x => x.Value )
 		} );
 
-		var declaringMemberInfo = DisplayInfo.FromAttributes( declaringType );
+		var declaringTypeDisplay = DisplayInfo.FromAttributes( declaringType );
 
 		return boundBinding with
 		{
 			DisplayInfo = boundBinding.DisplayInfo with
 			{
-				Title = "New " + declaringMemberInfo.Title,
-				Icon = boundBinding.DisplayInfo.Icon ?? declaringMemberInfo.Icon ?? "add_circle_outline"
+				Title = "New " + declaringTypeDisplay.Title,
+				Icon = boundBinding.DisplayInfo.Icon ?? declaringTypeDisplay.Icon ?? "add_circle_outline"
 			},
 			Properties =
 			[
@@ -114,8 +114,8 @@ public class NewInstanceNodeDefinition : NodeDefinition
 
 	protected override Expression OnBuildExpression( INodeExpressionBuilder builder )
 	{
-		var method = builder.GetBindingTarget<ConstructorInfo>();
-		var binder = GetBinder( method.DeclaringType! );
+		var constructor = builder.GetBindingTarget<ConstructorInfo>();
+		var binder = GetBinder( constructor.DeclaringType! );
 
 		return binder.BuildExpression( builder );
 	}

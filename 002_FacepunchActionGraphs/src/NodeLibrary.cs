@@ -291,10 +291,10 @@ namespace Facepunch.ActionGraphs
 
 						if ( Activator.CreateInstance( type,
 							    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-							    [this], null ) is not NodeDefinition personalized )
+							    [this], null ) is not NodeDefinition definition )
 							throw new Exception( $"Type \"{type}\" must extend {nameof( NodeDefinition )}." );
 
-						Add( personalized );
+						Add( definition );
 					}
 					catch ( Exception e )
 					{

@@ -223,7 +223,7 @@ internal sealed class ActionGraphCompiler
 	public Expression<InvokeAsyncDelegate> BuildInvokeAsyncExpression()
 	{
 		var inputsDict = Expression.Parameter( typeof( IReadOnlyDictionary<string, object> ), "inputs" );
-		var delegateParameters = Expression.Parameter( typeof( IReadOnlyDictionary<string, OutputDelegate> ), "outputs" );
+		var outputsDict = Expression.Parameter( typeof( IReadOnlyDictionary<string, OutputDelegate> ), "outputs" );
 
 		var statements = new List<Expression>();
 		statements.AddRange( PrepareDebugInfo() );
@@ -232,7 +232,7 @@ internal sealed class ActionGraphCompiler
 		statements.Add( RunGraph( false ).ContinueWith( CollectOutputs(), Graph.GetLambdaName( "CollectOutputs" ) ) );
 
 		var body = Expression.Block( GetLocals( true, true ), statements ).ToTaskWithResultExpression( typeof( IReadOnlyDictionary<string, object> ) );
-		return Expression.Lambda<InvokeAsyncDelegate>( body, Graph.GetLambdaName( "InvokeAsync" ), [inputsDict, delegateParameters] );
+		return Expression.Lambda<InvokeAsyncDelegate>( body, Graph.GetLambdaName( "InvokeAsync" ), [inputsDict, outputsDict] );
 	}
 
 	/// <summary>

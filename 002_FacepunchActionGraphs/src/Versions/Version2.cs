@@ -56,17 +56,17 @@ internal static class Version2
 				continue;
 			}
 
-			var dstNode = it["Id"]?.GetValue<int>() ?? 0;
+			var dstId = it["Id"]?.GetValue<int>() ?? 0;
 
 			foreach ( var (name, node) in inputs )
 			{
 				if ( node is JsonObject varObject && varObject["$var"]?.GetValue<int>() is { } variableId )
 				{
-					links.Add( JsonSerializer.SerializeToNode( new VariableLinkModel( variableNames[variableId], dstNode, name ), options ) );
+					links.Add( JsonSerializer.SerializeToNode( new VariableLinkModel( variableNames[variableId], dstId, name ), options ) );
 				}
 				else
 				{
-					links.Add( JsonSerializer.SerializeToNode( new ConstantLinkModel( null, node, dstNode, name ), options ) );
+					links.Add( JsonSerializer.SerializeToNode( new ConstantLinkModel( null, node, dstId, name ), options ) );
 				}
 			}
 

@@ -68,18 +68,18 @@ internal static class Version9
 
 			foreach ( var (obj, link) in bodyLinks )
 			{
-				var srcNode = nodesFromId.GetValueOrDefault( link.DstId );
+				var dstNode = nodesFromId.GetValueOrDefault( link.DstId );
 
-				if ( srcNode is null )
+				if ( dstNode is null )
 				{
 					continue;
 				}
 
 				// Inline nops on the other side
-				if ( srcNode["Type"]?.GetValue<string>() is "nop" )
+				if ( dstNode["Type"]?.GetValue<string>() is "nop" )
 				{
 					links.Remove( obj );
-					nodes.Remove( srcNode );
+					nodes.Remove( dstNode );
 					nodesFromId.Remove( link.DstId );
 					continue;
 				}
