@@ -143,7 +143,7 @@ public sealed class ActionGraphDelegate<T> : IActionGraphDelegate
 
         var getInnerDelegateInfo = typeof( ActionGraphDelegate<T> ).GetMethod( nameof( GetInnerDelegate ), BindingFlags.Instance | BindingFlags.NonPublic )!;
 
-        Expression outerBody = Expression.Invoke( Expression.Call( targetParam, getInnerDelegateInfo ), invokeParams.Cast<Expression>() );
+        Expression outerBody = Expression.Invoke( Expression.Call( targetParam, getInnerDelegateInfo ), invokeParams );
         var outerLambda = Expression.Lambda<T>( outerBody, "OuterDelegate", invokeParams );
         return Expression.Lambda<OuterDelegateBuilderDelegate>( outerLambda, "OuterDelegateBuilder", [targetParam] ).Compile();
     }

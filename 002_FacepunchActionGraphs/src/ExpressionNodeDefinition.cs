@@ -54,7 +54,7 @@ internal class ExpressionNodeDefinition : NodeDefinition
 			operands.Select( x => new InputDefinition(
 				x.Name,
 				x.Type ?? typeof( object ),
-				InputFlags.Required | (x.NotAlwaysAccessed ? InputFlags.NotAlwaysAccessed : 0),
+				InputFlags.Required | (x.NotAlwaysAccessed ? InputFlags.NotAlwaysAccessed : InputFlags.None),
 				new DisplayInfo( x.Name ) ) ),
 			[new OutputDefinition(
 				"_result",
@@ -113,7 +113,7 @@ internal class ExpressionNodeDefinition : NodeDefinition
 		var inputSockets = operands.Select( x => new InputDefinition(
 			x.Name,
 			x.Type,
-			InputFlags.Required | (x.NotAlwaysAccessed ? InputFlags.NotAlwaysAccessed : 0),
+			InputFlags.Required | (x.NotAlwaysAccessed ? InputFlags.NotAlwaysAccessed : InputFlags.None),
 			new DisplayInfo( x.Name ) ) );
 
 		var output = new OutputDefinition(

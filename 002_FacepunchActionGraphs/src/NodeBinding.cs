@@ -223,7 +223,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 		var output = new OutputDefinition(
 			Name: param.Name,
 			Type: typeof( Signal ),
-			Flags: nodeIsAsync ? 0 : OutputFlags.AlwaysInvoked, // If the containing node is async, then assume delegates aren't always called
+			Flags: nodeIsAsync ? OutputFlags.None : OutputFlags.AlwaysInvoked, // If the containing node is async, then assume delegates aren't always called
 			Display: DisplayInfo.FromAttributes( param ) );
 
 		outputs.Add( output );
@@ -240,7 +240,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 			outputs.Add( new OutputDefinition(
 				Name: GetOutputName( param.Name, arg.Name ),
 				Type: arg.GetSimpleParameterType(),
-				Flags: 0,
+				Flags: OutputFlags.None,
 				Display: DisplayInfo.FromAttributes( arg ),
 				ProvidedBy: new HashSet<string>() { output.Name } ) );
 		}
@@ -340,7 +340,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 				var output = new OutputDefinition(
 					Name: param.Name,
 					Type: argType,
-					Flags: 0,
+					Flags: OutputFlags.None,
 					Display: DisplayInfo.FromAttributes( param ) );
 
 				actionOutputs.Add( output );
@@ -377,7 +377,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 					actionProperties.Add( new PropertyDefinition(
 						Name: param.Name,
 						Type: argType,
-						Flags: required ? PropertyFlags.Required : 0,
+						Flags: required ? PropertyFlags.Required : PropertyFlags.None,
 						Display: DisplayInfo.FromAttributes( param, param.Name ),
 						Default: value,
 						ConstraintType: null,
@@ -389,7 +389,7 @@ public record NodeBinding( DisplayInfo DisplayInfo,
 				}
 				else
 				{
-					var flags = required ? InputFlags.Required : 0;
+					var flags = required ? InputFlags.Required : InputFlags.None;
 
 					// The definition's type is tested so Input<T> is recognised on closed generic
 					// methods too. The input is typed as T and marked NoCaching.

@@ -112,9 +112,9 @@ public record OutputDefinition( string Name, Type Type,
 	{
 		var type = model.Type is null ? null : JsonSerializer.Deserialize<Type>( model.Type, options );
 		// Primary is the only flag rebuilt, taken from the model's IsPrimarySignal.
-		int flags = model.IsPrimarySignal ? (int)OutputFlags.Primary : 0;
+		var flags = model.IsPrimarySignal ? OutputFlags.Primary : OutputFlags.None;
 
-		return new OutputDefinition( model.Name, type ?? typeof( Signal ), (OutputFlags)flags,
+		return new OutputDefinition( model.Name, type ?? typeof( Signal ), flags,
 			model.Display ?? new DisplayInfo( model.Name ), model.ProvidedBy?.ToImmutableHashSet() );
 	}
 
