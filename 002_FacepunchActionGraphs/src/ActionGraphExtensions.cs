@@ -12,30 +12,26 @@ public static class ActionGraphExtensions
     public static Node AddNode( this INodeContainer graph, string id )
     {
         var nodeDef = graph.NodeLibrary.Get( id );
-        var node = graph.AddNode( nodeDef );
-        return node;
+        return graph.AddNode( nodeDef );
     }
 
     public static Node AddNode<T>( this INodeContainer graph, T func )
         where T : System.Delegate
     {
         var nodeDef = graph.NodeLibrary.Get( func );
-        var node = graph.AddNode( nodeDef );
-        return node;
+        return graph.AddNode( nodeDef );
     }
 
     public static Node AddNode( this INodeContainer graph, System.Type declaringType, string methodName )
     {
         var nodeDef = graph.NodeLibrary.Get( declaringType, methodName );
-        var node = graph.AddNode( nodeDef );
-        return node;
+        return graph.AddNode( nodeDef );
     }
 
     public static Node AddNode( this INodeContainer graph, ExpressionType expressionType ) 
     {
         var nodeDef = graph.NodeLibrary.Get( expressionType );
-        var node = graph.AddNode( nodeDef );
-        return node;
+        return graph.AddNode( nodeDef );
     }
     /// <summary>
     /// Adds a single variable node to this graph.

@@ -287,10 +287,7 @@ internal sealed class ActionGraphCompiler
 		var lambda = Expression.Lambda<T>( body, Graph.GetLambdaName(), delegateParameters );
 		var lambdaBuilder = Expression.Lambda<DelegateBuilderDelegate<T>>( lambda, Graph.GetLambdaName( "DelegateBuilder" ), [self] );
 
-		var compiledDelegate = lambdaBuilder.Compile();
-		var compiled = new CompiledActionGraph<T>( compiledDelegate );
-
-		return compiled;
+		return new CompiledActionGraph<T>( lambdaBuilder.Compile() );
 	}
 
 	private IEnumerable<Expression> SetVariableDefaults()
