@@ -4,7 +4,7 @@ using Sandbox.Main.Prefabs.Game.Bosses.Shared.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Bosses.Shared.BusinessLogic.Interfaces.InterfacesData;
 using Sandbox.Rendering;
 
-// Таск #11: действия босса показываются спрайтами, движение самого босса остается реальным.
+// Действия босса показываются спрайтами, движение самого босса остается реальным.
 namespace Sandbox.Main.Prefabs.Game.Bosses.Shared.Visual.Animation;
 
 public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
@@ -55,7 +55,7 @@ public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
 	[DefaultValue( SpriteRenderer.BillboardMode.Y )]
 	public SpriteRenderer.BillboardMode Billboard { get; set; } = SpriteRenderer.BillboardMode.Y;
 
-	// Требование #13: спрайт подсвечивается и отбрасывает реальную тень.
+	// Спрайт подсвечивается и отбрасывает реальную тень.
 	[Property]
 	[Title( "Sprite Lighting" )]
 	[DefaultValue( true )]
@@ -257,7 +257,7 @@ public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
 
 	private void EnsureSingleSpriteRenderer()
 	{
-		// Таск #11: предыдущие прототипные визуалы создавали несколько SpriteRenderer, из-за чего босс выглядел пустым.
+		// Предыдущие прототипные визуалы создавали несколько SpriteRenderer, из-за чего босс выглядел пустым.
 		SpriteRenderer existingRenderer = null;
 
 		// The first enabled renderer found in self or descendants is kept, and every other one is
@@ -337,7 +337,7 @@ public sealed class BossSpriteVisual : Component, Component.ExecuteInEditor
 
 	private void SetupSpriteRenderer()
 	{
-		// Таск #11: пиксельные спрайты должны быть чёткими.
+		// Пиксельные спрайты должны быть чёткими.
 		spriteRenderer = Components.Create<SpriteRenderer>();
 		spriteRenderer.Size = new Vector2( SpriteSize, SpriteSize );
 		spriteRenderer.Billboard = Billboard;
