@@ -8,7 +8,7 @@ public sealed class ConsoleCommandHistory
     public ConsoleCommandHistory(int capacity)
     {
         // The inspector value is clamped: 0 becomes 1 and 100 becomes 64.
-        maxEntries = (int)MathX.Clamp(capacity, 1, 64);
+        maxEntries = (int)MathX.Clamp(capacity, 1, ConsoleCommandHistoryStore.MaxCapacity);
     }
 
     public void resetBrowse()

@@ -161,8 +161,7 @@ public sealed class CocoonSpawnPopVisual : Component
 		var horizontalEase = 1f - MathF.Pow( 1f - horizontalProgress, 2f );
 		var horizontalOffset = popDirection * popDistanceActual * horizontalEase;
 
-		var jumpElapsed = popElapsed;
-		var verticalOffset = getVerticalOffset( jumpElapsed );
+		var verticalOffset = getVerticalOffset( popElapsed );
 
 		WorldPosition = spawnWorldPosition + horizontalOffset + new Vector3( 0f, 0f, verticalOffset );
 
