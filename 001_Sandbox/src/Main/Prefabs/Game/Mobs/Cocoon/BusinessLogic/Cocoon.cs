@@ -62,7 +62,7 @@ public class Cocoon : Component, ICocoonHitData
 		if ( damage <= 0 )
 			return false;
 
-		applyHitReally( damage );
+		addHitClicks( damage );
 
 		// Damage adds to the count, so a single hit of 3 breaks a cocoon that has ClicksRequired
 		// 3.
@@ -76,7 +76,7 @@ public class Cocoon : Component, ICocoonHitData
 	}
 
 	[CocoonPlayerHit]
-	private void applyHitReally( int damage )
+	private void addHitClicks( int damage )
 	{
 		EventSystem.onEventCall( new WrappedMethod
 		{
