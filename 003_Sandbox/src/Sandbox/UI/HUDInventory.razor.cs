@@ -383,7 +383,7 @@ _weaponColumnRef = __value;
 }
 );
 {
-for (int s = 0; s < 2; s++)
+for (int s = 0; s < PlayerInventory.EquippedWeaponCount; s++)
 {
 int capturedIdx = s;
 __builder.AddLocation("UI/HUDInventory.razor", 130, 7);
@@ -708,12 +708,12 @@ private int UiSlotCount
 		if (_inventory == null || !_inventory.IsValid)
 			return 0;
 		var n = _inventory.InventorySlotCount;
-		if (n > 25 && !_warnedInventorySlotCapBeyondGrid)
+		if (n > PlayerInventory.MaxDeclaredInventorySlots && !_warnedInventorySlotCapBeyondGrid)
 		{
 			_warnedInventorySlotCapBeyondGrid = true;
 			Log.Warning($"[HUDInventory] InventorySlotCount={n} > 25 : seuls 25 emplacements sont affichés.");
 		}
-		return Math.Clamp(n, 0, 25);
+		return Math.Clamp(n, 0, PlayerInventory.MaxDeclaredInventorySlots);
 	}
 }
 private void RefreshSlotData()
@@ -727,17 +727,17 @@ private void RefreshSlotData()
 		// other grids, and the hash is 0.
 		if (_inventory == null || !_inventory.IsValid)
 		{
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < PlayerInventory.EquippedWeaponCount; i++)
 				_weaponSlotData.Add(new SlotDisplayData { HasItem = false });
-			for (int i = 0; i < 21; i++)
+			for (int i = 0; i < WagonChestBuildable.SlotCount; i++)
 				_chestSlotData.Add(new SlotDisplayData { HasItem = false });
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < WorkbenchInventoryCodec.SlotCount; i++)
 				_benchSlotData.Add(new SlotDisplayData { HasItem = false });
 			_slotDataHash = 0;
 			return;
 		}
 
-		int invSlots = Math.Clamp(_inventory.InventorySlotCount, 0, 25);
+		int invSlots = Math.Clamp(_inventory.InventorySlotCount, 0, PlayerInventory.MaxDeclaredInventorySlots);
 		int hash = System.HashCode.Combine(HUDHelper.ActiveWorkbenchForUi?.StagingBlob ?? "", HUDHelper.ActiveChestForUi?.ChestStateBlob ?? "");
 
 		for (int i = 0; i < invSlots; i++)
@@ -767,7 +767,7 @@ private void RefreshSlotData()
 			}
 		}
 
-		for (int w = 0; w < 2; w++)
+		for (int w = 0; w < PlayerInventory.EquippedWeaponCount; w++)
 		{
 			var wItem = w < _inventory.EquippedWeapons.Length ? _inventory.EquippedWeapons[w] : null;
 			var data = new SlotDisplayData
@@ -788,7 +788,7 @@ private void RefreshSlotData()
 		var activeChest = HUDHelper.ActiveChestForUi;
 		if (activeChest != null && activeChest.IsValid)
 		{
-			for (int i = 0; i < 21; i++)
+			for (int i = 0; i < WagonChestBuildable.SlotCount; i++)
 			{
 				var it = activeChest.GetSlotForUi(i);
 				var sd = new SlotDisplayData
@@ -814,7 +814,7 @@ private void RefreshSlotData()
 		}
 		else
 		{
-			for (int i = 0; i < 21; i++)
+			for (int i = 0; i < WagonChestBuildable.SlotCount; i++)
 				_chestSlotData.Add(new SlotDisplayData { HasItem = false });
 		}
 
@@ -822,7 +822,7 @@ private void RefreshSlotData()
 		var activeBench = HUDHelper.ActiveWorkbenchForUi;
 		if (activeBench != null && activeBench.IsValid)
 		{
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < WorkbenchInventoryCodec.SlotCount; i++)
 			{
 				var it = activeBench.GetSlotForUi(i);
 				var sd = new SlotDisplayData
@@ -848,7 +848,7 @@ private void RefreshSlotData()
 		}
 		else
 		{
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < WorkbenchInventoryCodec.SlotCount; i++)
 				_benchSlotData.Add(new SlotDisplayData { HasItem = false });
 		}
 
@@ -931,7 +931,7 @@ private void RefreshSlotData()
 				if (child?.IsValid != true) continue;
 				foreach (var cell in child.Children)
 				{
-					if (cell?.IsValid == true && visual < 21)
+					if (cell?.IsValid == true && visual < WagonChestBuildable.SlotCount)
 						_chestSlotMap[cell] = visual++;
 				}
 			}
@@ -946,7 +946,7 @@ private void RefreshSlotData()
 				if (child?.IsValid != true) continue;
 				foreach (var cell in child.Children)
 				{
-					if (cell?.IsValid == true && visual < 8)
+					if (cell?.IsValid == true && visual < WorkbenchInventoryCodec.SlotCount)
 						_benchSlotMap[cell] = visual++;
 				}
 			}
