@@ -18,7 +18,7 @@ public static class HumanNpcTactical
 		GameObject ignoreNpc,
 		GameObject enemyRoot,
 		int varietySalt = 0,
-		float tieSack = 110f )
+		float tieSlack = 110f )
 	{
 		if ( scene is null || candidates == null || candidates.Count == 0 ) return null;
 
@@ -36,7 +36,7 @@ public static class HumanNpcTactical
 
 		if ( bestDist >= float.MaxValue * 0.5f ) return null;
 
-		float maxDist = bestDist + tieSack;
+		float maxDist = bestDist + tieSlack;
 		GameObject firstBest = null;
 		int eligible = 0;
 

@@ -26,7 +26,7 @@ public sealed partial class PlayerWeaponController : Component, Sandbox.Internal
     public float AimSpreadMultiplier { get; set; } = 0.3f;
 
     [Property, Description("Duration in seconds for bullet tracer visual (line from player to impact).")]
-    public float TracerDuration { get; set; } = 0.08f;
+    public float TracerDuration { get; set; } = HitscanTracerVisual.DefaultDurationSeconds;
 
     [Property, Description("When true, draw a short debug line at hit position.")]
     public bool DebugDrawHit { get; set; }

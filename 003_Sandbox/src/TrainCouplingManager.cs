@@ -250,10 +250,10 @@ public sealed partial class TrainCouplingManager : Component, Component.IFixedUp
 			if ( rawDir.LengthSquared < 1f )
 				continue;
 
-			var a = c.SocketBackA is { IsValid: true } sA
+			var a = c.SocketBackA is { IsValid: true }
 				? c.SocketBackA.GameObject.WorldPosition
 				: GetDeckEdgeWorldTowardPartner( c.CarA, rawDir );
-			var b = c.SocketFrontB is { IsValid: true } sB
+			var b = c.SocketFrontB is { IsValid: true }
 				? c.SocketFrontB.GameObject.WorldPosition
 				: GetDeckEdgeWorldTowardPartner( c.CarB, -rawDir );
 

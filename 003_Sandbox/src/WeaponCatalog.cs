@@ -23,7 +23,7 @@ public static class WeaponCatalog
 			s_lastCrcProbeTime = now;
 			var mounted = FileSystem.Mounted;
 			s_probedCrc = mounted.FileExists( ConfigVirtualPath )
-				? (ulong)mounted.GetCrc( ConfigVirtualPath )
+				? mounted.GetCrc( ConfigVirtualPath )
 				: 0UL;
 		}
 
