@@ -1671,12 +1671,7 @@ private void RefreshSlotData()
 		var depositSlot = _dragSourceSlot;
 		if (DragItemIsOrphan())
 		{
-			depositSlot = -1;
-			for (var i = 0; i < _inventory.InventorySlots.Count && depositSlot < 0; i++)
-			{
-				if (_inventory.InventorySlots[i] == null)
-					depositSlot = i;
-			}
+			depositSlot = _inventory.InventorySlots.IndexOf(null);
 			if (depositSlot < 0)
 				return false;
 			_inventory.InventorySlots[depositSlot] = _dragItem;
