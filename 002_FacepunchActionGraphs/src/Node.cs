@@ -320,9 +320,9 @@ public class Node : IActionGraphElement, IMessageContext, INodeContainer, ICompa
 
 	private IMessageContext GetMessageContext( IParameterDefinition? paramDef ) => paramDef switch
 	{
-		PropertyDefinition p => Properties[p.Name],
-		InputDefinition p => Inputs[p.Name],
-		OutputDefinition p => Outputs[p.Name],
+		PropertyDefinition p => GetOrCreateProperty( p.Name ),
+		InputDefinition p => GetOrCreateInput( p.Name ),
+		OutputDefinition p => GetOrCreateOutput( p.Name ),
 		null => this,
 		_ => throw new ArgumentException( $"Unsupported parameter definition '{paramDef}'.", nameof( paramDef ) )
 	};

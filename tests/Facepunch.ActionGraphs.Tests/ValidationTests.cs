@@ -1,4 +1,6 @@
+using System.Linq.Expressions;
 using Facepunch.ActionGraphs;
+using Facepunch.ActionGraphs.Compilation;
 
 namespace Facepunch.ActionGraphs.Tests;
 
@@ -57,6 +59,36 @@ public class ValidationTests
 		output.Inputs.Signal.SetLink( forEach.Outputs.Signal );
 
 		return (graph, input, forEach);
+	}
+
+	/// <summary>
+	/// A node with an int input for each name in <see cref="Fields"/>, each reported as new by its binding.
+	/// </summary>
+	private sealed class FieldsNodeDefinition( NodeLibrary library ) : NodeDefinition( library, "test.fields" )
+	{
+		public List<string> Fields { get; } = [];
+		public override DisplayInfo DisplayInfo { get; } = new( "Fields" );
+
+		protected override NodeBinding OnBind( BindingSurface surface )
+		{
+			InputDefinition[] inputs = [.. Fields.Select( x => new InputDefinition( x, typeof( int ), InputFlags.None, new DisplayInfo( x ) ) )];
+			return NodeBinding.Create( DisplayInfo, inputs: inputs,
+				messages: inputs.Select( x => new NodeBinding.ValidationMessage( x, MessageLevel.Warning, "New field." ) ) );
+		}
+
+		protected override Expression OnBuildExpression( INodeExpressionBuilder builder ) => Expression.Empty();
+	}
+
+	[Fact]
+	public void ABindingMessageAboutAParameterTheNodeDoesNotHaveYetIsGivenOnThatParameter()
+	{
+		var (graph, _, _, _) = AbsGraph();
+		var definition = new FieldsNodeDefinition( Library );
+		var node = graph.AddNode( definition );
+		definition.Fields.Add( "x" );
+
+		var message = Assert.Single( graph.Messages, x => x.Value == "New field." );
+		Assert.Same( node.Inputs["x"], message.Context );
 	}
 
 	[Fact]
