@@ -119,9 +119,9 @@ internal record ActionGraphModel(
         if ( inputDefaults?.Count == 0 )
             inputDefaults = null;
 
-        // The model comes back unchanged when no defaults are given and none are stored. A rebuilt
-        // node list is sorted by Id.
-        return optimizedDefaults is null && Defaults is null
+        // The model comes back unchanged when there are no defaults to write and none are stored. A
+        // rebuilt node list is sorted by Id.
+        return inputDefaults is null && Defaults is null
             ? this
             : this with
             {
@@ -146,9 +146,10 @@ internal record ActionGraphModel(
         foreach ( var input in graph.Inputs.Values )
             expectedTypes.Add( input.Name, input.Type );
 
-        // Add throws if an exposed property's GraphInputName repeats an input name.
+        // Add throws if an exposed property's GraphInputName repeats an input name. Values are read
+        // as the type WithDefaults wrote them with.
         foreach ( var property in graph.ExposedProperties )
-            expectedTypes.Add( property.GraphInputName, property.Type );
+            expectedTypes.Add( property.GraphInputName, property.DeserializationSafeType ?? typeof( object ) );
 
         //
         // DEFAULTS

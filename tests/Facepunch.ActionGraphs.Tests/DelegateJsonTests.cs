@@ -9,6 +9,12 @@ public class Crate
 	public int Count { get; set; }
 }
 
+public static class CrateNodes
+{
+	[Node( "test.crate.count" ), Pure]
+	public static int CountOf( [Property] Crate crate ) => crate.Count;
+}
+
 public class DelegateJsonTests
 {
 	public delegate int AddFn( int x );
@@ -20,7 +26,14 @@ public class DelegateJsonTests
 			(cached = graphs.FirstOrDefault( x => x.Guid == id )) is not null;
 	}
 
-	private static NodeLibrary Library { get; } = new( new DefaultTypeLoader() );
+	private static NodeLibrary Library { get; } = CreateLibrary();
+
+	private static NodeLibrary CreateLibrary()
+	{
+		var library = new NodeLibrary( new DefaultTypeLoader() );
+		library.AddAssembly( typeof( CrateNodes ).Assembly );
+		return library;
+	}
 	private static JsonSerializerOptions Options { get; } = SerializationTests.CreateOptions( Library );
 
 	/// <summary>
@@ -65,28 +78,56 @@ public class DelegateJsonTests
 		Assert.Equal( [15, 105, 15], loadedMembers.Values.SelectMany( x => x.GetInvocationList() ).Cast<AddFn>().Select( x => x( 5 ) ) );
 	}
 
-	[Fact]
-	public void ExposedConstantKeepsItsValueInTheDefaults()
+	/// <summary>
+	/// input -> <paramref name="identifier"/> -> output(_result), with the middle node set up by <paramref name="setUp"/>.
+	/// </summary>
+	private static ActionGraph CountGraph( string identifier, Action<Node> setUp )
 	{
 		var graph = new ActionGraph( Library );
 		graph.SetParameters( [InputDefinition.PrimarySignal()],
 			[OutputDefinition.PrimarySignal(), new( "_result", typeof( int ), OutputFlags.None, new DisplayInfo( "Result" ), new HashSet<string> { "_signal" } )] );
 
 		var input = graph.AddNode( "input" );
-		var count = graph.AddNode( "property" );
+		var count = graph.AddNode( identifier );
 		var output = graph.AddNode( "output" );
-		count.Properties["_type"].Value = typeof( Crate );
-		count.Properties["_name"].Value = "Count";
-		count.Inputs.Target.Value = new Crate { Count = 4 };
+		setUp( count );
 		output.Inputs.Signal.SetLink( input.Outputs.Signal );
 		output.Inputs.Result.SetLink( count.Outputs.Result );
+		return graph;
+	}
+
+	[Theory]
+	[InlineData( true )]
+	[InlineData( false )] // with no declared type the target is an object, so the value is written with its type
+	public void ExposedConstantKeepsItsValueInTheDefaults( bool typed )
+	{
+		var graph = CountGraph( "property", count =>
+		{
+			if ( typed )
+				count.Properties["_type"].Value = typeof( Crate );
+			count.Properties["_name"].Value = "Count";
+			count.Inputs.Target.Value = new Crate { Count = 4 };
+		} );
 
 		var json = JsonSerializer.Serialize( graph.CreateDelegate<CountFn>(), Options );
 		var loaded = JsonSerializer.Deserialize<ActionGraphDelegate<CountFn>>( json, Options )!;
 
-		Assert.Contains( "\"Defaults\":{\"$3._value\":{\"Count\":4}}", json );
+		Assert.Contains( typed ? "\"Defaults\":{\"$3._value\":{\"Count\":4}}" : "\"Value\":{\"Count\":4}}}", json );
 		Assert.Equal( 4, loaded.Delegate() );
 		Assert.Equal( json, JsonSerializer.Serialize( loaded, Options ) );
+	}
+
+	[Fact]
+	public void AnExposedNodePropertyIsWrittenToTheDefaultsWhenTheDelegateHasNone()
+	{
+		var graph = CountGraph( "test.crate.count", count => count.Properties["crate"].Value = new Crate { Count = 4 } );
+		var fn = graph.CreateDelegate<CountFn>();
+		fn.Defaults = null!;
+
+		var json = JsonSerializer.Serialize( fn, Options );
+
+		Assert.Contains( "\"Defaults\":{\"$1.crate\":{\"Count\":4}}", json );
+		Assert.Equal( 4, JsonSerializer.Deserialize<ActionGraphDelegate<CountFn>>( json, Options )!.Delegate() );
 	}
 
 	[Fact]
