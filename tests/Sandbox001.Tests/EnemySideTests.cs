@@ -6,6 +6,7 @@ using Sandbox.Main.Prefabs.Game.GameState.Visual.UI;
 using Sandbox.Main.Prefabs.Game.Hero.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Hummer.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Mobs.Cocoon.BusinessLogic;
+using Sandbox.Main.Prefabs.Game.Mobs.Cocoon.Visual.Effects;
 using Sandbox.Main.Prefabs.Game.Mobs.Shared.BusinessLogic;
 using Sandbox.Main.Prefabs.Game.Mobs.Spawner.BusinessLogic;
 using Sandbox001.Example.Scenes;
@@ -61,6 +62,28 @@ public class EnemySideTests
 		host.Tick( 120 );
 		Assert.False( cocoon.IsValid );
 		Assert.Equal( 0, Start.Get<EnemyPoints>().Points );
+	}
+
+	[Fact]
+	public void ABossHitCountsOnACocoonButOnlyTheHammerMakesItHop()
+	{
+		var host = MatchPlay.Load( out var hero );
+		var cocoon = DropCocoon( hero, new Vector3( 300f, 0f, 0f ) );
+		host.Tick( 60 );
+		var visual = cocoon.Components.GetInDescendantsOrSelf<CocoonHitBounceVisual>();
+		var rest = visual.LocalPosition;
+		var boss = new GameObject( true, "Boss" );
+		boss.Tags.Add( "boss" );
+
+		cocoon.Components.Get<HealthCocoon>().damage( 1f, boss );
+		host.Tick( 3 );
+		Assert.Equal( (1, rest), (cocoon.ClickCount, visual.LocalPosition) );
+
+		var screen = Game.ActiveScene.Camera.PointToScreenNormal( cocoon.WorldPosition );
+		host.Execute( $"mouse {screen.x * Screen.Width} {screen.y * Screen.Height}" );
+		host.Run( "press Attack1", "tick 3" );
+		Assert.Equal( 2, cocoon.ClickCount );
+		Assert.True( visual.LocalPosition.z > rest.z );
 	}
 
 	[Fact]

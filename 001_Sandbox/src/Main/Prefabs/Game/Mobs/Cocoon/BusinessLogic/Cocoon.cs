@@ -47,8 +47,18 @@ public class Cocoon : Component, ICocoonHitData
 	public int ClickCount => clickCount;
 	public bool IsSetup => isSetup;
 
+	/// <summary>
+	/// Raises CocoonPlayerHit, for the player's hits only.
+	/// </summary>
+	[CocoonPlayerHit]
 	private void notifyPlayerHit()
 	{
+		EventSystem.onEventCall( new WrappedMethod
+		{
+			Object = this,
+			Attributes = [new CocoonPlayerHitAttribute()],
+			Resume = () => { }
+		} );
 	}
 
 	private bool applyHit( int damage )
@@ -75,19 +85,10 @@ public class Cocoon : Component, ICocoonHitData
 		return true;
 	}
 
-	[CocoonPlayerHit]
 	private void addHitClicks( int damage )
 	{
-		EventSystem.onEventCall( new WrappedMethod
-		{
-			Object = this,
-			Attributes = [new CocoonPlayerHitAttribute()],
-			Resume = () =>
-			{
-				clickCount += damage;
-				Log.Info( $"[Cocoon] Hit +{damage} ({clickCount}/{ClicksRequired}), stored points: {storedPoints}" );
-			}
-		}, damage );
+		clickCount += damage;
+		Log.Info( $"[Cocoon] Hit +{damage} ({clickCount}/{ClicksRequired}), stored points: {storedPoints}" );
 	}
 
 	[PickPoint]
