@@ -26,15 +26,8 @@ public class DelegateJsonTests
 			(cached = graphs.FirstOrDefault( x => x.Guid == id )) is not null;
 	}
 
-	private static NodeLibrary Library { get; } = CreateLibrary();
-
-	private static NodeLibrary CreateLibrary()
-	{
-		var library = new NodeLibrary( new DefaultTypeLoader() );
-		library.AddAssembly( typeof( CrateNodes ).Assembly );
-		return library;
-	}
-	private static JsonSerializerOptions Options { get; } = SerializationTests.CreateOptions( Library );
+	private static NodeLibrary Library => SerializationTests.Library;
+	private static JsonSerializerOptions Options => SerializationTests.Options;
 
 	/// <summary>
 	/// x + offset, where offset is an optional input.

@@ -5,7 +5,7 @@ namespace Facepunch.ActionGraphs.Tests;
 
 public class SerializationTests
 {
-	private static NodeLibrary Library { get; } = CreateLibrary();
+	internal static NodeLibrary Library { get; } = CreateLibrary();
 
 	private static NodeLibrary CreateLibrary()
 	{
